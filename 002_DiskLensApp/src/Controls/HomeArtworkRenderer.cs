@@ -1,0 +1,123 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using System.Windows.Shapes;
+using System.Xml.Linq;
+
+namespace DiskLens.App.Controls;
+
+internal sealed class HomeArtworkRenderer
+{
+    private readonly Dictionary<string, Brush> _brushes = [];
+    private readonly Dictionary<string, Geometry> _clips = [];
+    private readonly Dictionary<string, double> _blurs = [];
+    public Dictionary<string, List<FrameworkElement>> Groups { get; } = [];
+
+    public Viewbox Convert(string svg)
+    {
+        // Cleared so ids and groups from an earlier Convert never leak into this one.
+        _brushes.Clear(); _clips.Clear(); _blurs.Clear(); Groups.Clear();
+        var document = XElement.Parse(svg);
+        foreach (var element in document.Descendants("linearGradient"))
+        {
+            var brush = new LinearGradientBrush { StartPoint = new(N(element, "x1"), N(element, "y1")), EndPoint = new(N(element, "x2", 1), N(element, "y2")) };
+            // stop-opacity replaces the colour's alpha; 0.5 gives (byte)127.5 = 127.
+            foreach (var stop in element.Elements("stop")) { var color = ParseColor(A(stop, "stop-color") ?? "#000000"); color.A = (byte)(255 * N(stop, "stop-opacity", 1)); brush.GradientStops.Add(new(color, N(stop, "offset"))); }
+            _brushes[A(element, "id")!] = brush;
+        }
+        foreach (var item in document.Descendants("clipPath"))
+        {
+            // Only the first child is used; anything other than circle is read as a rectangle.
+            var child = item.Elements().First();
+            _clips[A(item, "id")!] = child.Name.LocalName == "circle" ? new EllipseGeometry(new(N(child, "cx"), N(child, "cy")), N(child, "r"), N(child, "r")) : new RectangleGeometry(new(N(child, "x"), N(child, "y"), N(child, "width"), N(child, "height")));
+        }
+        // Blur radius is twice stdDeviation, e.g. stdDeviation 4 gives Radius 8.
+        foreach (var filter in document.Descendants("filter")) _blurs[A(filter, "id")!] = N(filter.Element("feGaussianBlur"), "stdDeviation") * 2;
+        // Only the third and fourth viewBox values size the canvas.
+        var view = (A(document, "viewBox") ?? "0 0 640 550").Split(' ').Select(value => Number(value)).ToArray();
+        var canvas = new Canvas { Width = view[2], Height = view[3] };
+        AddChildren(document, canvas);
+        return new Viewbox { Child = canvas, Stretch = Stretch.Uniform, IsHitTestVisible = false };
+    }
+
+    private static double Number(string? value, double fallback = 0) => double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : fallback;
+    private static double N(XElement element, string name, double fallback = 0) => Number(A(element, name), fallback);
+    private static string? A(XElement element, string name) => (string?)element.Attribute(name);
+    private static Color ParseColor(string text) => (Color)ColorConverter.ConvertFromString(text)!;
+    /// <summary>
+    /// "url(#id)" minus its first five characters and the closing ")" is the id; an unknown id
+    /// throws.
+    /// </summary>
+    private Brush? Brush(string? value, string? defaultColor = "#000000") => value == "none" ? null : value?.StartsWith("url(#", StringComparison.Ordinal) == true ? _brushes[value[5..^1]] : new SolidColorBrush(ParseColor(value ?? defaultColor!));
+
+    private void AddChildren(XElement parent, Canvas canvas)
+    {
+        foreach (var element in parent.Elements())
+        {
+            FrameworkElement? visual = null;
+            switch (element.Name.LocalName)
+            {
+                case "g": var group = new Canvas(); AddChildren(element, group); visual = group; break;
+                case "path": visual = new Path { Data = Geometry.Parse(A(element, "d")) }; break;
+                case "polygon":
+                    var points = Regex.Split(A(element, "points")!.Trim(), @"[\s,]+").Select(value => Number(value)).ToArray();
+                    var polygon = new Polygon();
+                    for (var i = 0; i < points.Length; i += 2) polygon.Points.Add(new(points[i], points[i + 1]));
+                    visual = polygon;
+                    break;
+                case "rect": visual = new Rectangle { Width = N(element, "width"), Height = N(element, "height"), RadiusX = N(element, "rx"), RadiusY = N(element, "rx") }; Canvas.SetLeft(visual, N(element, "x")); Canvas.SetTop(visual, N(element, "y")); break;
+                case "ellipse": case "circle": var rx = N(element, "rx", N(element, "r")); var ry = N(element, "ry", N(element, "r")); visual = new Ellipse { Width = rx * 2, Height = ry * 2 }; Canvas.SetLeft(visual, N(element, "cx") - rx); Canvas.SetTop(visual, N(element, "cy") - ry); break;
+                // SVG y is the text baseline, so the top is raised by 1.05 em, e.g. font-size 20
+                // at y 100 puts the top at 79.
+                case "text": var text = new TextBlock { Text = element.Value, FontSize = N(element, "font-size", 12), FontFamily = new FontFamily(A(element, "font-family") ?? "Segoe UI"), Foreground = Brush(A(element, "fill"))! }; visual = text; Canvas.SetLeft(text, N(element, "x")); Canvas.SetTop(text, N(element, "y") - text.FontSize * 1.05); break;
+            }
+            if (visual is null) continue;
+            if (visual is Shape shape)
+            {
+                // Clone so setting opacity here never changes the shared gradient kept in
+                // _brushes.
+                shape.Fill = Brush(A(element, "fill"))?.Clone(); if (shape.Fill is not null) shape.Fill.Opacity = N(element, "fill-opacity", 1);
+                // Strokes default to none, while fills default to black.
+                shape.Stroke = Brush(A(element, "stroke") ?? "none")?.Clone(); if (shape.Stroke is not null) shape.Stroke.Opacity = N(element, "stroke-opacity", 1);
+                shape.StrokeThickness = N(element, "stroke-width", 1);
+                if (A(element, "stroke-linecap") == "round") shape.StrokeStartLineCap = shape.StrokeEndLineCap = PenLineCap.Round;
+                if (A(element, "stroke-linejoin") == "round") shape.StrokeLineJoin = PenLineJoin.Round;
+            }
+            visual.Opacity = N(element, "opacity", 1);
+            var clip = A(element, "clip-path");
+            if (clip is not null) visual.Clip = _clips[clip[5..^1]];
+            var filter = A(element, "filter");
+            if (filter is not null) visual.Effect = new BlurEffect { Radius = _blurs[filter[5..^1]] };
+            // SVG transforms act in canvas space, but RenderTransform acts in the element's local
+            // space before the Canvas offset. So shift by (x, y) first, apply the SVG transforms,
+            // then shift back by (-x, -y).
+            var transform = new TransformGroup();
+            var x = Canvas.GetLeft(visual); var y = Canvas.GetTop(visual);
+            // Canvas.Left/Top read NaN when never set, as for g, path and polygon, which sit at
+            // the origin.
+            if (double.IsNaN(x)) x = 0; if (double.IsNaN(y)) y = 0;
+            transform.Children.Add(new TranslateTransform(x, y));
+            var svgTransform = A(element, "transform");
+            if (svgTransform is not null)
+                foreach (var item in Regex.Matches(svgTransform, @"(rotate|translate|scale|matrix)\(([^)]+)\)").Reverse())
+                {
+                    var values = Regex.Split(item.Groups[2].Value.Trim(), @"[\s,]+").Select(value => Number(value)).ToArray();
+                    transform.Children.Add(item.Groups[1].Value switch
+                    {
+                        "rotate" => new RotateTransform(values[0], values.Length > 1 ? values[1] : 0, values.Length > 2 ? values[2] : 0),
+                        "translate" => new TranslateTransform(values[0], values.Length > 1 ? values[1] : 0),
+                        "scale" => new ScaleTransform(values[0], values.Length > 1 ? values[1] : values[0]),
+                        _ => (Transform)new MatrixTransform(values[0], values[1], values[2], values[3], values[4], values[5])
+                    });
+                }
+            transform.Children.Add(new TranslateTransform(-x, -y)); visual.RenderTransform = transform;
+            var classes = A(element, "class");
+            // Runs after Opacity is set above, so sweep elements always start hidden.
+            if (classes is not null) foreach (var name in classes.Split(' ')) { if (!Groups.TryGetValue(name, out var values)) Groups[name] = values = []; values.Add(visual); if (name == "sweep") visual.Opacity = 0; }
+            canvas.Children.Add(visual);
+        }
+    }
+}
