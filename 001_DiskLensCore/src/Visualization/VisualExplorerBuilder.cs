@@ -122,7 +122,7 @@ public sealed class VisualExplorerBuilder
             SubtitleText: CreateSubtitleText(node),
             TooltipPathText: CreateTooltipPathText(node),
             IsOnExpandedBranch: isOnExpandedBranch,
-            ChildItems: childItems)
+            Children: childItems)
         {
             Palette = GetTilePalette(node, depth, palette),
         };

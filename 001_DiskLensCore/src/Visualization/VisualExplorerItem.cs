@@ -2,6 +2,27 @@ using DiskLens.Core.Models;
 
 namespace DiskLens.Core.Visualization;
 
+public sealed record VisualExplorerItem(
+    FileSystemNode Node,
+    VisualExplorerItemKind Kind,
+    VisualExplorerItemWeight Weight,
+    int Depth,
+    string SizeText,
+    string SubtitleText,
+    string TooltipPathText,
+    bool IsOnExpandedBranch,
+    IReadOnlyList<VisualExplorerItem> Children)
+{
+    public VisualExplorerPalette Palette { get; init; }
+
+    /// <summary>
+    /// The node a tile shows and navigates to; it is Node unless the tile shows another form of it.
+    /// </summary>
+    public FileSystemNode DisplayNode { get; init; } = Node;
+
+    public bool IsSelected { get; init; }
+}
+
 public enum VisualExplorerItemKind
 {
     Directory,

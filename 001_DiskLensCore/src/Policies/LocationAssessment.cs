@@ -1,0 +1,3 @@
+namespace DiskLens.Core.Policies;
+
+public sealed record LocationAssessment(bool IsProtectedLocation, IReadOnlyList<string> RiskTags);
