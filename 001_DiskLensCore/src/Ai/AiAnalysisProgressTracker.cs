@@ -279,16 +279,16 @@ internal sealed class AiAnalysisProgressTracker
                 Stage: stage,
                 TotalCandidates: _total,
                 ProcessedCandidates: _results.Count,
-                AnalyzedCandidates: _analyzed,
-                CachedCandidates: _cached,
-                ProtectedCandidates: _protected,
-                IncompleteCandidates: _incomplete,
+                AiAnalyzedCount: _analyzed,
+                CacheReusedCount: _cached,
+                ProtectedCount: _protected,
+                IncompleteCount: _incomplete,
                 RequestCount: _requests,
-                BatchSize: _batchSize,
+                CurrentBatchSize: _batchSize,
                 IsRetry: IsRetry,
                 IsWaitingForResponse: isWaitingForResponse || _activeRequests > 0,
                 Message: message,
-                SharedCandidates: _shared)
+                SharedExperienceCount: _shared)
             {
                 RetryRequestCount = _retryRequests,
                 RetriedCandidateCount = _retriedPaths.Count,

@@ -58,7 +58,7 @@ internal static class AiProviderResponseDiagnostics
         }
     }
 
-    public static IReadOnlyList<AiAnalysisResult> ParseContent(string content, AiRequestContext? context)
+    public static IReadOnlyList<AiAnalysisResult> ParseContent(string content, int requestedItems, AiRequestContext? context)
     {
         // Blank content is reported as EmptyContent rather than reaching the parser as malformed
         // JSON.
@@ -73,6 +73,7 @@ internal static class AiProviderResponseDiagnostics
             ? AiResponseParser.ParseStructuredResults(content)
             : AiResponseParser.ParseStructuredResultsWithDiagnostics(
                 content,
-                responseDiagnosticsReporter: context.ReportResponseDiagnostics);
+                requestedItems,
+                context.ReportResponseDiagnostics);
     }
 }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using DiskLens.Core.Models;
 
 namespace DiskLens.Core.Ai;
 

@@ -1,3 +1,5 @@
+using DiskLens.Core.Models;
+
 namespace DiskLens.Core.Ai;
 
 public sealed record AiUsageCostEstimate(decimal MinimumCny, decimal MaximumCny, bool UsesConservativeCachePricing)

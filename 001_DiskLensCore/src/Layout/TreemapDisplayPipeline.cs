@@ -262,13 +262,13 @@ public sealed class TreemapDisplayTreeBuilder
         return new FileSystemNode(
             Path: $"{normalizedParent}{AggregatePathSuffix}{count}",
             Name: $"其余 {count} 项",
-            FullName: string.Empty,
+            Extension: string.Empty,
             SizeBytes: totalSize,
             Attributes: FileAttributes.Directory,
-            LastModifiedUtc: null,
-            LastAccessedUtc: null,
+            CreatedAt: null,
+            ModifiedAt: null,
             IsDirectory: true,
-            IsReparsePoint: false,
+            IsProtectedLocation: false,
             RiskTags: ["aggregate"],
             Children: children);
     }

@@ -5,7 +5,7 @@ namespace DiskLens.Core.Models;
 /// File storage metadata: logical size vs actual disk blocks.
 /// </summary>
 public sealed record FileStorageInfo(
-    string Identity,
+    string? Identity,
     long LogicalSizeBytes,
     long AllocatedBytes,
     uint LinkCount = 1,

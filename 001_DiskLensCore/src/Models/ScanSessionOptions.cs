@@ -28,4 +28,12 @@ public sealed record ScanSessionOptions(
     /// </summary>
     public IReadOnlySet<string>? IncludedAnalysisPaths { get; init; }
     public AiSharedLookupReuse? SharedLookupReuse { get; init; }
+
+    /// <summary>
+    /// A path is included unless an included set is given without it, or the excluded set holds
+    /// it. Both sets are matched with their own comparers.
+    /// </summary>
+    public bool IsPathIncluded(string path, bool isDirectory) =>
+        (IncludedAnalysisPaths is null || IncludedAnalysisPaths.Contains(path))
+        && ExcludedAnalysisPaths?.Contains(path) != true;
 }

@@ -18,3 +18,14 @@ public interface INetworkAvailability
 
     bool IsNetworkAvailable { get; }
 }
+
+public sealed class SystemNetworkAvailability : INetworkAvailability
+{
+    public static SystemNetworkAvailability Instance { get; } = new();
+
+    private SystemNetworkAvailability()
+    {
+    }
+
+    public bool IsNetworkAvailable => NetworkInterface.GetIsNetworkAvailable();
+}

@@ -94,16 +94,12 @@ public sealed class DirectoryRefreshService(
                 continue;
             }
 
-            var existing = index.FindByPath(path);
-            // A directory already in the index is left as is. Only paths not yet indexed, or
-            // indexed as files, can trigger a directory scan.
+            var existing = index.FindNode(path);
+            // A directory already in the index is left as is. Paths not yet indexed, or indexed as
+            // files, are read again and merged in place.
             if (existing?.IsDirectory == true)
             {
                 continue;
-            }
-            if (existing is not null)
-            {
-                removed.Add(existing.Path);
             }
 
             FileAttributes attributes;
@@ -121,32 +117,29 @@ public sealed class DirectoryRefreshService(
                 continue;
             }
 
-            // Only directories produce replacement subtrees, scanned without intermediate
-            // snapshots.
-            if ((attributes & FileAttributes.Directory) != 0)
+            // Files and directories both produce replacements, scanned without intermediate
+            // snapshots; an unchanged file keeps its node in the merge.
+            try
             {
-                try
+                var scanned = await scanner.ScanAsync(options with
                 {
-                    var scanned = await scanner.ScanAsync(options with
-                    {
-                        RootPath = path,
-                        IncludeIntermediateTreeSnapshots = false
-                    }, cancellationToken: cancellationToken).ConfigureAwait(false);
-                    replacements.Add(scanned.Root);
-                    scannedDirectories.Add(path);
-                }
-                catch (OperationCanceledException)
-                {
-                    throw;
-                }
-                catch (Exception ex) when (ex is DirectoryNotFoundException or FileNotFoundException)
-                {
-                    removed.Add(path);
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or ArgumentException or NotSupportedException)
-                {
-                    unreadable++;
-                }
+                    RootPath = path,
+                    IncludeIntermediateTreeSnapshots = false
+                }, cancellationToken: cancellationToken).ConfigureAwait(false);
+                replacements.Add(scanned.Root);
+                scannedDirectories.Add(path);
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex) when (ex is DirectoryNotFoundException or FileNotFoundException)
+            {
+                removed.Add(path);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or ArgumentException or NotSupportedException)
+            {
+                unreadable++;
             }
         }
 

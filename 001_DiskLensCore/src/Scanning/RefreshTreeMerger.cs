@@ -202,14 +202,13 @@ public static class RefreshTreeMerger
 
     private static FileSystemNode MarkUnverified(FileSystemNode node)
     {
-        var updated = node with
+        // Every descendant is tagged and loses its analysis as well.
+        return node with
         {
             Analysis = null,
-            RiskTags = node.RiskTags.Contains("scan-error") ? node.RiskTags : [.. node.RiskTags, "scan-error"]
+            RiskTags = node.RiskTags.Contains("scan-error") ? node.RiskTags : [.. node.RiskTags, "scan-error"],
+            Children = [.. node.Children.Select(MarkUnverified)]
         };
-        // Every descendant is tagged and loses its analysis as well.
-        updated.Children = [.. node.Children.Select(MarkUnverified)];
-        return updated;
     }
 
     private static bool SameMetadata(FileSystemNode left, FileSystemNode right)

@@ -32,6 +32,12 @@ public interface ISharedExperienceClient
         long epoch,
         string? contributionId = null,
         CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Sends queued items under the installation and epoch of the current consent.
+    /// </summary>
+    Task<SharedContributionReceipt> SubmitContributionsAsync(
+        IReadOnlyList<SharedQueuedContribution> items,
+        CancellationToken cancellationToken = default);
     Task FeedbackAsync(
         SharedInstallation installation,
         long epoch,

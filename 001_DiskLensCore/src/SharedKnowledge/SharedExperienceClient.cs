@@ -278,6 +278,45 @@ public sealed class SharedExperienceClient : ISharedExperienceClient, IDisposabl
         return receipt;
     }
 
+    /// <summary>Consent that SubmitContributionsAsync sends under.</summary>
+    public ISharedConsentSource? ConsentSource { get; set; }
+
+    public async Task<SharedContributionReceipt> SubmitContributionsAsync(
+        IReadOnlyList<SharedQueuedContribution> items,
+        CancellationToken cancellationToken = default)
+    {
+        var consent = ConsentSource is null ? null
+            : await ConsentSource.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
+        if (consent is not { CanShare: true })
+            throw new SharedExperienceException(SharedErrorCode.InstallationInvalid, null, "共享经验尚未开启。");
+        int accepted = 0, skipped = 0;
+        var epoch = consent.Epoch;
+        List<string>? eligible = [];
+        var sent = false;
+        foreach (var batch in items.Select(item => item.Contribution).Chunk(10))
+        {
+            SharedContributionReceipt receipt;
+            try
+            {
+                receipt = await ContributeAsync(consent.Installation, consent.Epoch, batch, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (Exception exception) when (sent && exception is not OperationCanceledException)
+            {
+                // Batches already sent stay confirmed; the rest wait for the next attempt.
+                return new SharedContributionReceipt(accepted, skipped, epoch)
+                    { EligibleAnalysisIds = eligible, FailureDetail = exception.Message };
+            }
+            sent = true;
+            accepted += receipt.Accepted;
+            skipped += receipt.Skipped;
+            epoch = receipt.Epoch;
+            if (receipt.EligibleAnalysisIds is null) eligible = null;
+            else eligible?.AddRange(receipt.EligibleAnalysisIds);
+        }
+        return new SharedContributionReceipt(accepted, skipped, epoch) { EligibleAnalysisIds = eligible };
+    }
+
     public async Task<SharedContributionList> ListContributionsAsync(
         SharedInstallation installation,
         CancellationToken cancellationToken = default)
@@ -545,6 +584,14 @@ public sealed class SharedExperienceClient : ISharedExperienceClient, IDisposabl
                         _ => SharedErrorCode.ServiceUnavailable
                     }, retryAfter, failure.ErrorDetail == "contribution-window-version-change" ? SharedErrorCode.WindowVersionChange : null);
             }
+        }
+        catch (OperationCanceledException exception) when (requestCts is { IsCancellationRequested: true }
+            && !cancellationToken.IsCancellationRequested)
+        {
+            // Only the client's own deadline becomes a timeout; the caller's cancellation passes.
+            diagnosticCode = "timeout";
+            throw new SharedRequestTimeoutException(diagnosticOperation, "Request",
+                diagnosticRequestTimeout, stopwatch.Elapsed, exception, requestCancellation);
         }
         finally
         {

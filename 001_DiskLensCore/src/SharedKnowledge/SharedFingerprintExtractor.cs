@@ -605,7 +605,7 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
     /// Only drive-letter paths pass. "C:\x" and "C:/x" pass; UNC and relative paths, a second colon
     /// such as "C:\a:b", and control characters fail.
     /// </summary>
-    private static bool ValidLocalPath(string? path)
+    internal static bool ValidLocalPath(string? path)
         => !string.IsNullOrWhiteSpace(path) && Regex.IsMatch(path, @"^[A-Za-z]:[\\/]")
            && !path[2..].Contains(':') && !path.Any(char.IsControl);
 
@@ -734,7 +734,7 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
     /// Slashes become backslashes and trailing separators are trimmed. A drive root such as "C:\"
     /// keeps its length of 3, which callers slice on. Failures return "&lt;invalid-path&gt;".
     /// </summary>
-    private static string Normalize(string path)
+    internal static string Normalize(string path)
     {
         if (string.IsNullOrWhiteSpace(path)) return "<invalid-path>";
         try

@@ -75,14 +75,14 @@ public sealed partial class SharedLookupCandidateBuilder
                 || tag.Equals("error", StringComparison.OrdinalIgnoreCase)
                 || tag.Equals("skipped", StringComparison.OrdinalIgnoreCase));
             var candidate = new AiCandidateRecord(
-                    PhysicalPath: node.Path,
+                    Path: node.Path,
                     Name: node.Name,
                     SizeBytes: node.SizeBytes,
                     IsDirectory: node.IsDirectory,
                     DescendantFileCount: node.IsDirectory ? node.DescendantFileCount : 1,
                     IsProtectedLocation: node.IsProtectedLocation,
-                    ParentProtectionReason: string.Empty,
-                    Node: node)
+                    Signature: string.Empty,
+                    Structure: node)
             {
                 AnalysisEvidenceScope = AiAnalysisEvidenceScope.PathPurpose,
                 HasUnreadItem = incomplete,

@@ -271,10 +271,10 @@ public sealed class VisualExplorerBuilder
             Extension: string.Empty,
             SizeBytes: sizeBytes,
             Attributes: FileAttributes.Directory,
-            CreatedUtc: null,
-            ModifiedUtc: null,
+            CreatedAt: null,
+            ModifiedAt: null,
             IsDirectory: true,
-            IsReadOnly: false,
+            IsProtectedLocation: false,
             RiskTags: ["aggregate", "display-overflow"],
             Children: children)
         {
