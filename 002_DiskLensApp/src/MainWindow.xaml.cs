@@ -2606,8 +2606,60 @@ public partial class MainWindow : Window
     public static readonly DependencyProperty UpdateCoordinatorProperty =
         DependencyProperty.Register(nameof(UpdateCoordinator), typeof(UpdateCheckCoordinator), typeof(MainWindow));
 
-    internal void StartSharedRecommendation()
-    {}
+    /// <summary>
+    /// Offers the sharing window once per application version while sharing is off. The offer is
+    /// recorded before the window opens, so closing it without enabling does not repeat it.
+    /// </summary>
+    internal async void StartSharedRecommendation()
+    {
+        if (_sharedWindowOpen ||
+            SharedRuntime is null ||
+            DataContext is not MainWindowViewModel viewModel)
+        {
+            return;
+        }
+        var version = (typeof(MainWindow).Assembly.GetName().Version ?? new Version(1, 1, 0)).ToString();
+        _sharedWindowOpen = true;
+        try
+        {
+            // Offline, the offer waits for a later start, since enabling needs the service.
+            if (NetworkFailureClassifier.IsNetworkUnavailable(
+                    SharedRuntime.Endpoint.AbsoluteUri,
+                    SharedRuntime.NetworkAvailability) ||
+                !await SharedRuntime.Settings.ShouldRecommendAsync(version).ConfigureAwait(true))
+            {
+                return;
+            }
+
+            await SharedRuntime.Settings.MarkRecommendedAsync(version).ConfigureAwait(true);
+            var enabled = new SharedKnowledgeWindow(
+                SharedRuntime,
+                viewModel.SelectedThemeId,
+                viewModel.ScanRoot is null ? null : viewModel.PreviewSharedScopeAsync,
+                viewModel.ScanRoot is null ? null : viewModel.ImportSharedHistoryAsync,
+                true)
+            {
+                Owner = this
+            }.ShowDialog();
+            if (enabled == true)
+            {
+                await viewModel.RefreshSharedConsentAsync().ConfigureAwait(true);
+                if ((await SharedRuntime.Store.GetSnapshotAsync()).CanShare)
+                {
+                    ShowSharingEnabledToast();
+                }
+            }
+        }
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException)
+        {
+            // The preferences could not be read or written; the offer is tried again next start.
+        }
+        finally
+        {
+            _sharedWindowOpen = false;
+        }
+    }
 
     private AnnouncementStore? _announcementStore;
     private AnnouncementsWindow? _announcementsWindow;

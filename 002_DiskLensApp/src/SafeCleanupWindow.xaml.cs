@@ -271,6 +271,34 @@ public partial class SafeCleanupWindow : Window
         return element;
     }
 
+    /// <summary>
+    /// Scans, cleaning and Select All wait while the list file is rewritten. The row goes only
+    /// once the entry is no longer stored.
+    /// </summary>
+    private async System.Threading.Tasks.Task RemoveCustomItemAsync(CustomCleanupEntry entry, FrameworkElement row)
+    {
+        if (_activity is not null || _removingCustomItem) return;
+        _removingCustomItem = true;
+        UpdateSelection();
+        try
+        {
+            await _service.CustomList.RemoveAsync(entry);
+            if (_closed) return;
+            CustomItems.Items.Remove(row);
+            _customSelections.Remove(entry);
+            if (CustomItems.Items.Count == 0) CustomHeading.Visibility = Visibility.Collapsed;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            if (!_closed) StatusText.Text = L.T("无法保存清理清单，请重试。");
+        }
+        finally
+        {
+            _removingCustomItem = false;
+            if (!_closed) UpdateSelection();
+        }
+    }
+
     private static string CustomType(CustomCleanupCheck item) =>
         L.T(item.Entry.IsDirectory ? "文件夹" : "文件");
 
@@ -531,7 +559,7 @@ public partial class SafeCleanupWindow : Window
         if(lease is not null)
         try
         {
-            await _locations.OpenLocationAsync(path);
+            await _locations.OpenLocationAsync(path, isDirectory: true);
             return;
         }
         catch(Exception ex)when(ex is System.ComponentModel.Win32Exception or InvalidOperationException)

@@ -276,7 +276,8 @@ public sealed class AiAnalysisService
             }
             catch (Exception) when (cancellationToken.IsCancellationRequested)
             {
-                var partial = records.Where(record => results.ContainsKey(record.Path)).Select(record => results[record.Path]).ToArray();
+                var partial = records.Where(record => results.ContainsKey(record.Path))
+                    .Select(record => results[record.Path] with { IsDirectory = record.IsDirectory }).ToArray();
                 await SaveMemoryAsync(memoryRoot, session, partial.Where(result => modelPaths.ContainsKey(result.Path)), recordsByPath, options, scanOptions, thresholdBytes, budget.SystemPromptFingerprint).ConfigureAwait(false);
                 tracker.Report(AiAnalysisStage.Cancelled, "AI 分析已取消，已完成的结果已保留。");
                 throw new AiAnalysisCanceledException(partial, cancellationToken) { TokenBudget = budget.Report };
@@ -285,7 +286,8 @@ public sealed class AiAnalysisService
 
         var final = new Dictionary<string, AiAnalysisResult>(results, StringComparer.Ordinal);
         AiDeletionAdvicePolicy.ConstrainAncestors(final);
-        var ordered = records.Where(record => final.ContainsKey(record.Path)).Select(record => final[record.Path]).ToArray();
+        var ordered = records.Where(record => final.ContainsKey(record.Path))
+            .Select(record => final[record.Path] with { IsDirectory = record.IsDirectory }).ToArray();
         var modelResults = ordered.Where(result => modelPaths.ContainsKey(result.Path)).ToArray();
         tracker.Report(AiAnalysisStage.Merging, "正在保存分析结果。");
         var persistenceWarning = await SaveMemoryAsync(memoryRoot, session, modelResults, recordsByPath, options, scanOptions, thresholdBytes, budget.SystemPromptFingerprint).ConfigureAwait(false);
@@ -360,7 +362,7 @@ public sealed class AiAnalysisService
         && entry.IsUsableAt(now)
         && entry.MatchesAnalysisContext(provider.Kind, provider.Endpoint, provider.Model, fingerprint,
             options.UseTokenSavingMode, thresholdBytes, options.MaxAiChunkTokens, provider.ReasoningEffort, provider.Temperature)
-            ? entry.Result with { Origin = AiAnalysisResultOrigin.CacheReused }
+            ? entry.Result with { Origin = AiAnalysisResultOrigin.CacheReused, IsDirectory = entry.IsDirectory }
             : null;
 
     private static AiAnalysisResult CreateProtectedResult(string path) =>

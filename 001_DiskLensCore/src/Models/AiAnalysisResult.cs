@@ -29,6 +29,12 @@ public sealed record AiAnalysisResult(
     public AiAnalysisEvidenceScope AnalysisEvidenceScope { get; init; } = AiAnalysisEvidenceScope.PathStructureAndRisk;
 
     /// <summary>
+    /// Set by the analysis run from its candidate; not stored.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsDirectory { get; init; }
+
+    /// <summary>
     /// &amp;&amp; binds tighter than ||, so the scope only counts as limiting when IsScopeLimited
     /// is set and the scope is not PathPurpose.
     /// </summary>

@@ -61,7 +61,7 @@ internal sealed class HomeArtworkRenderer
             switch (element.Name.LocalName)
             {
                 case "g": var group = new Canvas(); AddChildren(element, group); visual = group; break;
-                case "path": visual = new Path { Data = Geometry.Parse(A(element, "d")) }; break;
+                case "path": visual = new System.Windows.Shapes.Path { Data = Geometry.Parse(A(element, "d")) }; break;
                 case "polygon":
                     var points = Regex.Split(A(element, "points")!.Trim(), @"[\s,]+").Select(value => Number(value)).ToArray();
                     var polygon = new Polygon();

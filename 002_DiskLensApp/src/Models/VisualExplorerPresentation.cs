@@ -122,7 +122,7 @@ public static class VisualExplorerPresentation
             {
                 "文件夹" => item.Kind == VisualExplorerItemKind.Directory || item.Children.Count > 0,
                 "文件" => item.Kind == VisualExplorerItemKind.File || item.Children.Count > 0,
-                "聚合块" or "更多项目" => item.Kind == VisualExplorerItemKind.Overflow || item.Children.Count > 0,
+                "聚合块" or "更多项目" => item.Kind == VisualExplorerItemKind.Aggregate || item.Children.Count > 0,
                 _ => true
             };
     }

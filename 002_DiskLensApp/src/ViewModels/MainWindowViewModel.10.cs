@@ -7,16 +7,10 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using DiskLens.Core.Ai;
-using DiskLens.Core.Diagnostics;
-using DiskLens.Core.FileOperations;
-using DiskLens.Core.Inspection;
 using DiskLens.Core.Models;
-using DiskLens.Core.Reanalysis;
 using DiskLens.Core.Scanning;
 using DiskLens.Core.SharedKnowledge;
-using DiskLens.Core.Database;
 using DiskLens.App.Models;
-using DiskLens.App.Dialogs;
 using DiskLens.App.Infrastructure;
 using DiskLens.App.Localization;
 using DiskLens.App.Services.SharedKnowledge;
@@ -146,8 +140,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 runtime.Experience.ResolveAsync(
                     new SharedResolveRequest(
                         lookupRoot,
-                        new FileScanner(),
-                        UsageConfiguration.CreateSqlitePriorityOnly(),
+                        _scanner,
                         _sharedLookupLifetime.AppVersion,
                         _sharedLookupLifetime.RuleHashes,
                         _sharedLookupLifetime.AiConfigurationFingerprint,

@@ -114,7 +114,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             StatusText = L.F($"扫描失败：{error ?? "所选位置无法读取"}");
             SetScanTerminalStatus(L.T("扫描失败"), StatusText);
         }
-        if (!_isDisposed && (state == ScanTaskState.Completed || state == ScanTaskState.PartialWithReadErrors))
+        if (!_isDisposed && (state == ScanTaskState.Completed || state == ScanTaskState.Partial))
         {
             CompleteGuideScan();
         }
@@ -236,4 +236,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private FileSystemNode? _aggregateTarget(FileSystemNode child) => IsAggregateNode(child) ? ResolveAggregateDisplayNode(child) : _scanNodeIndex.FindNode(child.Path);
 
     private sealed record LocalRemovalResult(FileSystemNode UpdatedRoot, FileSystemNodeIndex NodeIndex);
+
+    private static class FileSystemTreePruner
+    {
+        /// <summary>
+        /// Null when the path is the root or not in the tree.
+        /// </summary>
+        public static LocalRemovalResult? RemovePath(FileSystemNode root, string path) =>
+            FileSystemTreeEditor.TryRemovePath(root, path, out var updatedRoot)
+                ? new LocalRemovalResult(updatedRoot, FileSystemNodeIndex.Build(updatedRoot))
+                : null;
+    }
 }

@@ -189,7 +189,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             MainWindow.ClearSharedMissingState();
             MainWindow.SetSharedSummary(() => L.T("未联网，请联网后重试"));
             MainWindow.NotifySharedLookupSummary();
-            MainWindow.StatusText = "未联网，请联网后重试";
+            MainWindow.StatusText = L.T("未联网，请联网后重试");
             MainWindow.IsOfflineAlertVisible = true;
             if (AnalysisPath is not null)
                 MainWindow.SetAnalysisFeedback(AnalysisPath, MainWindow.StatusText);

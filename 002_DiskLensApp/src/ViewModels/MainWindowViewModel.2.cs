@@ -6,14 +6,11 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using DiskLens.App.AiProviders;
 using DiskLens.App.Infrastructure;
 using DiskLens.App.Localization;
 using DiskLens.App.Models;
-using DiskLens.Core.Cleanup;
 using DiskLens.Core.Ai;
 using DiskLens.Core.Models;
-using DiskLens.Core.Profiles;
 using DiskLens.Core.Scanning;
 using DiskLens.Core.SharedKnowledge;
 using DiskLens.Core.Visualization;
@@ -139,6 +136,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             _directoryChangeMonitor.RequestCurrentDirectoryCheck();
             _automaticRefreshFallbackTimer?.Start();
         }
+        // Returning to the window re-checks the visible tiles, which may have been removed meanwhile.
+        _ = VerifyVisibleEntriesAsync();
     }
 
     private void AutomaticRefresh_OnStateChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -14,6 +14,7 @@ using DiskLens.Core.Ai;
 using DiskLens.Core.Models;
 using DiskLens.Core.Policies;
 using DiskLens.Core.Scanning;
+using DiskLens.Core.SharedKnowledge;
 using DiskLens.Core.Visualization;
 
 namespace DiskLens.App.ViewModels;

@@ -460,6 +460,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         // scan.
         var scanCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _scanCancellationTokenSource = scanCancellationTokenSource;
+        _snapshotGeneration = Interlocked.Increment(ref _snapshotCounter);
         ResetScanProgress(_volumeUsedBytes);
         _filesScanned = 0;
         _directoriesScanned = 0;
@@ -549,9 +550,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 result.Root,
                 result.Root.Path,
                 result.Root.Path,
-                shouldApply: () => ReferenceEquals(_scanCancellationTokenSource, scanCancellationTokenSource)
+                canApplySnapshot: () => ReferenceEquals(_scanCancellationTokenSource, scanCancellationTokenSource)
                     && !scanCancellationTokenSource.IsCancellationRequested,
-                onRenderFailure: null,
                 cancellationToken: default);
             // A cancel that arrives after the scanner has returned still goes to the canceled
             // branch instead of reporting a completed scan.

@@ -11,14 +11,9 @@ using DiskLens.App.Localization;
 using DiskLens.App.Models;
 using DiskLens.App.Services;
 using DiskLens.App.Services.SharedKnowledge;
-using DiskLens.Core.Analysis;
 using DiskLens.Core.Ai;
-using DiskLens.Core.Cleanup;
-using DiskLens.Core.Git;
-using DiskLens.Core.Interpretation;
 using DiskLens.Core.Models;
 using DiskLens.Core.Networking;
-using DiskLens.Core.Persistence;
 using DiskLens.Core.Policies;
 using DiskLens.Core.Scanning;
 using DiskLens.Core.SharedKnowledge;
@@ -112,7 +107,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                     new Progress<AiAnalysisProgress>(progress.Report),
                     analysisCancellationToken,
                     sharedConsentAtStart,
-                    analysisOptions),
+                    analysisOptions,
+                    async (preview, token) =>
+                    {
+                        // Confirming an unconfigured provider means "configure first": nothing is sent.
+                        var confirmed = await ConfirmAiSubmissionCoreAsync(preview, token);
+                        configureAfterAnalysis = confirmed && preview.Items.Count > 0 && !preview.ProviderConfigured;
+                        return confirmed && !configureAfterAnalysis;
+                    }),
                 analysisCancellationToken).ConfigureAwait(true);
             if (report.NetworkUnavailable)
             {
@@ -206,7 +208,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // The offline message replaces any status set above.
             if (networkUnavailable && !_isDisposed)
             {
-                StatusText = "未联网，请联网后重试";
+                StatusText = L.T("未联网，请联网后重试");
                 SetAnalysisFeedback(analysisRoot.Path, StatusText);
             }
         }

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using DiskLens.Core.Ai;
 using DiskLens.Core.Models;
+using DiskLens.Core.Scanning.Filesystem;
 using DiskLens.Core.Visualization;
 using DiskLens.App.Infrastructure;
 using DiskLens.App.Localization;
@@ -88,7 +89,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(CurrentLocationText));
     }
 
-    private void RebuildVisibleVisualExplorerItems(bool updateTreemapRoot = true)
+    private void RebuildVisibleVisualExplorerItems(bool updateTreemapRoot = true, bool focusSelection = false, bool preferExistingFile = false)
     {
         var sourceItems = _visualExplorerItems;
         if (IsAnalysisConclusionFilterActive)
@@ -124,6 +125,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         if (updateTreemapRoot)
         {
             OnPropertyChanged(nameof(TreemapDisplayRoot));
+        }
+
+        // After a filter change, a selected tile that is no longer shown moves to the first visible
+        // tile, or to the view itself when nothing is left.
+        if ((focusSelection || preferExistingFile) && SelectedNode is { } selected &&
+            ContainsVisualItemPath(_visualExplorerItems, selected.Path) &&
+            !ContainsVisualItemPath(projectedItems, selected.Path))
+        {
+            SelectedNode = projectedItems.FirstOrDefault()?.DisplayNode ?? GetTreemapNavigationRoot();
         }
     }
 
@@ -308,16 +318,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private ScanSessionOptions CreateScanOptions() => new(
         RootPath,
         Math.Max(1, AnalysisThresholdMb) * 1024L * 1024L,
-        UseHardLinkHints: true,
-        DebugMode: false,
-        VisualPruningEnabled: true,
-        AiTokenSavingMode: IsAiTokenSavingModeEnabled,
-        SnapshotIntervalMs: 2400,
+        ExcludeSystemProtected: true,
+        FollowReparsePoints: false,
+        IncludeIntermediateTreeSnapshots: true,
+        UseTokenSavingMode: IsAiTokenSavingModeEnabled,
+        MaxAiChunkTokens: 2400,
         MaxAiBatchSize: Math.Clamp(MaxAiBatchSize, 1, 40),
-        MaxTopFiles: 96,
-        MaxTopDirectories: 250,
+        ProgressReportInterval: 96,
+        TreeSnapshotIntervalMilliseconds: 250,
         MaxAiAnalysisTokens: MaxAiAnalysisTokens,
-        SnapshotGeneration: _snapshotGeneration);
+        AnalysisSnapshotGeneration: _snapshotGeneration);
 
     private void ApplyIntermediateSnapshot(ScanProgressSnapshot snapshot, CancellationTokenSource scanCancellationTokenSource)
     {
@@ -464,7 +474,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         IsExplorerGuideOpen = true;
     }
 
-    private void SetScanTerminalStatus(string headline, string detail)
+    private void SetScanTerminalStatus(string? headline, string? detail)
     {
         // Identical text raises no notifications.
         if (string.Equals(_scanTerminalHeadlineText, headline, StringComparison.Ordinal) &&

@@ -16,11 +16,8 @@ using DiskLens.App.Localization;
 using DiskLens.App.Models;
 using DiskLens.App.Services.SafeCleanup;
 using DiskLens.Core.Ai;
-using DiskLens.Core.Analysis;
 using DiskLens.Core.Models;
 using DiskLens.Core.Scanning;
-using DiskLens.Core.Services.Cleanup;
-using DiskLens.Core.Services.Remediation;
 using DiskLens.Core.Visualization;
 using TreemapRectangle = DiskLens.Core.Models.TreemapRectangle;
 

@@ -10,7 +10,7 @@ using DiskLens.App.Localization;
 using DiskLens.App.Models;
 using DiskLens.App.Services;
 using DiskLens.Core.Models;
-using DiskLens.Core.Analysis;
+using DiskLens.Core.Ai;
 using DiskLens.Core.Scanning;
 
 namespace DiskLens.App.ViewModels;
@@ -26,37 +26,36 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             return;
         }
-        // Bumping the revision makes any earlier restore still awaiting its load fail CanCommit,
-        // so only the newest restore for this scan can commit.
-        long revision = Interlocked.Increment(ref _localHistoryRestoreRevision);
-        AiProviderOptions provider = CreateProviderOptions();
-        ScanOptions options = CreateScanOptions() with
+        // Bumping the revision makes any earlier restore still awaiting its load fail
+        // IsStillCurrent, so only the newest restore for this scan can commit.
+        var restore = new eb
         {
-            RootPath = snapshot.Path,
-            AnalysisMemoryRootPath = snapshot.Path
+            aya = this,
+            revision = Interlocked.Increment(ref _localHistoryRestoreRevision),
+            snapshot = snapshot,
+            provider = CreateProviderOptions(),
+            options = CreateScanOptions() with
+            {
+                RootPath = snapshot.Path,
+                AnalysisMemoryRootPath = snapshot.Path
+            }
         };
-        // This is re-checked after every await and passed into ApplySnapshotAsync, because a new
-        // scan, a newer restore or entering reanalysis selection can happen while the background
-        // work runs.
-        bool CanCommit() => !_isDisposed
-            && revision == Interlocked.Read(ref _localHistoryRestoreRevision)
-            && ReferenceEquals(ScanRoot, snapshot)
-            && !IsReanalysisSelectionMode;
+        // IsStillCurrent is re-checked after every await and passed into ApplySnapshotAsync,
+        // because a new scan, a newer restore or entering reanalysis selection can happen while
+        // the background work runs.
         try
         {
-            IReadOnlyList<AiAnalysisResult> entries = await Task.Run(()
-                => _historyStore.LoadScanEntries(provider, options.TreemapSizingMode, options));
-            if (!CanCommit())
+            IReadOnlyList<AiAnalysisResult> entries = await Task.Run(restore.LoadReusableResultsAsync);
+            if (!restore.IsStillCurrent())
                 return;
-            // Only entries that qualify for automatic application are restored. If none qualify,
-            // the structural treemap stays as it is.
-            AiAnalysisResult[] applicable = [.. entries.Where(AiSnapshotMapper.ShouldAutoApply)];
-            if (applicable.Length == 0)
+            // Only entries that a node still needs are restored. If none qualify, the structural
+            // treemap stays as it is.
+            var context = new LocalHistoryApplyContext { Restore = restore, Applicable = [.. entries.Where(restore.NeedsLocalResult)] };
+            if (context.Applicable.Length == 0)
                 return;
-            FileSystemNode mappedRoot = await Task.Run(()
-                => AiSnapshotMapper.Apply(snapshot, applicable));
-            if (CanCommit()
-                && await ApplySnapshotAsync(mappedRoot, shouldCommit: CanCommit))
+            FileSystemNode mappedRoot = await Task.Run(context.ApplyResults);
+            if (restore.IsStillCurrent()
+                && await ApplySnapshotAsync(mappedRoot, canApplySnapshot: restore.IsStillCurrent))
                 RebuildAnalysisItems(mappedRoot);
         }
         catch (Exception)
@@ -163,7 +162,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         // The set to submit is captured before the await.
         FrozenSet<string> paths = _reanalysisSelectedPaths.ToFrozenSet(StringComparer.Ordinal);
-        await AnalyzeWithOptionsAsync(clearMemory: true, reanalysisTargetPaths: paths);
+        await AnalyzeWithOptionsAsync(bypassMemory: true, selectedPaths: paths);
     }
 
     private void CancelReanalysisSelection()

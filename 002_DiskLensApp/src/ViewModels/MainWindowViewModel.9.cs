@@ -10,10 +10,7 @@ using DiskLens.App.Infrastructure;
 using DiskLens.App.Localization;
 using DiskLens.App.Models;
 using DiskLens.App.Services;
-using DiskLens.App.Styling;
-using DiskLens.App.Views;
 using DiskLens.Core.Ai;
-using DiskLens.Core.AnalysisMemory;
 using DiskLens.Core.Models;
 using DiskLens.Core.Networking;
 using Microsoft.Win32;
@@ -23,7 +20,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using DiskLens.Core.Configuration;
 using DiskLens.App.Services.SharedKnowledge;
 using DiskLens.Core.SharedKnowledge;
 
@@ -312,8 +308,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private SharedKnowledgeRuntime? _sharedRuntime;
     private SharedConsentSnapshot? _sharedConsent;
     private SynchronizationContext? _sharedOutboxUiContext;
-    private int _sharedConsentRefreshRevision;
-    private int _sharedOutboxRefreshRevision;
+    private long _sharedConsentRefreshRevision;
+    private long _sharedOutboxRefreshRevision;
 
     public SharedKnowledgeRuntime? SharedRuntime
     {

@@ -42,7 +42,7 @@ internal sealed record CleanupPlan(
         // Shorter paths come first, so a selected directory is seen before anything beneath it. A
         // nested item is then dropped and not counted or removed twice.
         foreach (var item in scan.CustomItems.Where(item =>
-                     item.Status == CleanupCheckStatus.Ready && customPaths.Contains(item.Path))
+                     item.Status == CustomCleanupStatus.Ready && customPaths.Contains(item.Path))
                      .OrderBy(static item => item.Path.Length))
         {
             if (!custom.Any(parent => parent.Entry.IsDirectory &&

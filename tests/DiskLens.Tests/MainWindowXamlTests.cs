@@ -1,0 +1,167 @@
+using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Xunit;
+
+namespace DiskLens.Tests;
+
+/// <summary>
+/// The markup compiler checks names and handlers against the code-behind, but not binding paths,
+/// which fail silently at run time. These tests read the XAML and check every path against the
+/// App's own types.
+/// </summary>
+public class MainWindowXamlTests
+{
+    private static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
+
+    private static string AppSource(string relativePath)
+    {
+        for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
+        {
+            var candidate = Path.Combine(directory.FullName, "002_DiskLensApp", "src", relativePath);
+            if (File.Exists(candidate))
+            {
+                return candidate;
+            }
+        }
+        throw new FileNotFoundException(relativePath);
+    }
+
+    private static Type AppType(string name) => Type.GetType($"{name}, DiskLens.App", throwOnError: true)!;
+
+    [Fact]
+    public void EveryBindingPathAndHandlerNamesAnExistingMember()
+    {
+        var viewModel = AppType("DiskLens.App.ViewModels.MainWindowViewModel");
+        var document = XDocument.Load(AppSource("MainWindow.xaml"));
+        var missing = new List<string>();
+        Walk(document.Root!, viewModel, viewModel, missing);
+
+        // MainWindow derives from a WPF type that cannot load here, so its methods are read from
+        // the assembly's metadata.
+        var windowMethods = ReadMethodNames(viewModel.Assembly.Location, "DiskLens.App", "MainWindow");
+        foreach (var attribute in document.Descendants().Attributes())
+        {
+            var isHandler = attribute.Parent!.Name.LocalName == "EventSetter"
+                ? attribute.Name.LocalName == "Handler"
+                : Regex.IsMatch(attribute.Name.LocalName, "(Click|Loaded|Changed|Down|Up|Wheel|Navigate|Requested)$");
+            if (isHandler && !attribute.Value.StartsWith('{') && !windowMethods.Contains(attribute.Value))
+            {
+                missing.Add($"handler {attribute.Value}");
+            }
+        }
+
+        Assert.Empty(missing);
+    }
+
+    [Fact]
+    public void EveryThemeDefinesTheKeysTheControlsLookUp()
+    {
+        string[] keys =
+        [
+            "PrimaryTextBrush", "SecondaryTextBrush", "MutedTextBrush", "AccentBrush", "AccentTextBrush",
+            "SelectionBorderBrush", "CardBackgroundBrush", "CardSubtleBackgroundBrush", "BorderBrush",
+            "DividerBrush", "MainSurfaceBrush", "PrimaryButtonBrush", "PrimaryButtonTextBrush",
+            "TileUserMossBrush", "WarningTextBrush"
+        ];
+        foreach (var id in new[] { "01", "02", "03" })
+        {
+            var entries = XDocument.Load(AppSource($"Resources/Themes/Theme{id}.xaml")).Root!.Elements()
+                .ToDictionary(element => (string?)element.Attribute(X + "Key") ?? "", element => element.Name.LocalName);
+            Assert.All(keys, key => Assert.True(entries.ContainsKey(key), $"Theme{id} lacks {key}"));
+            // The home page and treemap cast these two to SolidColorBrush.
+            Assert.Equal("SolidColorBrush", entries["AccentBrush"]);
+            Assert.Equal("SolidColorBrush", entries["SelectionBorderBrush"]);
+        }
+    }
+
+    /// <summary>
+    /// Bindings resolve against the view model; inside an item template they resolve against the
+    /// element type of the nearest ItemsSource, or are skipped when that type is unknown.
+    /// </summary>
+    private static void Walk(XElement element, Type viewModel, Type? context, List<string> missing)
+    {
+        // Null unless the element's ItemsSource is a binding whose element type is known.
+        Type? itemType = null;
+        foreach (var attribute in element.Attributes())
+        {
+            var binding = Regex.Match(attribute.Value, @"^\{(?:Binding|l:Bind)(?:\s+([^},]*))?(.*)\}$");
+            if (!binding.Success)
+            {
+                continue;
+            }
+
+            var path = binding.Groups[1].Value.Trim();
+            if (path.StartsWith("Path=", StringComparison.Ordinal))
+            {
+                path = path[5..];
+            }
+            else if (path.Contains('='))
+            {
+                path = "";
+            }
+
+            var source = context;
+            if (binding.Groups[2].Value.Contains("AncestorType=Window", StringComparison.Ordinal) &&
+                path.StartsWith("DataContext.", StringComparison.Ordinal))
+            {
+                source = viewModel;
+                path = path["DataContext.".Length..];
+            }
+
+            if (source is null || path.Length == 0)
+            {
+                continue;
+            }
+
+            var resolved = Resolve(source, path);
+            if (resolved is null)
+            {
+                missing.Add($"{element.Name.LocalName}.{attribute.Name.LocalName}: {path} on {source.Name}");
+            }
+            else if (attribute.Name.LocalName == "ItemsSource")
+            {
+                itemType = ElementType(resolved);
+            }
+        }
+
+        foreach (var child in element.Elements())
+        {
+            var isItemTemplate = child.Name.LocalName.EndsWith(".ItemTemplate", StringComparison.Ordinal);
+            Walk(child, viewModel, isItemTemplate ? itemType : context, missing);
+        }
+    }
+
+    private static Type? Resolve(Type type, string path)
+    {
+        Type? current = type;
+        foreach (var segment in path.Split('.'))
+        {
+            current = current?.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .FirstOrDefault(property => property.Name == segment)?.PropertyType;
+        }
+        return current;
+    }
+
+    private static Type? ElementType(Type collection) =>
+        collection.IsArray
+            ? collection.GetElementType()
+            : new[] { collection }.Concat(collection.GetInterfaces())
+                .FirstOrDefault(type => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+                ?.GetGenericArguments()[0];
+
+    private static HashSet<string> ReadMethodNames(string assemblyPath, string typeNamespace, string typeName)
+    {
+        using var stream = File.OpenRead(assemblyPath);
+        using var reader = new PEReader(stream);
+        var metadata = reader.GetMetadataReader();
+        return metadata.TypeDefinitions
+            .Select(metadata.GetTypeDefinition)
+            .Where(type => metadata.GetString(type.Name) == typeName && metadata.GetString(type.Namespace) == typeNamespace)
+            .SelectMany(type => type.GetMethods())
+            .Select(handle => metadata.GetString(metadata.GetMethodDefinition(handle).Name))
+            .ToHashSet(StringComparer.Ordinal);
+    }
+}
