@@ -693,7 +693,7 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
     /// <summary>
     /// Checks every level from below the drive down to the path itself, without caching.
     /// </summary>
-    private static bool SafeExistingAncestors(string path)
+    internal static bool SafeExistingAncestors(string path)
     {
         try
         {

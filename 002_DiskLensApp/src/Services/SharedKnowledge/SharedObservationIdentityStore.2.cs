@@ -1,25 +1,11 @@
-using System.IO;
+using DiskLens.Core.SharedKnowledge;
 
 namespace DiskLens.App.Services.SharedKnowledge;
 
 public sealed partial class SharedObservationIdentityStore
 {
     /// <summary>
-    /// The fingerprint extractor's rule: slashes become backslashes, the path is made absolute and
-    /// trailing separators are trimmed except on a drive root. Applying it twice changes nothing.
+    /// The fingerprint extractor's rule, so stored paths match the paths it fingerprints.
     /// </summary>
-    internal static string NormalizePath(string path)
-    {
-        if (string.IsNullOrWhiteSpace(path)) return "<invalid-path>";
-        try
-        {
-            var normalized = Path.GetFullPath(path.Replace('/', '\\'));
-            return normalized.Length > 3 ? normalized.TrimEnd('\\') : normalized;
-        }
-        catch (Exception exception) when (exception is ArgumentException or NotSupportedException
-                                          or IOException)
-        {
-            return "<invalid-path>";
-        }
-    }
+    internal static string NormalizePath(string path) => SharedFingerprintExtractor.Normalize(path);
 }
