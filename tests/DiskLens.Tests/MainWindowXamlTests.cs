@@ -8,9 +8,8 @@ using Xunit;
 namespace DiskLens.Tests;
 
 /// <summary>
-/// The markup compiler checks names and handlers against the code-behind, but not binding paths,
-/// which fail silently at run time. These tests read the XAML and check every path against the
-/// App's own types.
+/// A binding path that names no member, or a two-way binding to a read-only one, compiles and
+/// fails only at run time. These tests read the XAML and check it against the App's own types.
 /// </summary>
 public class MainWindowXamlTests
 {
@@ -116,14 +115,22 @@ public class MainWindowXamlTests
                 continue;
             }
 
+            var target = $"{element.Name.LocalName}.{attribute.Name.LocalName}";
             var resolved = Resolve(source, path);
             if (resolved is null)
             {
-                missing.Add($"{element.Name.LocalName}.{attribute.Name.LocalName}: {path} on {source.Name}");
+                missing.Add($"{target}: {path} on {source.Name}");
+            }
+            else if (TwoWayByDefault.Contains(target) &&
+                     !binding.Groups[2].Value.Contains("Mode=OneWay", StringComparison.Ordinal) &&
+                     resolved.SetMethod is not { IsPublic: true })
+            {
+                // WPF throws when a two-way binding meets a property without a public setter.
+                missing.Add($"{target}: {path} is read-only");
             }
             else if (attribute.Name.LocalName == "ItemsSource")
             {
-                itemType = ElementType(resolved);
+                itemType = ElementType(resolved.PropertyType);
             }
         }
 
@@ -134,15 +141,26 @@ public class MainWindowXamlTests
         }
     }
 
-    private static Type? Resolve(Type type, string path)
+    private static readonly HashSet<string> TwoWayByDefault =
+    [
+        "TextBox.Text", "CheckBox.IsChecked", "RadioButton.IsChecked", "ComboBox.SelectedItem",
+        "ComboBox.SelectedValue", "ListBox.SelectedItem", "TreemapControl.SelectedNode", "ProgressBar.Value", "Run.Text"
+    ];
+
+    private static PropertyInfo? Resolve(Type type, string path)
     {
-        Type? current = type;
+        PropertyInfo? property = null;
         foreach (var segment in path.Split('.'))
         {
-            current = current?.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
-                .FirstOrDefault(property => property.Name == segment)?.PropertyType;
+            var owner = property is null ? type : property.PropertyType;
+            property = owner.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                .FirstOrDefault(candidate => candidate.Name == segment);
+            if (property is null)
+            {
+                return null;
+            }
         }
-        return current;
+        return property;
     }
 
     private static Type? ElementType(Type collection) =>

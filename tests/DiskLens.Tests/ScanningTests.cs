@@ -1,3 +1,4 @@
+using DiskLens.App.Models;
 using DiskLens.Core.Layout;
 using DiskLens.Core.Models;
 using DiskLens.Core.Networking;
@@ -227,6 +228,28 @@ public sealed class ScanningTests : IDisposable
         Assert.Equal(children.Skip(50).Sum(child => child.SizeBytes), aggregate.Node.SizeBytes);
         Assert.True(DisplayNodeMetadata.IsOverflow(aggregate.DisplayNode));
         Assert.Empty(aggregate.Children);
+    }
+
+    [Fact]
+    public void VisualExplorerPresentation_SortsFiltersAndKeepsAggregateLast()
+    {
+        var children = Enumerable.Range(0, 55).Select(index => index % 2 == 0
+            ? Node($"/r/d{54 - index:00}", 1000 - index, Node($"/r/d{54 - index:00}/x", 1000 - index))
+            : Node($"/r/f{54 - index:00}", 1000 - index)).ToArray();
+        var items = new VisualExplorerBuilder().Build(Node("/r", 0, children), new VisualExplorerOptions());
+
+        var folders = VisualExplorerPresentation.Apply(items, "名称", "文件夹", "/r/d10");
+
+        var named = folders.Take(folders.Count - 1).ToArray();
+        Assert.All(named, item => Assert.Equal(VisualExplorerItemKind.Directory, item.Kind));
+        Assert.Equal(named.Select(item => item.DisplayNode.Name).Order(StringComparer.OrdinalIgnoreCase), named.Select(item => item.DisplayNode.Name));
+        Assert.Equal("/r/d10", Assert.Single(folders, item => item.IsSelected).DisplayNode.Path);
+        var aggregate = folders[^1];
+        Assert.Equal(VisualExplorerItemKind.Aggregate, aggregate.Kind);
+        Assert.Equal(3, aggregate.DisplayNode.Children.Count);
+        Assert.All(aggregate.DisplayNode.Children, child => Assert.True(child.IsDirectory));
+        Assert.Equal(aggregate.DisplayNode.Children.Sum(child => child.SizeBytes), aggregate.DisplayNode.SizeBytes);
+        Assert.Same(aggregate.Node, Assert.Single(VisualExplorerPresentation.Apply(items, "大小", "更多项目")).Node);
     }
 
     [Fact]

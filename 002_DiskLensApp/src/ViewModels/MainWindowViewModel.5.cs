@@ -515,7 +515,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         DeletionDecision decision = _deletionPolicyService.Evaluate(node.Path, node.IsDirectory);
         if (!decision.CanOpenLocation)
         {
-            StatusText = decision.Reason;
+            StatusText = L.T(decision.Reason);
             return;
         }
         try
