@@ -1,5 +1,5 @@
-using System.Collections.Concurrent;
 using System.Text;
+using DiskLens.App.Services;
 using DiskLens.Core.Ai;
 using DiskLens.Core.Models;
 using DiskLens.Core.Policies;
@@ -9,17 +9,27 @@ using Xunit;
 
 namespace DiskLens.Tests;
 
+/// <summary>
+/// The memory store reads the process-wide DISKLENS_DATA_DIRECTORY, so these tests share the serial
+/// collection of the other tests that set it.
+/// </summary>
+[Collection(nameof(LocalizationTests))]
 public sealed class AiAnalysisTests : IDisposable
 {
     private const long Megabyte = 1024 * 1024;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(1) };
     private readonly AiChatStub _stub = new();
-    private readonly MemoryStore _memory = new();
-    private readonly string _root = Directory.CreateDirectory(
-        Path.Combine(Path.GetTempPath(), "disklens-ai-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly string _data = Directory.CreateTempSubdirectory("disklens-ai-").FullName;
+    private readonly string _root;
+    private readonly AnalysisMemoryStore _memory;
 
     public AiAnalysisTests()
     {
+        var previous = Environment.GetEnvironmentVariable("DISKLENS_DATA_DIRECTORY");
+        Environment.SetEnvironmentVariable("DISKLENS_DATA_DIRECTORY", _data);
+        _memory = new AnalysisMemoryStore();
+        Environment.SetEnvironmentVariable("DISKLENS_DATA_DIRECTORY", previous);
+        _root = Directory.CreateDirectory(Path.Combine(_data, "tree")).FullName;
         foreach (var (path, size) in new[] { ("cache/blob.tmp", 3 * Megabyte), ("logs/app.log", 2 * Megabyte), ("Documents/report.dat", 2 * Megabyte), ("misc/note.txt", 10L) })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_root, path))!);
@@ -30,7 +40,7 @@ public sealed class AiAnalysisTests : IDisposable
     public void Dispose()
     {
         _stub.Dispose();
-        Directory.Delete(_root, recursive: true);
+        Directory.Delete(_data, recursive: true);
     }
 
     /// <summary>
@@ -44,6 +54,8 @@ public sealed class AiAnalysisTests : IDisposable
         new AiBatchPlanner(),
         analysisMemoryStore: _memory,
         sharedKnowledge: null);
+
+    private Task<IReadOnlyDictionary<string, AiAnalysisMemoryEntry>> StoredAsync() => _memory.LoadEntriesAsync(_root);
 
     private AiProviderOptions Provider(AiProviderKind kind = AiProviderKind.OpenAiCompatible) =>
         new(kind, _stub.Endpoint, "test-model", "test-key");
@@ -73,7 +85,7 @@ public sealed class AiAnalysisTests : IDisposable
         Assert.True(report.TokenBudget.ProviderReportedTokens > 0);
         var blob = report.Results.Single(result => result.Path.EndsWith("blob.tmp"));
         Assert.Equal((SuggestedAction.RecycleCandidate, "cache"), (blob.SuggestedAction, blob.PurposeCategory));
-        Assert.Equal(7, _memory.Entries.Count);
+        Assert.Equal(7, (await StoredAsync()).Count);
         var requests = _stub.RequestCount;
 
         var again = await AnalyzeAsync(root, Options(root));
@@ -88,6 +100,25 @@ public sealed class AiAnalysisTests : IDisposable
         File.WriteAllBytes(Path.Combine(_root, "logs", "app.log"), new byte[3 * Megabyte]);
         var changed = await Service().LoadReusableLocalResultsAsync(await ScanAsync(), Options(root), Provider(), default);
         Assert.DoesNotContain(changed, result => result.Path.Contains("logs") || result.Path == root.Path);
+    }
+
+    [Fact]
+    public async Task MemoryStatistics_CountSavedResults_AndClearingMakesTheNextRunAskAgain()
+    {
+        var root = await ScanAsync();
+        await AnalyzeAsync(root, Options(root));
+        var statistics = await _memory.GetStatisticsAsync();
+        Assert.Equal(7, statistics.EntryCount);
+        Assert.True(statistics.FileBytes > 0);
+        var requests = _stub.RequestCount;
+
+        await _memory.ClearAsync(null);
+
+        Assert.Equal(0, (await _memory.GetStatisticsAsync()).EntryCount);
+        Assert.Empty(await Service().LoadReusableLocalResultsAsync(root, Options(root), Provider(), default));
+        var again = await AnalyzeAsync(root, Options(root));
+        Assert.True(_stub.RequestCount > requests);
+        Assert.All(again.Results, result => Assert.Equal(AiAnalysisResultOrigin.ActiveModel, result.Origin));
     }
 
     [Fact]
@@ -114,7 +145,7 @@ public sealed class AiAnalysisTests : IDisposable
 
         Assert.Equal(7, report.SuccessfulAiCount);
         Assert.True(report.TokenBudget.HasCompleteUsageBreakdown);
-        Assert.Equal(7, _memory.Entries.Count);
+        Assert.Equal(7, (await StoredAsync()).Count);
     }
 
     [Fact]
@@ -154,7 +185,7 @@ public sealed class AiAnalysisTests : IDisposable
         var continued = await AnalyzeAsync(root, options with { IncludedAnalysisPaths = remaining });
 
         Assert.Equal(6, continued.SuccessfulAiCount);
-        Assert.Equal(7, _memory.Entries.Count);
+        Assert.Equal(7, (await StoredAsync()).Count);
     }
 
     [Fact]
@@ -173,7 +204,7 @@ public sealed class AiAnalysisTests : IDisposable
         Assert.InRange(canceled.PartialResults.Count, 1, 6);
         Assert.DoesNotContain(canceled.PartialResults, result => result.LooksLikeFallback());
         Assert.NotNull(canceled.TokenBudget);
-        Assert.Equal(canceled.PartialResults.Select(result => result.Path).Order(), _memory.Entries.Keys.Order());
+        Assert.Equal(canceled.PartialResults.Select(result => result.Path).Order(), (await StoredAsync()).Keys.Order());
     }
 
     [Fact]
@@ -214,14 +245,14 @@ public sealed class AiAnalysisTests : IDisposable
 
         Assert.Equal(7, failed.UnfinishedCandidateCount);
         Assert.All(failed.Results, result => Assert.Contains("500", result.Reason));
-        Assert.Empty(_memory.Entries);
+        Assert.Empty(await StoredAsync());
 
         _stub.Enqueue(AiChatStubReply.Truncated);
         var truncated = await AnalyzeAsync(root, Options(root));
 
         Assert.Equal(7, truncated.UnfinishedCandidateCount);
         Assert.Equal(1, truncated.TokenBudget.ResponseDiagnostics.Count(AiResponseIssue.FinishLength));
-        Assert.Empty(_memory.Entries);
+        Assert.Empty(await StoredAsync());
     }
 
     [Fact]
@@ -263,7 +294,7 @@ public sealed class AiAnalysisTests : IDisposable
             (kept.Origin, kept.RiskLevel, kept.SuggestedAction));
         Assert.DoesNotContain(documents, _stub.ReceivedPaths);
         Assert.Equal((7, 6), (report.Results.Count, _stub.ReceivedPaths.Count));
-        Assert.DoesNotContain(documents, _memory.Entries.Keys);
+        Assert.DoesNotContain(documents, (await StoredAsync()).Keys);
     }
 
     private static FileSystemNode Protect(FileSystemNode node, string path) => node.Path == path
@@ -273,19 +304,5 @@ public sealed class AiAnalysisTests : IDisposable
     private sealed class SyncProgress(Action<AiAnalysisProgress> report) : IProgress<AiAnalysisProgress>
     {
         public void Report(AiAnalysisProgress value) => report(value);
-    }
-
-    private sealed class MemoryStore : IAiAnalysisMemoryStore
-    {
-        public ConcurrentDictionary<string, AiAnalysisMemoryEntry> Entries { get; } = new(StringComparer.Ordinal);
-
-        public Task<IReadOnlyDictionary<string, AiAnalysisMemoryEntry>> LoadEntriesAsync(string rootPath, CancellationToken cancellationToken = default) =>
-            Task.FromResult<IReadOnlyDictionary<string, AiAnalysisMemoryEntry>>(new Dictionary<string, AiAnalysisMemoryEntry>(Entries));
-
-        public Task SaveEntriesAsync(string rootPath, IReadOnlyCollection<AiAnalysisMemoryEntry> entries, CancellationToken cancellationToken = default)
-        {
-            foreach (var entry in entries) Entries[entry.Path] = entry;
-            return Task.CompletedTask;
-        }
     }
 }
