@@ -184,6 +184,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             RefreshVisibleAnalysisItems();
             OnPropertyChanged(nameof(VisibleAnalysisItems));
             OnPropertyChanged(nameof(HasVisibleAnalysisItems));
+            OnPropertyChanged(nameof(AiResultsEmptyText));
         }
     }
 

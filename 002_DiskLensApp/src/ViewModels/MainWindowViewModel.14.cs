@@ -132,7 +132,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         var applicable = resolution.ResultsByPath.Values
             .Where(result => !(localEntries.TryGetValue(result.Path, out var entry) && entry.IsUsableAt(now))
                 && _scanNodeIndex.FindNode(result.Path) is { } node
-                && (node.Analysis is null || node.Analysis.LooksLikeFallback() || IsUsableKnownCloudResult(node.Analysis, true)))
+                && (node.Analysis is null || node.Analysis.LooksLikeFallback() || node.Analysis.Origin == AiAnalysisResultOrigin.SharedExperience))
             .ToArray();
         // A region lookup replaces only the missing paths inside its region. Withdrawn entries
         // count as missing, so their folders ask for a new analysis.
@@ -191,7 +191,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         var results = new Dictionary<string, AiAnalysisResult>(StringComparer.Ordinal);
         foreach (var node in scan.DescendantsAndSelf())
         {
-            if (node.Analysis is { } analysis && IsUsableKnownCloudResult(analysis, false))
+            // A withdrawn entry counts as missing, so the analysis sends its folder to the model.
+            if (node.Analysis is { } analysis && IsUsableKnownCloudResult(analysis, false) && !_sharedMissingPaths.Contains(node.Path))
                 results.TryAdd(node.Path, analysis);
         }
         var missing = ReferenceEquals(_sharedMissingSnapshot, scan) && SameSharedConsent(_sharedMissingConsent, consent)

@@ -83,8 +83,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             RootPath = analysisRoot.Path,
             AnalysisMemoryRootPath = scanSnapshot.Path,
             BypassAnalysisMemory = bypassMemory,
-            IncludedAnalysisPaths = selectedPaths,
-            SharedLookupReuse = bypassMemory ? null : CaptureSharedAnalysisReuse(scanSnapshot)
+            IncludedAnalysisPaths = selectedPaths
         };
         StatusText = L.T("正在准备分析清单，尚未调用模型。");
         SetAnalysisFeedback(analysisRoot.Path, StatusText);
@@ -99,6 +98,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // Consent is captured once, so the same snapshot governs the requests and the later
             // binding of missing shared paths, even if consent changes mid-run.
             var sharedConsentAtStart = _sharedConsent;
+            // The reuse is captured with that same snapshot, so the service accepts it.
+            analysisOptions = analysisOptions with { SharedLookupReuse = bypassMemory ? null : CaptureSharedAnalysisReuse(scanSnapshot) };
             var report = await Task.Run(
                 () => _aiAnalysisService.AnalyzePlannedNodesAsync(
                     analysisRoot,

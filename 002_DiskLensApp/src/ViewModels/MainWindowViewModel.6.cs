@@ -700,6 +700,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         ResetZoomCommand.RaiseCanExecuteChanged();
         RaiseRefreshCommandStateChanged();
         OpenScanReportCommand.RaiseCanExecuteChanged();
+        ResetExplorerGuideCommand.RaiseCanExecuteChanged();
         NotifySharedRematchState();
     }
 
