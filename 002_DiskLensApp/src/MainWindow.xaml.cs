@@ -2651,7 +2651,8 @@ public partial class MainWindow : Window
             }
         }
         catch (Exception exception) when (
-            exception is IOException or UnauthorizedAccessException)
+            exception is IOException or UnauthorizedAccessException or InvalidDataException
+                or System.Security.Cryptography.CryptographicException)
         {
             // The preferences could not be read or written; the offer is tried again next start.
         }

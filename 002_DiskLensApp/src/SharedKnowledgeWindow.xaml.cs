@@ -44,6 +44,8 @@ public partial class SharedKnowledgeWindow : Window
         PreviewButton.IsEnabled = preview is not null;
         ShareHistoryCheckBox.IsEnabled = importHistory is not null;
         Closing += (_, e) => e.Cancel = _busy;
+        // Earlier exclusions are shown again, since enabling saves what the box holds.
+        Loaded += async (_, _) => ExclusionsBox.Text = string.Join(Environment.NewLine, (await runtime.Settings.LoadAsync()).ExcludedPaths ?? []);
         Render();
     }
 
@@ -119,11 +121,12 @@ public partial class SharedKnowledgeWindow : Window
         {
             await EnableAsync(shareHistory, exclusions);
             enabled = true;
+            SetStatus(null);
             if (shareHistory)
             {
                 SetStatus("正在共享已有的分析记录…");
                 var receipt = await _importHistory!();
-                if (receipt.NetworkUnavailable) SetStatus("共享已开启；未联网，已有记录会在联网后上传。");
+                SetStatus(receipt.NetworkUnavailable ? "共享已开启；未联网，已有记录会在联网后上传。" : null);
             }
         }
         catch (SharedExperienceException exception) when (exception.Code == SharedErrorCode.NewContributorsPaused)
@@ -144,7 +147,11 @@ public partial class SharedKnowledgeWindow : Window
             EnableButton.IsEnabled = !enabled && AgreeCheckBox.IsChecked == true;
             Render();
         }
-        if (enabled && IsLoaded) DialogResult = true;
+        if (!enabled || !IsLoaded) return;
+        // A problem with the history import is shown before the window closes.
+        if (_statusKey is { } problem)
+            LocalizedMessageBox.Show(this, problem, "文件用途经验共享", MessageBoxButton.OK, MessageBoxImage.Information);
+        DialogResult = true;
     }
 
     private async Task EnableAsync(bool shareHistory, IReadOnlyList<string> exclusions)

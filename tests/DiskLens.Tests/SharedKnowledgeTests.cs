@@ -168,8 +168,10 @@ public sealed class SharedKnowledgeTests : IDisposable
         Assert.True(reopened.HasUnread);
     }
 
-    [Fact]
-    public async Task FailedAnnouncementRefreshKeepsTheCache()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task FailedAnnouncementRefreshKeepsTheCache(bool serviceGone)
     {
         _stub.Announcements.Add(new JsonObject
         {
@@ -179,7 +181,9 @@ public sealed class SharedKnowledgeTests : IDisposable
         var cache = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "announcements-cache.json");
         using var client = new SharedExperienceClient(_stub.BaseAddress);
         await new AnnouncementStore(client, cache).RefreshAsync(CancellationToken.None);
-        _stub.Dispose();
+        // Either nothing answers, or the service answers with a feed the client rejects.
+        if (serviceGone) _stub.Dispose();
+        else _stub.Announcements[0]["titleZh"] = "";
 
         var store = new AnnouncementStore(client, cache);
         var result = await store.RefreshAsync(CancellationToken.None);

@@ -154,6 +154,7 @@ public sealed class SharedKnowledgeService(
                 else missing.AddRange(group.Select(candidate => candidate.Path));
             }
         }
+        processed = candidates.Count;
         Report(SharedLookupStage.Completed);
         var offline = lastError is not null && NetworkFailureClassifier.IsOffline(lastError, _network);
         return new SharedResolutionBatch(results, matched, skipped, failed > 0 && matched == 0)

@@ -20,7 +20,7 @@ internal sealed partial class AnnouncementStore
             feed = await _client.GetAnnouncementsAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested
-            && exception is HttpRequestException or IOException or JsonException
+            && exception is HttpRequestException or IOException or JsonException or InvalidDataException
                 or OperationCanceledException or SharedExperienceException)
         {
             return new AnnouncementRefreshResult(false, Feed.Items.Count > 0);

@@ -179,6 +179,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             });
             lookupSettled = true;
             RecordSharedLookupEvent(runtime, lookupPhase, _sharedLookupIncomplete ? "Incomplete" : "Completed");
+            if (resolution.NetworkUnavailable) await ShowOfflineSharedLookupNoticeAsync();
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {

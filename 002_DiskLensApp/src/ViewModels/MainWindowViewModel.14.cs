@@ -155,7 +155,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         await BindSharedMissingPathsAsync(mapped, consent, missingPaths);
         var matched = resolution.MatchedCount;
-        var missing = missingPaths.Count;
+        var missing = _sharedMissingPaths.Count;
         var unavailable = resolution.Unavailable;
         SetSharedSummary(() => unavailable
             ? L.T("云端经验服务暂时不可用，已显示的结果会保留，可稍后重试匹配。")
