@@ -262,7 +262,7 @@ public partial class SafeCleanupWindow : Window
         content.Children.Add(Label(item.Path, "SecondaryTextBrush"));
         var status = item.Status switch
         {
-            CustomCleanupStatus.Missing => L.T("暂未找到"),
+            CustomCleanupStatus.Missing or CustomCleanupStatus.Changed => L.T("暂未找到"),
             CustomCleanupStatus.TypeChanged => L.T("文件或文件夹类型已变化"),
             CustomCleanupStatus.Unavailable => L.T("此路径或部分内容暂不可清理"),
             _ => L.F($"{CustomType(item)}（{FormatBytes(item.Bytes)}）")

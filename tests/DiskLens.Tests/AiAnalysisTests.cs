@@ -1,7 +1,9 @@
 using System.Text;
+using System.Text.Json.Nodes;
 using DiskLens.App.Services;
 using DiskLens.Core.Ai;
 using DiskLens.Core.Models;
+using DiskLens.Core.Networking;
 using DiskLens.Core.Policies;
 using DiskLens.Core.Scanning;
 using DiskLens.Stubs;
@@ -48,10 +50,11 @@ public sealed class AiAnalysisTests : IDisposable
     /// </summary>
     private async Task<FileSystemNode> ScanAsync() => (await new DirectoryScanner().ScanAsync(new ScanSessionOptions(_root))).Root;
 
-    private AiAnalysisService Service() => new(
+    private AiAnalysisService Service(INetworkAvailability? network = null) => new(
         new IAiProvider[] { new OpenAiCompatibleProvider(Http), new OllamaAiProvider(Http) },
         new AiCandidateBuilder(new WindowsLocationPolicy()),
         new AiBatchPlanner(),
+        network,
         analysisMemoryStore: _memory,
         sharedKnowledge: null);
 
@@ -69,8 +72,9 @@ public sealed class AiAnalysisTests : IDisposable
         AiProviderOptions? provider = null,
         IProgress<AiAnalysisProgress>? progress = null,
         CancellationToken cancellationToken = default,
-        Func<AiAnalysisSubmissionPreview, CancellationToken, Task<bool>>? confirm = null) =>
-        Service().AnalyzePlannedNodesAsync(root, provider ?? Provider(), 1, progress, cancellationToken, null, options, confirm);
+        Func<AiAnalysisSubmissionPreview, CancellationToken, Task<bool>>? confirm = null,
+        INetworkAvailability? network = null) =>
+        Service(network).AnalyzePlannedNodesAsync(root, provider ?? Provider(), 1, progress, cancellationToken, null, options, confirm);
 
     [Fact]
     public async Task Analysis_GivesOneResultPerCandidate_SavesThem_AndLaterRunsReuseMemoryWithoutRequests()
@@ -208,6 +212,26 @@ public sealed class AiAnalysisTests : IDisposable
     }
 
     [Fact]
+    public async Task Cancellation_StillKeepsAFolderWithAProtectedChildFromRecycling()
+    {
+        var root = await ScanAsync();
+        var cache = root.Children.Single(child => child.Name == "cache");
+        await AnalyzeAsync(root, Options(root) with { IncludedAnalysisPaths = new HashSet<string> { cache.Path } });
+        using var cancellation = new CancellationTokenSource();
+
+        var canceled = await Assert.ThrowsAsync<AiAnalysisCanceledException>(() => AnalyzeAsync(
+            Protect(root, cache.Children.Single().Path), Options(root), cancellationToken: cancellation.Token,
+            confirm: (_, _) =>
+            {
+                cancellation.Cancel();
+                return Task.FromResult(true);
+            }));
+
+        var folder = canceled.PartialResults.Single(result => result.Path == cache.Path);
+        Assert.Equal((AiAnalysisResultOrigin.CacheReused, SuggestedAction.DoNotDelete), (folder.Origin, folder.SuggestedAction));
+    }
+
+    [Fact]
     public async Task ParserIssues_MissingItemsAreRetriedOnce_UnexpectedAndDuplicatePathsAreDropped()
     {
         var root = await ScanAsync();
@@ -241,9 +265,11 @@ public sealed class AiAnalysisTests : IDisposable
         var root = await ScanAsync();
         _stub.Enqueue(AiChatStubReply.ErrorStatus);
 
-        var failed = await AnalyzeAsync(root, Options(root));
+        // A loopback endpoint is never offline, even when the machine reports no network.
+        var failed = await AnalyzeAsync(root, Options(root), network: new NoNetwork());
 
         Assert.Equal(7, failed.UnfinishedCandidateCount);
+        Assert.False(failed.NetworkUnavailable);
         Assert.All(failed.Results, result => Assert.Contains("500", result.Reason));
         Assert.Empty(await StoredAsync());
 
@@ -295,6 +321,37 @@ public sealed class AiAnalysisTests : IDisposable
         Assert.DoesNotContain(documents, _stub.ReceivedPaths);
         Assert.Equal((7, 6), (report.Results.Count, _stub.ReceivedPaths.Count));
         Assert.DoesNotContain(documents, (await StoredAsync()).Keys);
+    }
+
+    [Fact]
+    public async Task OpenAiEndpoint_GetsMaxCompletionTokens_AndItsReasoningModelsNoTemperature()
+    {
+        var bodies = new List<JsonObject>();
+        using var http = new HttpClient(new ToStub(_stub.Endpoint, bodies));
+        var record = new AiCandidateBuilder(new WindowsLocationPolicy()).BuildCandidates(await ScanAsync(), Megabyte, 2400, false)[0];
+        var batch = new AiBatch([record], 0, false);
+
+        foreach (var (endpoint, model) in new[] { ("https://api.openai.com", "o4-mini"), ("https://api.openai.com", "gpt-4o"), (_stub.Endpoint, "test-model") })
+            Assert.Single(await new OpenAiCompatibleProvider(http).AnalyzeAsync(batch, Provider() with { Endpoint = endpoint, Model = model }));
+
+        Assert.Equal(["max_completion_tokens", "max_completion_tokens,temperature", "max_tokens,temperature"], bodies.Select(body =>
+            string.Join(",", new[] { "max_completion_tokens", "max_tokens", "temperature" }.Where(body.ContainsKey))));
+    }
+
+    /// <summary>Records each request body and sends it on to the stand-in.</summary>
+    private sealed class ToStub(string stub, List<JsonObject> bodies) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            bodies.Add(JsonNode.Parse(await request.Content!.ReadAsStringAsync(cancellationToken))!.AsObject());
+            request.RequestUri = new Uri(stub + request.RequestUri!.AbsolutePath);
+            return await base.SendAsync(request, cancellationToken);
+        }
+    }
+
+    private sealed class NoNetwork : INetworkAvailability
+    {
+        public bool IsNetworkAvailable => false;
     }
 
     private static FileSystemNode Protect(FileSystemNode node, string path) => node.Path == path

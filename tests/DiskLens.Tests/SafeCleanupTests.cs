@@ -60,6 +60,8 @@ public sealed class SafeCleanupTests : IDisposable
         Assert.True(CleanupFileRules.AllowsChildDirectory(chromium, Path.Combine(data, "index-dir")));
         Assert.False(CleanupFileRules.AllowsChildDirectory(chromium, Path.Combine(data, "Cache_Data")));
         Assert.False(CleanupFileRules.AllowsChildDirectory(chromium, Path.Combine(chromium.Directory, "Network")));
+        // A review-only location is measured in full, e.g. the per-origin folders of CacheStorage.
+        Assert.True(CleanupFileRules.AllowsChildDirectory(chromium with { ReviewOnly = true }, Path.Combine(chromium.Directory, "0a1b2c")));
         Assert.True(CleanupFileRules.AllowsFile(chromium, Path.Combine(data, "data_1")));
         Assert.True(CleanupFileRules.AllowsFile(chromium, Path.Combine(data, "index-dir", "the-real-index")));
         Assert.False(CleanupFileRules.AllowsFile(chromium, Path.Combine(data, "Cookies")));

@@ -124,6 +124,7 @@ public sealed class AiAnalysisService
                     {
                         foreach (var (path, result) in reuse.ResultsByPath) shared[path] = result;
                         toResolve = pending.Where(record => !shared.ContainsKey(record.Path) && !reuse.MissingPaths.Contains(record.Path)).ToList();
+                        sharedMissing = pending.Select(record => record.Path).Where(reuse.MissingPaths.Contains).Take(MaxReportedSharedMissingPaths).ToArray();
                     }
 
                     if (toResolve.Count > 0)
@@ -131,7 +132,7 @@ public sealed class AiAnalysisService
                         var resolution = await _sharedKnowledge.ResolveAsync(toResolve, cancellationToken).ConfigureAwait(false);
                         foreach (var (path, result) in resolution.ResultsByPath) shared[path] = result;
                         sharedSkipped = resolution.SkippedCount;
-                        sharedMissing = resolution.MissingPaths.Take(MaxReportedSharedMissingPaths).ToArray();
+                        sharedMissing = sharedMissing.Concat(resolution.MissingPaths).Take(MaxReportedSharedMissingPaths).ToArray();
                         networkUnavailable = resolution.NetworkUnavailable;
                         if (resolution.Unavailable) sharedWarning = "共享经验暂时不可用，本次继续使用 AI 分析。";
                     }
@@ -225,7 +226,7 @@ public sealed class AiAnalysisService
 
                 if (failure is not null)
                 {
-                    networkUnavailable |= failure is HttpRequestException && NetworkFailureClassifier.IsOffline(failure, NetworkAvailability);
+                    networkUnavailable |= failure is HttpRequestException && !NetworkFailureClassifier.IsLoopback(options.Endpoint) && NetworkFailureClassifier.IsOffline(failure, NetworkAvailability);
                     Fail(batch.Records, failure is AiTokenBudgetExceededException ? AiTokenBudgetSession.StoppedReason : failure.Message);
                     return;
                 }
@@ -276,18 +277,14 @@ public sealed class AiAnalysisService
             }
             catch (Exception) when (cancellationToken.IsCancellationRequested)
             {
-                var partial = records.Where(record => results.ContainsKey(record.Path))
-                    .Select(record => results[record.Path] with { IsDirectory = record.IsDirectory }).ToArray();
+                var partial = Constrained(records, results);
                 await SaveMemoryAsync(memoryRoot, session, partial.Where(result => modelPaths.ContainsKey(result.Path)), recordsByPath, options, scanOptions, thresholdBytes, budget.SystemPromptFingerprint).ConfigureAwait(false);
                 tracker.Report(AiAnalysisStage.Cancelled, "AI 分析已取消，已完成的结果已保留。");
                 throw new AiAnalysisCanceledException(partial, cancellationToken) { TokenBudget = budget.Report };
             }
         }
 
-        var final = new Dictionary<string, AiAnalysisResult>(results, StringComparer.Ordinal);
-        AiDeletionAdvicePolicy.ConstrainAncestors(final);
-        var ordered = records.Where(record => final.ContainsKey(record.Path))
-            .Select(record => final[record.Path] with { IsDirectory = record.IsDirectory }).ToArray();
+        var ordered = Constrained(records, results);
         var modelResults = ordered.Where(result => modelPaths.ContainsKey(result.Path)).ToArray();
         tracker.Report(AiAnalysisStage.Merging, "正在保存分析结果。");
         var persistenceWarning = await SaveMemoryAsync(memoryRoot, session, modelResults, recordsByPath, options, scanOptions, thresholdBytes, budget.SystemPromptFingerprint).ConfigureAwait(false);
@@ -330,6 +327,17 @@ public sealed class AiAnalysisService
             : AiAnalysisStage.Completed,
             summary.FormatStatusMessage(false));
         return report;
+    }
+
+    /// <summary>
+    /// Results in candidate order after the ancestor constraint, for a finished or a canceled run.
+    /// </summary>
+    private static AiAnalysisResult[] Constrained(IReadOnlyList<AiCandidateRecord> records, IDictionary<string, AiAnalysisResult> results)
+    {
+        var final = new Dictionary<string, AiAnalysisResult>(results, StringComparer.Ordinal);
+        AiDeletionAdvicePolicy.ConstrainAncestors(final);
+        return records.Where(record => final.ContainsKey(record.Path))
+            .Select(record => final[record.Path] with { IsDirectory = record.IsDirectory }).ToArray();
     }
 
     private IReadOnlyList<AiCandidateRecord> BuildCandidates(FileSystemNode root, ScanSessionOptions options, long thresholdBytes)

@@ -40,7 +40,7 @@ public static class NetworkFailureClassifier
         return false;
     }
 
-    private static bool IsLoopback(string? endpoint)
+    internal static bool IsLoopback(string? endpoint)
     {
         if (string.IsNullOrWhiteSpace(endpoint))
         {

@@ -17,6 +17,9 @@ internal static class CleanupFileRules
         return location.FileKind switch
         {
             CleanupFileKind.Original => location.Rule.AllowsSubfolder(location.Directory, path),
+            // A review-only location such as Service Worker\CacheStorage is only measured, so its
+            // per-origin folders count too.
+            CleanupFileKind.Chromium when location.ReviewOnly => true,
             // index-dir in the cache directory or in one of its cache folders, which sit directly
             // below it.
             CleanupFileKind.Chromium => Path.GetFileName(path) == "index-dir"
