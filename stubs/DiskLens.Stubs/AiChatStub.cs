@@ -6,7 +6,6 @@
 // request may carry (larger ones get a context-length error) and reject response formats.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -41,13 +40,7 @@ public sealed class AiChatStub : IDisposable
 
     public AiChatStub()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Endpoint = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(Endpoint + "/");
-        _listener.Start();
+        Endpoint = LoopbackListener.Start(_listener).AbsoluteUri.TrimEnd('/');
         _loop = Task.Run(ServeAsync);
     }
 

@@ -3,7 +3,6 @@
 // with a redirect where told to; any other path gets 404.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace DiskLens.Stubs;
@@ -16,13 +15,7 @@ public sealed class ReleaseFeedStub : IDisposable
 
     public ReleaseFeedStub()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseAddress = new Uri($"http://127.0.0.1:{port}/");
-        _listener.Prefixes.Add(BaseAddress.AbsoluteUri);
-        _listener.Start();
+        BaseAddress = LoopbackListener.Start(_listener);
         _loop = Task.Run(ServeAsync);
     }
 

@@ -4,7 +4,6 @@
 // management token headers, {"error": ...} bodies. Everything is kept in memory.
 using System.Buffers.Binary;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -23,13 +22,7 @@ public sealed class SharedKnowledgeStub : IDisposable
 
     public SharedKnowledgeStub()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseAddress = new Uri($"http://127.0.0.1:{port}/");
-        _listener.Prefixes.Add(BaseAddress.AbsoluteUri);
-        _listener.Start();
+        BaseAddress = LoopbackListener.Start(_listener);
         _loop = Task.Run(ServeAsync);
     }
 
