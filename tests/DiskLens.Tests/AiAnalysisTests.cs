@@ -1,9 +1,7 @@
 using System.Text;
-using System.Text.Json.Nodes;
 using DiskLens.App.Services;
 using DiskLens.Core.Ai;
 using DiskLens.Core.Models;
-using DiskLens.Core.Networking;
 using DiskLens.Core.Policies;
 using DiskLens.Core.Scanning;
 using DiskLens.Stubs;
@@ -50,11 +48,10 @@ public sealed class AiAnalysisTests : IDisposable
     /// </summary>
     private async Task<FileSystemNode> ScanAsync() => (await new DirectoryScanner().ScanAsync(new ScanSessionOptions(_root))).Root;
 
-    private AiAnalysisService Service(INetworkAvailability? network = null) => new(
+    private AiAnalysisService Service() => new(
         new IAiProvider[] { new OpenAiCompatibleProvider(Http), new OllamaAiProvider(Http) },
         new AiCandidateBuilder(new WindowsLocationPolicy()),
         new AiBatchPlanner(),
-        network,
         analysisMemoryStore: _memory,
         sharedKnowledge: null);
 
@@ -72,9 +69,8 @@ public sealed class AiAnalysisTests : IDisposable
         AiProviderOptions? provider = null,
         IProgress<AiAnalysisProgress>? progress = null,
         CancellationToken cancellationToken = default,
-        Func<AiAnalysisSubmissionPreview, CancellationToken, Task<bool>>? confirm = null,
-        INetworkAvailability? network = null) =>
-        Service(network).AnalyzePlannedNodesAsync(root, provider ?? Provider(), 1, progress, cancellationToken, null, options, confirm);
+        Func<AiAnalysisSubmissionPreview, CancellationToken, Task<bool>>? confirm = null) =>
+        Service().AnalyzePlannedNodesAsync(root, provider ?? Provider(), 1, progress, cancellationToken, null, options, confirm);
 
     [Fact]
     public async Task Analysis_GivesOneResultPerCandidate_SavesThem_AndLaterRunsReuseMemoryWithoutRequests()
@@ -193,6 +189,21 @@ public sealed class AiAnalysisTests : IDisposable
     }
 
     [Fact]
+    public async Task BudgetStop_BeforeAnyRequest_ReportsTheFirstRefusedRequestsTokens()
+    {
+        var root = await ScanAsync();
+        var first = new AiCandidateBuilder(new WindowsLocationPolicy()).BuildCandidates(root, Megabyte, 2400, false)[0];
+        var firstRequest = Encoding.UTF8.GetByteCount(AiPromptFactory.CreateSystemPrompt(false)) + 64
+            + Encoding.UTF8.GetByteCount(AiPromptFactory.CreateUserPayload(new AiBatch([first], 0, false)))
+            + AiOutputTokenAllowance.ForRecordCount(1);
+
+        var stopped = await AnalyzeAsync(root, Options(root) with { MaxAiBatchSize = 1, MaxAiAnalysisTokens = firstRequest - 1 });
+
+        Assert.Equal((true, 7, 0), (stopped.TokenBudget.StoppedForBudget, stopped.UnfinishedCandidateCount, _stub.RequestCount));
+        Assert.Equal(firstRequest, stopped.TokenBudget.NextRequestRequiredTokens);
+    }
+
+    [Fact]
     public async Task Cancellation_KeepsAndSavesPartialResults()
     {
         var root = await ScanAsync();
@@ -265,11 +276,9 @@ public sealed class AiAnalysisTests : IDisposable
         var root = await ScanAsync();
         _stub.Enqueue(AiChatStubReply.ErrorStatus);
 
-        // A loopback endpoint is never offline, even when the machine reports no network.
-        var failed = await AnalyzeAsync(root, Options(root), network: new NoNetwork());
+        var failed = await AnalyzeAsync(root, Options(root));
 
         Assert.Equal(7, failed.UnfinishedCandidateCount);
-        Assert.False(failed.NetworkUnavailable);
         Assert.All(failed.Results, result => Assert.Contains("500", result.Reason));
         Assert.Empty(await StoredAsync());
 
@@ -321,37 +330,6 @@ public sealed class AiAnalysisTests : IDisposable
         Assert.DoesNotContain(documents, _stub.ReceivedPaths);
         Assert.Equal((7, 6), (report.Results.Count, _stub.ReceivedPaths.Count));
         Assert.DoesNotContain(documents, (await StoredAsync()).Keys);
-    }
-
-    [Fact]
-    public async Task OpenAiEndpoint_GetsMaxCompletionTokens_AndItsReasoningModelsNoTemperature()
-    {
-        var bodies = new List<JsonObject>();
-        using var http = new HttpClient(new ToStub(_stub.Endpoint, bodies));
-        var record = new AiCandidateBuilder(new WindowsLocationPolicy()).BuildCandidates(await ScanAsync(), Megabyte, 2400, false)[0];
-        var batch = new AiBatch([record], 0, false);
-
-        foreach (var (endpoint, model) in new[] { ("https://api.openai.com", "o4-mini"), ("https://api.openai.com", "gpt-4o"), (_stub.Endpoint, "test-model") })
-            Assert.Single(await new OpenAiCompatibleProvider(http).AnalyzeAsync(batch, Provider() with { Endpoint = endpoint, Model = model }));
-
-        Assert.Equal(["max_completion_tokens", "max_completion_tokens,temperature", "max_tokens,temperature"], bodies.Select(body =>
-            string.Join(",", new[] { "max_completion_tokens", "max_tokens", "temperature" }.Where(body.ContainsKey))));
-    }
-
-    /// <summary>Records each request body and sends it on to the stand-in.</summary>
-    private sealed class ToStub(string stub, List<JsonObject> bodies) : DelegatingHandler(new HttpClientHandler())
-    {
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            bodies.Add(JsonNode.Parse(await request.Content!.ReadAsStringAsync(cancellationToken))!.AsObject());
-            request.RequestUri = new Uri(stub + request.RequestUri!.AbsolutePath);
-            return await base.SendAsync(request, cancellationToken);
-        }
-    }
-
-    private sealed class NoNetwork : INetworkAvailability
-    {
-        public bool IsNetworkAvailable => false;
     }
 
     private static FileSystemNode Protect(FileSystemNode node, string path) => node.Path == path

@@ -55,6 +55,20 @@ public class MainWindowXamlTests
         Assert.Empty(missing);
     }
 
+    /// <summary>
+    /// The reanalysis command enters its tick mode on the first press, so one of its buttons must
+    /// show while that mode is off.
+    /// </summary>
+    [Fact]
+    public void ReanalysisHasAButtonOutsideItsSelectionMode()
+    {
+        var buttons = XDocument.Load(AppSource("MainWindow.xaml")).Descendants()
+            .Where(element => (string?)element.Attribute("Command") == "{Binding ReanalyzeWithoutMemoryCommand}");
+
+        Assert.Contains(buttons, button => !button.AncestorsAndSelf().Any(element =>
+            ((string?)element.Attribute("Visibility"))?.Contains("IsReanalysisSelectionMode") == true));
+    }
+
     [Fact]
     public void EveryThemeDefinesTheKeysTheControlsLookUp()
     {

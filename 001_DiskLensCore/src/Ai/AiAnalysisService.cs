@@ -198,6 +198,9 @@ public sealed class AiAnalysisService
                 tracker.DequeueRetry(queuedRetries);
                 try
                 {
+                    // Once the budget has stopped, no further reservation is asked for, so the
+                    // report keeps the first refused request's required tokens.
+                    if (budget.IsStopped) throw new AiTokenBudgetExceededException();
                     returned = await provider.AnalyzeAsync(batch, options, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
@@ -226,7 +229,7 @@ public sealed class AiAnalysisService
 
                 if (failure is not null)
                 {
-                    networkUnavailable |= failure is HttpRequestException && !NetworkFailureClassifier.IsLoopback(options.Endpoint) && NetworkFailureClassifier.IsOffline(failure, NetworkAvailability);
+                    networkUnavailable |= failure is HttpRequestException && NetworkFailureClassifier.IsOffline(failure, NetworkAvailability);
                     Fail(batch.Records, failure is AiTokenBudgetExceededException ? AiTokenBudgetSession.StoppedReason : failure.Message);
                     return;
                 }

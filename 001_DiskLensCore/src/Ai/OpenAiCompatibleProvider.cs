@@ -36,21 +36,16 @@ public sealed class OpenAiCompatibleProvider(HttpClient httpClient) : IAiProvide
 
         formats.Add(new { type = "json_object" });
         formats.Add(null);
-        // api.openai.com takes max_completion_tokens; its reasoning models accept no temperature
-        // but the default.
-        var openAi = string.Equals(new Uri(endpoint).Host, "api.openai.com", StringComparison.OrdinalIgnoreCase);
-        var model = options.Model.Trim().ToLowerInvariant();
-        var reasoningModel = openAi && new[] { "o1", "o3", "o4", "gpt-5" }.Any(prefix => model.StartsWith(prefix, StringComparison.Ordinal));
         var body = await PostAsync(httpClient, endpoint + "/chat/completions", options, context, formats, "AI 服务", format =>
         {
             var request = new Dictionary<string, object?>
             {
                 ["model"] = options.Model,
                 ["messages"] = Messages(context),
-                [openAi ? "max_completion_tokens" : "max_tokens"] = context.MaxOutputTokens,
+                ["temperature"] = options.Temperature,
+                ["max_tokens"] = context.MaxOutputTokens,
                 ["stream"] = false
             };
-            if (!reasoningModel) request["temperature"] = options.Temperature;
             if (format is not null) request["response_format"] = format;
             if (!string.IsNullOrWhiteSpace(options.ReasoningEffort)) request["reasoning_effort"] = options.ReasoningEffort.Trim();
             return request;

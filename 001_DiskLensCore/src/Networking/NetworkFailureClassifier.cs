@@ -40,7 +40,7 @@ public static class NetworkFailureClassifier
         return false;
     }
 
-    internal static bool IsLoopback(string? endpoint)
+    private static bool IsLoopback(string? endpoint)
     {
         if (string.IsNullOrWhiteSpace(endpoint))
         {
