@@ -180,7 +180,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             OnPropertyChanged(nameof(CanZoomOut));
             OnPropertyChanged(nameof(IsOverviewMode));
             OnPropertyChanged(nameof(AiScopePathText));
-            RebuildVisualExplorerItems();
+            // The tiles are rebuilt by the ScanRoot setter and by each navigation after this set.
             RefreshVisibleAnalysisItems();
             OnPropertyChanged(nameof(VisibleAnalysisItems));
             OnPropertyChanged(nameof(HasVisibleAnalysisItems));
