@@ -99,7 +99,7 @@ public partial class App : global::System.Windows.Application
         });
         _updateCoordinator = new UpdateCheckCoordinator(
             new ReleaseFeedClient(_updateHttpClient),
-            new UpdatePreferenceStore(),
+            new UpdatePreferenceStore(AppDataDirectory.GetPath()),
             typeof(App).Assembly.GetName().Version ?? new global::System.Version(1, 1, 0));
         var window = new MainWindow
         {

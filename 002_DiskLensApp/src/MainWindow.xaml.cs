@@ -2875,7 +2875,7 @@ public partial class MainWindow : Window
         // When the assembly has no version, 1.1.0 is reported.
         _ownedUpdateCoordinator = new UpdateCheckCoordinator(
             new ReleaseFeedClient(_ownedUpdateHttpClient),
-            new UpdatePreferenceStore(),
+            new UpdatePreferenceStore(AppDataDirectory.GetPath()),
             typeof(MainWindow).Assembly.GetName().Version ?? new Version(1, 1, 0));
         _ownedUpdateCoordinator.UpdateAvailable += OwnedUpdateCoordinator_OnUpdateAvailable;
         // The owned client and coordinator are disposed when the window closes.
