@@ -2,8 +2,9 @@
 // (POST /chat/completions) and Ollama (POST /api/chat). It listens on 127.0.0.1 on a free port,
 // reads the items of the user message and answers one item per Path, in order, with a purpose
 // worked out from the words of the item's name and usage counted from the request. A test can
-// script the next replies (error status, truncation, omitted or extra items), cap the items a
-// request may carry (larger ones get a context-length error) and reject response formats.
+// script the next replies (error status, truncation, omitted or extra items, text after the
+// object), cap the items a request may carry (larger ones get a context-length error) and reject
+// response formats.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -18,7 +19,8 @@ public enum AiChatStubReply
     ErrorStatus,
     Truncated,
     OmitLastItem,
-    UnexpectedAndDuplicatePaths
+    UnexpectedAndDuplicatePaths,
+    TrailingText
 }
 
 public sealed class AiChatStub : IDisposable
@@ -130,6 +132,7 @@ public sealed class AiChatStub : IDisposable
 
         var content = new JsonObject { ["items"] = new JsonArray(answered.ToArray<JsonNode?>()) }.ToJsonString();
         var finish = "stop";
+        if (mode == AiChatStubReply.TrailingText) content += "\nThat is every item.";
         if (mode == AiChatStubReply.Truncated)
         {
             content = content[..(content.Length / 2)];

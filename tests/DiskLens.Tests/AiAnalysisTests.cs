@@ -268,6 +268,10 @@ public sealed class AiAnalysisTests : IDisposable
             extra.Results.Select(result => result.Path).Order());
         Assert.Equal((1, 1), (extra.TokenBudget.ResponseDiagnostics.Count(AiResponseIssue.UnexpectedPath),
             extra.TokenBudget.ResponseDiagnostics.Count(AiResponseIssue.DuplicatePath)));
+
+        // A reply that starts with the object and has prose after it is read up to the object's end.
+        _stub.Enqueue(AiChatStubReply.TrailingText);
+        Assert.Equal(7, (await AnalyzeAsync(root, bypass)).SuccessfulAiCount);
     }
 
     [Fact]

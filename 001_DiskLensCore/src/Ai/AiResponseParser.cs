@@ -249,7 +249,7 @@ internal static class AiResponseParser
         var trimmed = content.Trim();
         if (trimmed.StartsWith('{'))
         {
-            return trimmed;
+            content = trimmed;
         }
 
         var start = -1;
