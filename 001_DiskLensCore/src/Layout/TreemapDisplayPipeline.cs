@@ -81,7 +81,8 @@ public sealed class TreemapDisplayReducer
             return collapsedNode.Children.Any(child => ContainsNodePath(child, candidateNode.Path));
         }
 
-        return IsDescendantPath(candidateNode.Path, collapsedNode.Path);
+        return IsDescendantPath(candidateNode.Path, collapsedNode.Path)
+               || collapsedNode.Children.Any(child => string.Equals(child.Path, candidateNode.Path, StringComparison.Ordinal));
     }
 
     private static bool ContainsNodePath(FileSystemNode node, string candidatePath)
