@@ -123,6 +123,7 @@ public sealed class HextrisScanControl : FrameworkElement
         // A 16 ms interval gives roughly 60 frames per second. Actual movement uses stopwatch
         // time, not the tick count.
         _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(TickIntervalMilliseconds), DispatcherPriority.Render, (_, _) => AdvanceFrame(), Dispatcher);
+        _timer.Stop();
     }
 
     public bool IsActive
@@ -150,11 +151,11 @@ public sealed class HextrisScanControl : FrameworkElement
         var innerHexRadius = outerRadius * 0.62;
 
         DrawDecorativeAccents(drawingContext, center, outerRadius);
-        DrawHud(drawingContext);
         DrawOuterHexagon(drawingContext, center, innerHexRadius);
         DrawAttachedSegments(drawingContext, center);
         DrawFallingPieces(drawingContext, center);
         DrawCore(drawingContext, center);
+        DrawHud(drawingContext);
 
         if (!IsActive)
         {
