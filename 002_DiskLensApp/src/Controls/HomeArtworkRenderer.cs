@@ -21,21 +21,22 @@ internal sealed class HomeArtworkRenderer
         // Cleared so ids and groups from an earlier Convert never leak into this one.
         _brushes.Clear(); _clips.Clear(); _blurs.Clear(); Groups.Clear();
         var document = XElement.Parse(svg);
-        foreach (var element in document.Descendants("linearGradient"))
+        var ns = document.Name.Namespace;
+        foreach (var element in document.Descendants(ns + "linearGradient"))
         {
             var brush = new LinearGradientBrush { StartPoint = new(N(element, "x1"), N(element, "y1")), EndPoint = new(N(element, "x2", 1), N(element, "y2")) };
             // stop-opacity replaces the colour's alpha; 0.5 gives (byte)127.5 = 127.
-            foreach (var stop in element.Elements("stop")) { var color = ParseColor(A(stop, "stop-color") ?? "#000000"); color.A = (byte)(255 * N(stop, "stop-opacity", 1)); brush.GradientStops.Add(new(color, N(stop, "offset"))); }
+            foreach (var stop in element.Elements(ns + "stop")) { var color = ParseColor(A(stop, "stop-color") ?? "#000000"); color.A = (byte)(255 * N(stop, "stop-opacity", 1)); brush.GradientStops.Add(new(color, N(stop, "offset"))); }
             _brushes[A(element, "id")!] = brush;
         }
-        foreach (var item in document.Descendants("clipPath"))
+        foreach (var item in document.Descendants(ns + "clipPath"))
         {
             // Only the first child is used; anything other than circle is read as a rectangle.
             var child = item.Elements().First();
             _clips[A(item, "id")!] = child.Name.LocalName == "circle" ? new EllipseGeometry(new(N(child, "cx"), N(child, "cy")), N(child, "r"), N(child, "r")) : new RectangleGeometry(new(N(child, "x"), N(child, "y"), N(child, "width"), N(child, "height")));
         }
         // Blur radius is twice stdDeviation, e.g. stdDeviation 4 gives Radius 8.
-        foreach (var filter in document.Descendants("filter")) _blurs[A(filter, "id")!] = N(filter.Element("feGaussianBlur"), "stdDeviation") * 2;
+        foreach (var filter in document.Descendants(ns + "filter")) _blurs[A(filter, "id")!] = N(filter.Element(ns + "feGaussianBlur")!, "stdDeviation") * 2;
         // Only the third and fourth viewBox values size the canvas.
         var view = (A(document, "viewBox") ?? "0 0 640 550").Split(' ').Select(value => Number(value)).ToArray();
         var canvas = new Canvas { Width = view[2], Height = view[3] };
@@ -99,6 +100,7 @@ internal sealed class HomeArtworkRenderer
             // Canvas.Left/Top read NaN when never set, as for g, path and polygon, which sit at
             // the origin.
             if (double.IsNaN(x)) x = 0; if (double.IsNaN(y)) y = 0;
+            if (visual.Clip is not null) { var localClip = visual.Clip.Clone(); localClip.Transform = new TranslateTransform(-x, -y); visual.Clip = localClip; }
             transform.Children.Add(new TranslateTransform(x, y));
             var svgTransform = A(element, "transform");
             if (svgTransform is not null)
