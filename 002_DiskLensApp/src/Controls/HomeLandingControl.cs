@@ -269,6 +269,8 @@ public sealed class HomeLandingControl : UserControl
         artworkHost.Children.Add(_artwork);
         Grid.SetColumn(artworkHost, 1);
         grid.Children.Add(artworkHost);
+        // The rebuilt elements take the layout for the current size without waiting for a resize.
+        ApplyLayout(new Size(ActualWidth, ActualHeight));
     }
 
     private string RecolorPaperArtwork(string svg)
@@ -603,14 +605,16 @@ public sealed class HomeLandingControl : UserControl
 
     private static bool VectorNear(Vector left, Vector right) => (left - right).Length < 0.01;
 
-    private void OnSizeChanged(object sender, SizeChangedEventArgs e)
+    private void OnSizeChanged(object sender, SizeChangedEventArgs e) => ApplyLayout(e.NewSize);
+
+    private void ApplyLayout(Size size)
     {
         // Size changes before the first Build are ignored.
-        if (_frame is null || _headline is null || _description is null || _artwork is null || e.NewSize.Width <= 0)
+        if (_frame is null || _headline is null || _description is null || _artwork is null || size.Width <= 0)
             return;
         // Widths under 1000 px use the compact sizes. The wide sizes repeat the ones Build sets
         // and should be kept equal to them.
-        bool compact = e.NewSize.Width < 1000;
+        bool compact = size.Width < 1000;
         _frame.Padding = new Thickness(compact ? 32 : _variant == 3 ? 50 : 62, 26, compact ? 24 : 40, 26);
         foreach (TextBlock line in _headline.Children.OfType<TextBlock>())
         {
@@ -622,7 +626,7 @@ public sealed class HomeLandingControl : UserControl
         _description.FontSize = compact ? 14 : _variant == 1 ? 16 : 15;
         // At a height of 600 px, variant 3 gives min(430, 425) = 425. At 300 px the 220 floor
         // applies.
-        _artwork.MaxHeight = Math.Max(220, Math.Min(_variant == 3 ? 430 : 520, e.NewSize.Height - (_variant == 3 ? 175 : 92)));
+        _artwork.MaxHeight = Math.Max(220, Math.Min(_variant == 3 ? 430 : 520, size.Height - (_variant == 3 ? 175 : 92)));
     }
 
     private static void OnCommandsChanged(DependencyObject owner, DependencyPropertyChangedEventArgs e)
