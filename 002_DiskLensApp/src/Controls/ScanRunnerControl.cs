@@ -100,6 +100,7 @@ public sealed class ScanRunnerControl : FrameworkElement
             DispatcherPriority.Background,
             (_, _) => AdvanceFrame(),
             Dispatcher);
+        _timer.Stop();
     }
 
     public bool IsActive
