@@ -67,7 +67,7 @@ public sealed class LocalizationTests
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (root is not null && !File.Exists(Path.Combine(root.FullName, "DiskLens.sln"))) root = root.Parent;
         Assert.NotNull(root);
-        var sources = Path.Combine(root!.FullName, "002_DiskLensApp", "src");
+        var sources = Path.Combine(root!.FullName, "src", "DiskLens.App");
 
         var keys = new List<string>();
         foreach (var file in Directory.EnumerateFiles(sources, "*.cs", SearchOption.AllDirectories))

@@ -19,7 +19,7 @@ public class MainWindowXamlTests
     {
         for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
         {
-            var candidate = Path.Combine(directory.FullName, "002_DiskLensApp", "src", relativePath);
+            var candidate = Path.Combine(directory.FullName, "src", "DiskLens.App", relativePath);
             if (File.Exists(candidate))
             {
                 return candidate;
