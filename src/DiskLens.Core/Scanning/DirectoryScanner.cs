@@ -294,7 +294,7 @@ public sealed class DirectoryScanner
         {
             // Only error 681 is turned into a skipped reparse point. Any other failure returns
             // false so ScanDirectory falls back to managed enumeration of the same directory.
-            if (errorCode == 681)
+            if (errorCode == WindowsBackupDirectoryReader.DirectoryIsReparsePointErrorCode)
             {
                 current.AddRiskTag("reparse-point");
                 current.AddRiskTag("skipped");

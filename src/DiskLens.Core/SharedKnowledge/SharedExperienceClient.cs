@@ -495,7 +495,6 @@ public sealed class SharedExperienceClient : ISharedExperienceClient, IDisposabl
                 && response.Content.Headers.TryGetValues(
                     SharedInitialConnectionRoute.TransportRouteHeader, out var echoed)
                 ? SharedInitialConnectionRoute.ValidateTransportRoute(echoed) : null;
-            var usedTransportRoute = transportRoute ?? validatedTransport;
             if (validatedTransport is not null)
                 _initialConnectionRoute?.RememberUnlistedSuccessfulRoute(validatedTransport);
             else if (transportRoute is not null)
@@ -511,13 +510,13 @@ public sealed class SharedExperienceClient : ISharedExperienceClient, IDisposabl
             // every case, so wrong_role can pull its replacement fields from it.
             var failure = response.IsSuccessStatusCode ? null : await SharedJson.ReadAsync<SharedError>(
                 response.Content, cancellationToken).ConfigureAwait(false);
-            var success = await SharedJson.ReadAsync<JsonElement?>(
+            var rawBody = await SharedJson.ReadAsync<JsonElement?>(
                 response.Content, cancellationToken).ConfigureAwait(false);
-            if (failure?.Error == "wrong_role" && success.Value.TryGetProperty("replacementRoleId", out var role) && role.ValueKind == JsonValueKind.String)
+            if (failure?.Error == "wrong_role" && rawBody.Value.TryGetProperty("replacementRoleId", out var role) && role.ValueKind == JsonValueKind.String)
                 failure = failure with { ReplacementRoleId = role.GetString() };
-            if (failure?.Error == "wrong_role" && success.Value.TryGetProperty("replacementShortPurpose", out var purpose) && purpose.ValueKind == JsonValueKind.String)
+            if (failure?.Error == "wrong_role" && rawBody.Value.TryGetProperty("replacementShortPurpose", out var purpose) && purpose.ValueKind == JsonValueKind.String)
                 failure = failure with { ReplacementShortPurpose = purpose.GetString() };
-            if (failure?.Error == "wrong_role" && success.Value.TryGetProperty("replacementShortPurposeEn", out var purposeEn) && purposeEn.ValueKind == JsonValueKind.String)
+            if (failure?.Error == "wrong_role" && rawBody.Value.TryGetProperty("replacementShortPurposeEn", out var purposeEn) && purposeEn.ValueKind == JsonValueKind.String)
                 failure = failure with { ReplacementShortPurposeEn = purposeEn.GetString() };
             // The diagnostic code is "error" or "error:detail", e.g.
             // "contribution_window_not_open:permanent-throttle".
@@ -537,7 +536,7 @@ public sealed class SharedExperienceClient : ISharedExperienceClient, IDisposabl
                     throw new InvalidDataException("共享服务响应与客户端协议版本不兼容。");
                 // Only the sanitized element is deserialized or returned. When T is object the
                 // JsonElement itself comes back boxed.
-                var result = SharedJson.Sanitize(success);
+                var result = SharedJson.Sanitize(rawBody);
                 if (typeof(T) == typeof(object)) return (T)(object)result;
                 return result.Deserialize<T>(Json) ?? throw new InvalidDataException("共享服务响应为空。");
             }

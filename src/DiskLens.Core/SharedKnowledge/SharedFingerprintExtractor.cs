@@ -186,10 +186,9 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
                 : null;
             // Migration bridge: only pay for a second generic fingerprint when
             // the index actually contains legacy material.
-            IReadOnlyList<string>? candidateLegacyKeys = index.LegacyKeys;
             // CreatePurposeRoleFingerprint yields the role form, whose last field is
             // "purpose3-directory" or "purpose3-file" and carries no path digest.
-            bool sourceIndexHasLegacyKeys = candidateLegacyKeys is { Count: > 0 };
+            bool sourceIndexHasLegacyKeys = index.LegacyKeys is { Count: > 0 };
             if (publicMatch is null && sourceIndexHasLegacyKeys)
             {
                 var legacyPurpose = CreatePurposeRoleFingerprint(
@@ -232,10 +231,9 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
             {
                 // The resolver sees the normalised path, the same form the fingerprint is built
                 // from.
-                var installation = await _identityResolver.ResolveAsync(
+                lookupInstallation = await _identityResolver.ResolveAsync(
                         candidate with { Path = normalizedPath }, cancellationToken)
                     .ConfigureAwait(false);
-                lookupInstallation = installation;
             }
             catch (Exception exception) when (exception is IOException
                                               or UnauthorizedAccessException
@@ -310,24 +308,24 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
             // An identity provider may read bounded local metadata, but its
             // failures are neither scanner privilege nor sharing credentials.
         }
-        bool self = installation is not null && installation.HasInstallationEvidence
+        bool verified = installation is not null && installation.HasInstallationEvidence
                && installation.HasProductEvidence
                && installation.HasTrustedPublisherEvidence
                && Regex.IsMatch(installation.VersionMajor ?? "", "^[0-9]{1,4}$")
                && IsSameOrDescendant(path, installation.InstallRoot);
         // Without verification the software is "generic-v2" and the version field is "0".
-        string software = self ? installation!.SoftwareId : "generic-v2";
-        if (self && !Regex.IsMatch(software, "^app-[a-f0-9]{64}$"))
+        string software = verified ? installation!.SoftwareId : "generic-v2";
+        if (verified && !Regex.IsMatch(software, "^app-[a-f0-9]{64}$"))
             software = "app-" + Digest("public-product-v2:" + software);
 
         // Directory/file purpose and installation role dominate personal
         // account or drive names.
         if (purposeOnly)
-            return PurposeFingerprint(candidate, path, self ? installation : null, software, legacyOwnObservation);
+            return PurposeFingerprint(candidate, path, verified ? installation : null, software, legacyOwnObservation);
 
         // With a verified installation, parts are relative to its root, so the install location
         // never enters the fingerprint. An empty result becomes "root" for a directory.
-        var parts = self ? RelativeParts(path, Normalize(installation!.InstallRoot)) : GenericParts(path);
+        var parts = verified ? RelativeParts(path, Normalize(installation!.InstallRoot)) : GenericParts(path);
         if (!candidate.IsDirectory && parts.Count > 0) parts[^1] = "file-" + SharedFingerprintProtocol.ExtensionToken(Path.GetExtension(path));
         if (parts.Count == 0) parts.Add(candidate.IsDirectory ? "root" : "file-" + SharedFingerprintProtocol.ExtensionToken(Path.GetExtension(path)));
         // The purpose form truncates long paths; this form gives no fingerprint for them instead.
@@ -338,7 +336,7 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
             || (!candidate.IsDirectory && i == parts.Count - 1 && x.StartsWith("file-", StringComparison.Ordinal)) ? x : "mask");
         var shape = Shape(candidate, cancellationToken);
         if (shape is null) return null;
-        var fingerprint = new SharedFingerprint(software, self ? installation!.VersionMajor : "0", "path2:" + string.Join('/', masked), shape);
+        var fingerprint = new SharedFingerprint(software, verified ? installation!.VersionMajor : "0", "path2:" + string.Join('/', masked), shape);
         return SharedFingerprintProtocol.IsValid(fingerprint) ? fingerprint : null;
     }
     private static SharedFingerprint? PurposeFingerprint(AiCandidateRecord candidate, string path, VerifiedSoftwareInstallation? installation, string software, bool legacy = false)
@@ -425,7 +423,7 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
         var roots = new List<(string, string)>();
         void Add(string? root, string role)
         { if (ValidLocalPath(root) && Normalize(root!).Length > 3) roots.Add((Normalize(root!), role)); }
-        void Shared(System.Environment.SpecialFolder folder, string role)
+        void AddSpecialFolder(System.Environment.SpecialFolder folder, string role)
             => Add(System.Environment.GetFolderPath(folder), role);
         string profile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
         string localData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
@@ -454,17 +452,17 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
             }
         }
         if (ValidLocalPath(localData)) Add(Path.Combine(localData, "Temp"), "os-temp");
-        Shared(System.Environment.SpecialFolder.UserProfile, "os-profile");
-        Shared(System.Environment.SpecialFolder.LocalApplicationData, "os-local");
-        Shared(System.Environment.SpecialFolder.ApplicationData, "os-roaming");
-        Shared(System.Environment.SpecialFolder.CommonApplicationData, "os-programdata");
-        Shared(System.Environment.SpecialFolder.ProgramFiles, "os-programfiles");
-        Shared(System.Environment.SpecialFolder.ProgramFilesX86, "os-programfiles-x86");
-        Shared(System.Environment.SpecialFolder.MyDocuments, "os-documents");
-        Shared(System.Environment.SpecialFolder.DesktopDirectory, "os-desktop");
-        Shared(System.Environment.SpecialFolder.MyPictures, "os-pictures");
-        Shared(System.Environment.SpecialFolder.MyVideos, "os-videos");
-        Shared(System.Environment.SpecialFolder.MyMusic, "os-music");
+        AddSpecialFolder(System.Environment.SpecialFolder.UserProfile, "os-profile");
+        AddSpecialFolder(System.Environment.SpecialFolder.LocalApplicationData, "os-local");
+        AddSpecialFolder(System.Environment.SpecialFolder.ApplicationData, "os-roaming");
+        AddSpecialFolder(System.Environment.SpecialFolder.CommonApplicationData, "os-programdata");
+        AddSpecialFolder(System.Environment.SpecialFolder.ProgramFiles, "os-programfiles");
+        AddSpecialFolder(System.Environment.SpecialFolder.ProgramFilesX86, "os-programfiles-x86");
+        AddSpecialFolder(System.Environment.SpecialFolder.MyDocuments, "os-documents");
+        AddSpecialFolder(System.Environment.SpecialFolder.DesktopDirectory, "os-desktop");
+        AddSpecialFolder(System.Environment.SpecialFolder.MyPictures, "os-pictures");
+        AddSpecialFolder(System.Environment.SpecialFolder.MyVideos, "os-videos");
+        AddSpecialFolder(System.Environment.SpecialFolder.MyMusic, "os-music");
         // Longest path first. OrderByDescending is stable, so among identical paths the
         // earlier-added role keeps the anchor. For example, os-profile wins if MyDocuments
         // resolves to the profile folder itself.
@@ -479,12 +477,12 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
         => path[root.Length..].TrimStart('\\').Split('\\', StringSplitOptions.RemoveEmptyEntries).Select(x => x.ToLowerInvariant()).ToList();
     private static List<string> GenericParts(string path)
     {
-        var p = path[3..].Split('\\', StringSplitOptions.RemoveEmptyEntries).Select(x => x.ToLowerInvariant()).ToList();
-        // Needs the users folder, an account and at least one more component, and p[1] is never
+        var parts = path[3..].Split('\\', StringSplitOptions.RemoveEmptyEntries).Select(x => x.ToLowerInvariant()).ToList();
+        // Needs the users folder, an account and at least one more component, and parts[1] is never
         // kept. For example, users/<account>/downloads/a.zip gives ["user-downloads", "a.zip"].
-        if (p.Count >= 3 && p[0] == "users")
+        if (parts.Count >= 3 && parts[0] == "users")
         {
-            var rest = p.Skip(2).ToList();
+            var rest = parts.Skip(2).ToList();
             // The AI-sendable fingerprint contains exactly one profile-wide
             // volume component. Preserve only the role/reason that each
             // unknown profile component carries; never retain the account
@@ -512,7 +510,7 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
             // Any other profile path keeps its components but replaces the account with "mask".
             return ["volume", "mask", .. rest];
         }
-        return ["volume", .. p];
+        return ["volume", .. parts];
     }
 
     /// <summary>
@@ -549,7 +547,7 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
             }
         }
         // This is structural completeness, not directory inclusion.
-        var files = new Dictionary<string, (int Files, int Directories)>(StringComparer.OrdinalIgnoreCase);
+        var counts = new Dictionary<string, (int Files, int Directories)>(StringComparer.OrdinalIgnoreCase);
         var hashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // The traversal records a node before pushing its children, so every child sits later in
         // order than its parent. Walking backwards guarantees each child's counts and hash exist
@@ -560,11 +558,11 @@ public sealed class SharedFingerprintExtractor : ISharedFingerprintExtractor
             // A file counts as one file and a directory counts itself among directories. An empty
             // directory is therefore (0, 1) and must report DescendantDirectoryCount 1 to stay
             // complete.
-            int f = n.IsDirectory ? n.Children!.Sum(x => files[Normalize(x.Path)].Files) : 1;
-            int d = n.IsDirectory ? 1 + n.Children!.Sum(x => files[Normalize(x.Path)].Directories) : 0;
+            int f = n.IsDirectory ? n.Children!.Sum(x => counts[Normalize(x.Path)].Files) : 1;
+            int d = n.IsDirectory ? 1 + n.Children!.Sum(x => counts[Normalize(x.Path)].Directories) : 0;
             bool totallyComplete = f == n.DescendantFileCount && d == n.DescendantDirectoryCount;
             if (!totallyComplete) complete = false;
-            files[Normalize(n.Path)] = (f, d);
+            counts[Normalize(n.Path)] = (f, d);
             // The root directory's own name never enters the hash.
             string el = n.IsDirectory ? (i == 0 ? "directory-root" : "d:" + n.Name.ToLowerInvariant()) : "f:" + SharedFingerprintProtocol.ExtensionToken(n.Extension);
             if (n.IsDirectory && i > 0 && !SharedFingerprintProtocol.IsPathToken(n.Name.ToLowerInvariant())) el = "d:mask";

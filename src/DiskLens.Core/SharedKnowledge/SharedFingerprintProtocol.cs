@@ -70,17 +70,17 @@ public static class SharedFingerprintProtocol
         value != "root" && value != "mask" && !value.StartsWith("user-", StringComparison.Ordinal);
     private static bool ValidPathPurpose(SharedFingerprint f)
     {
-        var observation =
+        var isDirectory =
             f.Shape == "purpose3-directory" ||
             Regex.IsMatch(f.Shape ?? "", @"\Apurpose3-observation-directory-[a-f0-9]{32}\z") ||
             Regex.IsMatch(f.Shape ?? "", @"\Apurpose3-shared-directory-[a-f0-9]{64}\z");
         var isFile = f.Shape == "purpose3-file" ||
             Regex.IsMatch(f.Shape ?? "", @"\Apurpose3-observation-file-[a-f0-9]{32}\z") ||
             Regex.IsMatch(f.Shape ?? "", @"\Apurpose3-shared-file-[a-f0-9]{64}\z");
-        // Operator precedence groups this as (!observation && !isFile) || too long, so either an
+        // Operator precedence groups this as (!isDirectory && !isFile) || too long, so either an
         // unknown shape or a role over 256 characters is rejected. RoleId is non-null here because
         // IsPathPurpose already matched it.
-        if (!observation && !isFile || f.RoleId.Length > 256) return false;
+        if (!isDirectory && !isFile || f.RoleId.Length > 256) return false;
         // Drops the six-character "path3:" prefix. An empty remainder still splits into one empty
         // segment, which no token check accepts.
         var segments = f.RoleId![6..].Split('/');
@@ -103,7 +103,7 @@ public static class SharedFingerprintProtocol
             return f.VersionMajor == "0" && (PurposeRoots.Contains(segments[0]) || segments[0] == "volume") && Tail(segments.Skip(1));
         // An app id is "app-" plus 64 hex digits. A lone "root" segment is allowed only for
         // directory shapes. Otherwise every segment, including the first, must be a tail token.
-        return Regex.IsMatch(f.SoftwareId ?? "", "^app-[a-f0-9]{64}$") && (segments.Length == 1 && segments[0] == "root" && observation || Tail(segments));
+        return Regex.IsMatch(f.SoftwareId ?? "", "^app-[a-f0-9]{64}$") && (segments.Length == 1 && segments[0] == "root" && isDirectory || Tail(segments));
     }
 
     public static bool IsValid(SharedFingerprint f)

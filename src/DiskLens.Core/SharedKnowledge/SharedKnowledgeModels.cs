@@ -51,10 +51,10 @@ public sealed record SharedExperienceEntry(
     /// <summary>전망(view) 텍스트 모델.</summary>
     public SharedPurposeDisplayTexts? DisplayTexts { get; init; }
 
-    /// <summary>(Phase 2 전용) 핵심 목적 두 줄 요약.</summary>
+    /// <summary>핵심 목적 두 줄 요약.</summary>
     public string ShortPurpose { get; init; } = "";
 
-    /// <summary>(Phase 2 전용) 2줄 사유서.</summary>
+    /// <summary>2줄 사유서.</summary>
     public string Reason { get; init; } = "";
 
     /// <summary>영문 핵심 목적 두 줄 요약.</summary>

@@ -67,7 +67,7 @@ public static class SharedPurposeText
     // reappear as a substring of a longer private unknown Latin word.
     private static bool ContainsNonPublicOccurrence(string text, string segment)
     {
-        static bool IsAsciiLetter(char y) => y is >= 'a' and <= 'z' or >= 'A' and <= 'Z';
+        static bool IsAsciiLetter(char character) => character is >= 'a' and <= 'z' or >= 'A' and <= 'Z';
         // A letter-only hit is widened to its surrounding letters. An exact word is private, and a
         // longer word passes only if it is a public English purpose word: segment port inside
         // report passes only if report is public. Any hit of a segment with other characters is
