@@ -20,7 +20,7 @@ public sealed class AiBatchPlanner
         // Token limit never drops below 32, and size limit stays within 1..15 despite
         // MaximumBatchSize being 40; e.g. maxBatchSize 40 gives 15, 0 gives 1.
         var tokenLimit = Math.Max(32, maxEstimatedTokens);
-        var sizeLimit = Math.Min(Math.Clamp(maxBatchSize, 1, MaximumBatchSize), 15);
+        var sizeLimit = Math.Min(Math.Clamp(maxBatchSize, 1, MaximumBatchSize), AiOutputTokenAllowance.MaximumRecordsPerRequest);
         var batches = new List<AiBatch>();
         var current = new List<AiCandidateRecord>();
         var currentTokens = 0;

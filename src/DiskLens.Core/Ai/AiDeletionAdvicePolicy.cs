@@ -48,7 +48,7 @@ public static class AiDeletionAdvicePolicy
     /// </summary>
     public static void ConstrainAncestors(IDictionary<string, AiAnalysisResult> results)
     {
-        var recycledRoots = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var keptItemAncestors = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         foreach (var value in results.Values.Where(value => !value.LooksLikeFallback() && value.SuggestedAction != SuggestedAction.RecycleCandidate &&
                                                         (value.RiskLevel is RiskLevel.Protected or RiskLevel.High ||
                                                          value.PurposeCategory is "runtime" or "application" or "configuration" or "user-data")))
@@ -59,14 +59,14 @@ public static class AiDeletionAdvicePolicy
             while (ancestor.LastIndexOf('\\') is > 1 and var last)
             {
                 ancestor = ancestor[..last];
-                recycledRoots.Add(ancestor);
+                keptItemAncestors.Add(ancestor);
             }
         }
 
         // Iterating a snapshot lets entries be replaced inside the loop. Keys are normalized the
         // same way as the collected ancestors.
         foreach (var (path, result) in results.ToArray())
-            if (result.SuggestedAction == SuggestedAction.RecycleCandidate && recycledRoots.Contains(path.Replace('/', '\\').TrimEnd('\\')))
+            if (result.SuggestedAction == SuggestedAction.RecycleCandidate && keptItemAncestors.Contains(path.Replace('/', '\\').TrimEnd('\\')))
                 results[path] = result with { SuggestedAction = SuggestedAction.DoNotDelete, RiskLevel = RiskLevel.High };
     }
 

@@ -121,10 +121,10 @@ internal static class AiResponseParser
                     // Lengths are counted in runes, so a character outside the BMP counts as 1,
                     // not 2. The limits 12/30/80/240 match the maxLength values in
                     // AiResponseSchema.
-                    if (shortPurpose.EnumerateRunes().Count() > 12
-                        || reason.EnumerateRunes().Count() > 30
-                        || shortPurposeEn.EnumerateRunes().Count() > 80
-                        || reasonEn.EnumerateRunes().Count() > 240)
+                    if (shortPurpose.EnumerateRunes().Count() > AiPurposeTextContract.MaximumShortPurposeLength
+                        || reason.EnumerateRunes().Count() > AiPurposeTextContract.MaximumReasonLength
+                        || shortPurposeEn.EnumerateRunes().Count() > AiPurposeTextContract.MaximumShortPurposeEnLength
+                        || reasonEn.EnumerateRunes().Count() > AiPurposeTextContract.MaximumReasonEnLength)
                     {
                         AddIssue(AiResponseIssue.PurposeTextTooLong);
                         continue;

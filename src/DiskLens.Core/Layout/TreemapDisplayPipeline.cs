@@ -62,13 +62,13 @@ public sealed class TreemapDisplayReducer
     {
         // Label minimums usually dominate: with the defaults a region narrower than 88 or shorter
         // than 26 collapses even if it meets the 14 edge.
-        var minEdge = Math.Max(options.MinVisibleEdge, options.MinLabelWidth);
+        var minWidth = Math.Max(options.MinVisibleEdge, options.MinLabelWidth);
         var minHeight = Math.Max(options.MinVisibleEdge, options.MinLabelHeight);
 
         // Max(1, ...) keeps a zero or negative limit from collapsing every folder with a single
         // child.
         return rectangle.Node.Children.Count > Math.Max(1, options.MaxVisibleChildrenPerRegion)
-               || rectangle.Width < minEdge
+               || rectangle.Width < minWidth
                || rectangle.Height < minHeight
                || rectangle.Width * rectangle.Height < options.MinVisibleArea;
     }
