@@ -200,11 +200,11 @@ public partial class SafeCleanupWindow : Window
                 {
                     if (filePaths.Content is not null) return;
                     // The paths are copied into an array once, when the list is first shown.
-                    var bin = new ListBox{ItemsSource=group.Files.Select(static file=>file.Path).ToArray(),MaxHeight=200,Margin=new Thickness(0,4,0,2),BorderThickness=new Thickness(0),FontSize=12};
-                    bin.SetResourceReference(Control.ForegroundProperty, "PrimaryTextBrush");
-                    bin.SetResourceReference(Control.BackgroundProperty, "CardBackgroundBrush");
-                    ScrollViewer.SetHorizontalScrollBarVisibility(bin, ScrollBarVisibility.Auto);
-                    filePaths.Content = bin;
+                    var pathList = new ListBox{ItemsSource=group.Files.Select(static file=>file.Path).ToArray(),MaxHeight=200,Margin=new Thickness(0,4,0,2),BorderThickness=new Thickness(0),FontSize=12};
+                    pathList.SetResourceReference(Control.ForegroundProperty, "PrimaryTextBrush");
+                    pathList.SetResourceReference(Control.BackgroundProperty, "CardBackgroundBrush");
+                    ScrollViewer.SetHorizontalScrollBarVisibility(pathList, ScrollBarVisibility.Auto);
+                    filePaths.Content = pathList;
                 };
                 list.Children.Add(filePaths);
             }
@@ -370,8 +370,8 @@ public partial class SafeCleanupWindow : Window
     {
         if (_activity is not null || _removingCustomItem || _scan is not { } scan) return;
         var categories = SelectedGroups().Select(group=>group.Rule.Category).ToHashSet();
-        var rows = SelectedCustomPaths();
-        var plan = CleanupPlan.Create(scan, categories, rows);
+        var customPaths = SelectedCustomPaths();
+        var plan = CleanupPlan.Create(scan, categories, customPaths);
         // An empty plan never opens the dialog and is treated like a cancel.
         CleanupMode? mode = plan.Count > 0 ? Confirm(plan) : null;
         if (mode is null) return;
@@ -400,7 +400,7 @@ public partial class SafeCleanupWindow : Window
             });
             // The service gets the snapshot the user saw and the selected categories and paths,
             // not the plan built for the dialog.
-            var result=await _service.ExecuteAsync(scan,categories,mode.Value,reporter,activity.Token,rows);
+            var result=await _service.ExecuteAsync(scan,categories,mode.Value,reporter,activity.Token,customPaths);
             PresentResult(result);
             if (result.AffectedPaths.Count > 0) FilesProcessed?.Invoke(result.AffectedPaths);
         }

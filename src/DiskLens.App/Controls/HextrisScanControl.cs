@@ -388,7 +388,7 @@ public sealed class HextrisScanControl : FrameworkElement
             var stackHeight = _laneStacks[relativeLane].Count * SegmentDepth;
             // The block lands at its lane's current outer surface plus 45% of a segment. For an
             // empty lane that is 44 + 10 + 0 + 10.8 = 64.8. With two stacked segments it is 112.8.
-            var landingDistance = CoreRadius + 10 + stackHeight + SegmentDepth * 0.45;
+            var landingDistance = CoreRadius + RingGap + stackHeight + SegmentDepth * 0.45;
             if (piece.Distance > landingDistance)
             {
                 continue;
@@ -559,7 +559,7 @@ public sealed class HextrisScanControl : FrameworkElement
         {
             for (var depth = 0; depth < _laneStacks[lane].Count; depth++)
             {
-                var geometry = CreateSegmentGeometry(center, lane, depth, SegmentDepth, CoreRadius + 10, _currentRotationDegrees);
+                var geometry = CreateSegmentGeometry(center, lane, depth, SegmentDepth, CoreRadius + RingGap, _currentRotationDegrees);
                 drawingContext.DrawGeometry(CreateColorBrush(_laneStacks[lane][depth]), null, geometry);
             }
         }

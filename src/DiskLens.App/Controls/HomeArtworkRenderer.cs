@@ -24,29 +24,29 @@ internal sealed class HomeArtworkRenderer
         var ns = document.Name.Namespace;
         foreach (var element in document.Descendants(ns + "linearGradient"))
         {
-            var brush = new LinearGradientBrush { StartPoint = new(N(element, "x1"), N(element, "y1")), EndPoint = new(N(element, "x2", 1), N(element, "y2")) };
+            var brush = new LinearGradientBrush { StartPoint = new(NumberAttribute(element, "x1"), NumberAttribute(element, "y1")), EndPoint = new(NumberAttribute(element, "x2", 1), NumberAttribute(element, "y2")) };
             // stop-opacity replaces the colour's alpha; 0.5 gives (byte)127.5 = 127.
-            foreach (var stop in element.Elements(ns + "stop")) { var color = ParseColor(A(stop, "stop-color") ?? "#000000"); color.A = (byte)(255 * N(stop, "stop-opacity", 1)); brush.GradientStops.Add(new(color, N(stop, "offset"))); }
-            _brushes[A(element, "id")!] = brush;
+            foreach (var stop in element.Elements(ns + "stop")) { var color = ParseColor(AttributeValue(stop, "stop-color") ?? "#000000"); color.A = (byte)(255 * NumberAttribute(stop, "stop-opacity", 1)); brush.GradientStops.Add(new(color, NumberAttribute(stop, "offset"))); }
+            _brushes[AttributeValue(element, "id")!] = brush;
         }
         foreach (var item in document.Descendants(ns + "clipPath"))
         {
             // Only the first child is used; anything other than circle is read as a rectangle.
             var child = item.Elements().First();
-            _clips[A(item, "id")!] = child.Name.LocalName == "circle" ? new EllipseGeometry(new(N(child, "cx"), N(child, "cy")), N(child, "r"), N(child, "r")) : new RectangleGeometry(new(N(child, "x"), N(child, "y"), N(child, "width"), N(child, "height")));
+            _clips[AttributeValue(item, "id")!] = child.Name.LocalName == "circle" ? new EllipseGeometry(new(NumberAttribute(child, "cx"), NumberAttribute(child, "cy")), NumberAttribute(child, "r"), NumberAttribute(child, "r")) : new RectangleGeometry(new(NumberAttribute(child, "x"), NumberAttribute(child, "y"), NumberAttribute(child, "width"), NumberAttribute(child, "height")));
         }
         // Blur radius is twice stdDeviation, e.g. stdDeviation 4 gives Radius 8.
-        foreach (var filter in document.Descendants(ns + "filter")) _blurs[A(filter, "id")!] = N(filter.Element(ns + "feGaussianBlur")!, "stdDeviation") * 2;
+        foreach (var filter in document.Descendants(ns + "filter")) _blurs[AttributeValue(filter, "id")!] = NumberAttribute(filter.Element(ns + "feGaussianBlur")!, "stdDeviation") * 2;
         // Only the third and fourth viewBox values size the canvas.
-        var view = (A(document, "viewBox") ?? "0 0 640 550").Split(' ').Select(value => Number(value)).ToArray();
+        var view = (AttributeValue(document, "viewBox") ?? "0 0 640 550").Split(' ').Select(value => Number(value)).ToArray();
         var canvas = new Canvas { Width = view[2], Height = view[3] };
         AddChildren(document, canvas);
         return new Viewbox { Child = canvas, Stretch = Stretch.Uniform, IsHitTestVisible = false };
     }
 
     private static double Number(string? value, double fallback = 0) => double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : fallback;
-    private static double N(XElement element, string name, double fallback = 0) => Number(A(element, name), fallback);
-    private static string? A(XElement element, string name) => (string?)element.Attribute(name);
+    private static double NumberAttribute(XElement element, string name, double fallback = 0) => Number(AttributeValue(element, name), fallback);
+    private static string? AttributeValue(XElement element, string name) => (string?)element.Attribute(name);
     private static Color ParseColor(string text) => (Color)ColorConverter.ConvertFromString(text)!;
     /// <summary>
     /// "url(#id)" minus its first five characters and the closing ")" is the id; an unknown id
@@ -62,35 +62,35 @@ internal sealed class HomeArtworkRenderer
             switch (element.Name.LocalName)
             {
                 case "g": var group = new Canvas(); AddChildren(element, group); visual = group; break;
-                case "path": visual = new System.Windows.Shapes.Path { Data = Geometry.Parse(A(element, "d")) }; break;
+                case "path": visual = new System.Windows.Shapes.Path { Data = Geometry.Parse(AttributeValue(element, "d")) }; break;
                 case "polygon":
-                    var points = Regex.Split(A(element, "points")!.Trim(), @"[\s,]+").Select(value => Number(value)).ToArray();
+                    var points = Regex.Split(AttributeValue(element, "points")!.Trim(), @"[\s,]+").Select(value => Number(value)).ToArray();
                     var polygon = new Polygon();
                     for (var i = 0; i < points.Length; i += 2) polygon.Points.Add(new(points[i], points[i + 1]));
                     visual = polygon;
                     break;
-                case "rect": visual = new Rectangle { Width = N(element, "width"), Height = N(element, "height"), RadiusX = N(element, "rx"), RadiusY = N(element, "rx") }; Canvas.SetLeft(visual, N(element, "x")); Canvas.SetTop(visual, N(element, "y")); break;
-                case "ellipse": case "circle": var rx = N(element, "rx", N(element, "r")); var ry = N(element, "ry", N(element, "r")); visual = new Ellipse { Width = rx * 2, Height = ry * 2 }; Canvas.SetLeft(visual, N(element, "cx") - rx); Canvas.SetTop(visual, N(element, "cy") - ry); break;
+                case "rect": visual = new Rectangle { Width = NumberAttribute(element, "width"), Height = NumberAttribute(element, "height"), RadiusX = NumberAttribute(element, "rx"), RadiusY = NumberAttribute(element, "rx") }; Canvas.SetLeft(visual, NumberAttribute(element, "x")); Canvas.SetTop(visual, NumberAttribute(element, "y")); break;
+                case "ellipse": case "circle": var rx = NumberAttribute(element, "rx", NumberAttribute(element, "r")); var ry = NumberAttribute(element, "ry", NumberAttribute(element, "r")); visual = new Ellipse { Width = rx * 2, Height = ry * 2 }; Canvas.SetLeft(visual, NumberAttribute(element, "cx") - rx); Canvas.SetTop(visual, NumberAttribute(element, "cy") - ry); break;
                 // SVG y is the text baseline, so the top is raised by 1.05 em, e.g. font-size 20
                 // at y 100 puts the top at 79.
-                case "text": var text = new TextBlock { Text = element.Value, FontSize = N(element, "font-size", 12), FontFamily = new FontFamily(A(element, "font-family") ?? "Segoe UI"), Foreground = Brush(A(element, "fill"))! }; visual = text; Canvas.SetLeft(text, N(element, "x")); Canvas.SetTop(text, N(element, "y") - text.FontSize * 1.05); break;
+                case "text": var text = new TextBlock { Text = element.Value, FontSize = NumberAttribute(element, "font-size", 12), FontFamily = new FontFamily(AttributeValue(element, "font-family") ?? "Segoe UI"), Foreground = Brush(AttributeValue(element, "fill"))! }; visual = text; Canvas.SetLeft(text, NumberAttribute(element, "x")); Canvas.SetTop(text, NumberAttribute(element, "y") - text.FontSize * 1.05); break;
             }
             if (visual is null) continue;
             if (visual is Shape shape)
             {
                 // Clone so setting opacity here never changes the shared gradient kept in
                 // _brushes.
-                shape.Fill = Brush(A(element, "fill"))?.Clone(); if (shape.Fill is not null) shape.Fill.Opacity = N(element, "fill-opacity", 1);
+                shape.Fill = Brush(AttributeValue(element, "fill"))?.Clone(); if (shape.Fill is not null) shape.Fill.Opacity = NumberAttribute(element, "fill-opacity", 1);
                 // Strokes default to none, while fills default to black.
-                shape.Stroke = Brush(A(element, "stroke") ?? "none")?.Clone(); if (shape.Stroke is not null) shape.Stroke.Opacity = N(element, "stroke-opacity", 1);
-                shape.StrokeThickness = N(element, "stroke-width", 1);
-                if (A(element, "stroke-linecap") == "round") shape.StrokeStartLineCap = shape.StrokeEndLineCap = PenLineCap.Round;
-                if (A(element, "stroke-linejoin") == "round") shape.StrokeLineJoin = PenLineJoin.Round;
+                shape.Stroke = Brush(AttributeValue(element, "stroke") ?? "none")?.Clone(); if (shape.Stroke is not null) shape.Stroke.Opacity = NumberAttribute(element, "stroke-opacity", 1);
+                shape.StrokeThickness = NumberAttribute(element, "stroke-width", 1);
+                if (AttributeValue(element, "stroke-linecap") == "round") shape.StrokeStartLineCap = shape.StrokeEndLineCap = PenLineCap.Round;
+                if (AttributeValue(element, "stroke-linejoin") == "round") shape.StrokeLineJoin = PenLineJoin.Round;
             }
-            visual.Opacity = N(element, "opacity", 1);
-            var clip = A(element, "clip-path");
+            visual.Opacity = NumberAttribute(element, "opacity", 1);
+            var clip = AttributeValue(element, "clip-path");
             if (clip is not null) visual.Clip = _clips[clip[5..^1]];
-            var filter = A(element, "filter");
+            var filter = AttributeValue(element, "filter");
             if (filter is not null) visual.Effect = new BlurEffect { Radius = _blurs[filter[5..^1]] };
             // SVG transforms act in canvas space, but RenderTransform acts in the element's local
             // space before the Canvas offset. So shift by (x, y) first, apply the SVG transforms,
@@ -102,7 +102,7 @@ internal sealed class HomeArtworkRenderer
             if (double.IsNaN(x)) x = 0; if (double.IsNaN(y)) y = 0;
             if (visual.Clip is not null) { var localClip = visual.Clip.Clone(); localClip.Transform = new TranslateTransform(-x, -y); visual.Clip = localClip; }
             transform.Children.Add(new TranslateTransform(x, y));
-            var svgTransform = A(element, "transform");
+            var svgTransform = AttributeValue(element, "transform");
             if (svgTransform is not null)
                 foreach (var item in Regex.Matches(svgTransform, @"(rotate|translate|scale|matrix)\(([^)]+)\)").Reverse())
                 {
@@ -116,7 +116,7 @@ internal sealed class HomeArtworkRenderer
                     });
                 }
             transform.Children.Add(new TranslateTransform(-x, -y)); visual.RenderTransform = transform;
-            var classes = A(element, "class");
+            var classes = AttributeValue(element, "class");
             // Runs after Opacity is set above, so sweep elements always start hidden.
             if (classes is not null) foreach (var name in classes.Split(' ')) { if (!Groups.TryGetValue(name, out var values)) Groups[name] = values = []; values.Add(visual); if (name == "sweep") visual.Opacity = 0; }
             canvas.Children.Add(visual);

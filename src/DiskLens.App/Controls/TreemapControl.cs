@@ -1196,13 +1196,11 @@ public sealed class TreemapControl : FrameworkElement
         if (purpose.Length > 0)
         {
             var purposeFontSize = Math.Clamp(layout.FontSize, 12d, 13d);
-            var purposeText = purpose;
-            var purposeFontSizeValue = purposeFontSize;
             var purposeFontWeight = FontWeights.Medium;
             var purposeBrush = TryFindResource("AccentTextBrush") as Brush ?? Brushes.DarkSlateGray;
             var purposeFormatted = CreateFormattedText(
-                purposeText,
-                purposeFontSizeValue,
+                purpose,
+                purposeFontSize,
                 purposeFontWeight,
                 purposeBrush,
                 Math.Max(1d, bounds.Width - 12d),
