@@ -111,9 +111,9 @@ public partial class MainWindow : Window
         SynchronizeExplorerGuideFocus(DataContext as MainWindowViewModel);
         StartSharedRecommendation();
         InitializeAnnouncements();
-        if (DataContext is MainWindowViewModel modal)
+        if (DataContext is MainWindowViewModel modalViewModel)
         {
-            SynchronizeModalFocus(modal);
+            SynchronizeModalFocus(modalViewModel);
         }
     }
 
@@ -2201,7 +2201,7 @@ public partial class MainWindow : Window
                 return false;
             }
 
-            var themeId = (DataContext as MainWindowViewModel)?.SelectedThemeId ?? "03";
+            var themeId = (DataContext as MainWindowViewModel)?.SelectedThemeId ?? ThemeCatalog.DefaultThemeId;
 
             var dialog = new AiAnalysisConfirmationWindow(preview, themeId)
             {
@@ -2382,7 +2382,7 @@ public partial class MainWindow : Window
             _announcementsWindow.Activate();
             return;
         }
-        var themeId = (DataContext as MainWindowViewModel)?.SelectedThemeId ?? "03";
+        var themeId = (DataContext as MainWindowViewModel)?.SelectedThemeId ?? ThemeCatalog.DefaultThemeId;
         _announcementsWindow = new AnnouncementsWindow(_announcementStore, themeId)
         {
             Owner = this
@@ -2917,7 +2917,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void SafeCleanup_OnRequested(object sender, RoutedEventArgs e)
     {
-        var themeId = (DataContext as MainWindowViewModel)?.SelectedThemeId ?? "03";
+        var themeId = (DataContext as MainWindowViewModel)?.SelectedThemeId ?? ThemeCatalog.DefaultThemeId;
         var window = new SafeCleanupWindow(new Services.SafeCleanup.SafeCleanupService(), themeId)
         {
             Owner = this

@@ -113,7 +113,7 @@ public sealed class AiChatStub : IDisposable
         var system = messages.FirstOrDefault(message => (string?)message!["role"] == "system")?["content"]?.GetValue<string>() ?? "";
         var user = messages.Last(message => (string?)message!["role"] == "user")!["content"]!.GetValue<string>();
         var items = JsonNode.Parse(user)!["items"]!.AsArray()
-            .Select(item => ((string)item!["Path"]!, (string?)item["Name"])).ToList();
+            .Select(item => (Path: (string)item!["Path"]!, Name: (string?)item["Name"])).ToList();
         if (RejectResponseFormat && request[ollama ? "format" : "response_format"] is not null)
             return (400, Error("response_format of this type is not supported", ollama));
         if (items.Count > MaxItemsPerRequest)
@@ -122,12 +122,12 @@ public sealed class AiChatStub : IDisposable
         if (mode == AiChatStubReply.ErrorStatus) return (500, Error("the server had an error", ollama));
         foreach (var (itemPath, _) in items) _receivedPaths.Enqueue(itemPath);
 
-        var answered = items.Select(item => Describe(item.Item1, item.Item2 ?? LastSegment(item.Item1))).ToList();
+        var answered = items.Select(item => Describe(item.Path, item.Name ?? LastSegment(item.Path))).ToList();
         if (mode == AiChatStubReply.OmitLastItem && answered.Count > 0) answered.RemoveAt(answered.Count - 1);
         if (mode == AiChatStubReply.UnexpectedAndDuplicatePaths && answered.Count > 0)
         {
-            answered.Add(Describe(items[0].Item1, items[0].Item2 ?? LastSegment(items[0].Item1)));
-            answered.Add(Describe(items[0].Item1 + "-unrequested", "unrequested"));
+            answered.Add(Describe(items[0].Path, items[0].Name ?? LastSegment(items[0].Path)));
+            answered.Add(Describe(items[0].Path + "-unrequested", "unrequested"));
         }
 
         var content = new JsonObject { ["items"] = new JsonArray(answered.ToArray<JsonNode?>()) }.ToJsonString();

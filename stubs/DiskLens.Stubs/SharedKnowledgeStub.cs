@@ -99,7 +99,7 @@ public sealed class SharedKnowledgeStub : IDisposable
         if (method == "POST" && path == "v1/install") return Install();
         if (method == "GET" && path == "v1/path-index") return PathIndex(cursor);
         if (method == "GET" && path == "v1/announcements")
-            return (200, new JsonObject { ["schemaVersion"] = 1, ["items"] = new JsonArray(Announcements.Select(item => (JsonNode)item.DeepClone()).ToArray()) });
+            return (200, new JsonObject { ["schemaVersion"] = 1, ["items"] = new JsonArray(Announcements.Select(item => item.DeepClone()).ToArray()) });
         if (!_installations.TryGetValue(request.Headers["X-DiskLens-Installation-Id"] ?? "", out var installation)
             || installation.Token != request.Headers["X-DiskLens-Management-Token"])
             return Error(401, "invalid_installation");
@@ -124,7 +124,7 @@ public sealed class SharedKnowledgeStub : IDisposable
             ("POST", "v1/query") => Query(installation, body, own: false),
             ("POST", "v1/observations/query") => Query(installation, body, own: true),
             ("POST", "v1/contributions") => Contribute(installation, body),
-            ("POST", "v1/feedback") => Feedback_(body),
+            ("POST", "v1/feedback") => RecordFeedback(body),
             _ => Error(404, "not_found")
         };
     }
@@ -305,7 +305,7 @@ public sealed class SharedKnowledgeStub : IDisposable
         return Hex(SHA256.HashData(buffer.ToArray()));
     }
 
-    private (int, JsonNode) Feedback_(JsonObject body)
+    private (int, JsonNode) RecordFeedback(JsonObject body)
     {
         var key = (string)body["key"]!;
         Feedback.Add((key, (string)body["reason"]!));

@@ -43,7 +43,7 @@ public sealed class SharedKnowledgeTests : IDisposable
         public Task SynchronizeConsentAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 
-    private sealed class Offline(bool available) : INetworkAvailability
+    private sealed class Availability(bool available) : INetworkAvailability
     {
         public bool IsNetworkAvailable => available;
     }
@@ -63,7 +63,7 @@ public sealed class SharedKnowledgeTests : IDisposable
             DateTimeOffset.UtcNow.AddHours(-1), state.Epoch, "", [], installation);
         client.ConsentSource = new Consent(consent);
         var pipeline = new SharedKnowledgeService(client, client.ConsentSource,
-            new SharedFingerprintExtractor(new NoSoftware()), new DirectOutbox(client), networkAvailability: new Offline(true));
+            new SharedFingerprintExtractor(new NoSoftware()), new DirectOutbox(client), networkAvailability: new Availability(true));
         return (client, consent, pipeline);
     }
 
@@ -284,8 +284,8 @@ public sealed class SharedKnowledgeTests : IDisposable
     [Fact]
     public void LoopbackEndpointIsNeverOffline()
     {
-        Assert.False(NetworkFailureClassifier.IsNetworkUnavailable("http://127.0.0.1:5000/", new Offline(false)));
-        Assert.True(NetworkFailureClassifier.IsNetworkUnavailable("https://api.shared-knowledge.example/", new Offline(false)));
+        Assert.False(NetworkFailureClassifier.IsNetworkUnavailable("http://127.0.0.1:5000/", new Availability(false)));
+        Assert.True(NetworkFailureClassifier.IsNetworkUnavailable("https://api.shared-knowledge.example/", new Availability(false)));
     }
 
     [Theory]
