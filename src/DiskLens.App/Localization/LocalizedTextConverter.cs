@@ -90,7 +90,7 @@ public sealed class LocalizedTextConverter : IMultiValueConverter, IValueConvert
     /// Returns DoNothing for every target, so nothing is ever written back to the sources.
     /// </summary>
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) =>
-        targetTypes.Select(_ => Binding.DoNothing as object).ToArray();
+        targetTypes.Select(_ => Binding.DoNothing).ToArray();
 
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is string source ? L.T(source) : value;

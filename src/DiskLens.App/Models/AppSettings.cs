@@ -16,7 +16,7 @@ public sealed record AppSettings(
     string AiModel,
     int MaxAiBatchSize = 20,
     bool IsAiTokenSavingModeEnabled = false,
-    string ThemeId = "03",
+    string ThemeId = ThemeCatalog.DefaultThemeId,
     bool HasCompletedExplorerGuide = false,
     bool? IsReduceMotionEnabled = null,
     int MaxAiAnalysisTokens = 100000,

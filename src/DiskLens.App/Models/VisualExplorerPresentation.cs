@@ -60,7 +60,7 @@ public static class VisualExplorerPresentation
         var node = FilterOverflowItems(item.DisplayNode, filterMode);
         var isOverflow = DisplayNodeMetadata.IsOverflow(node);
         var subtitle = isOverflow
-            ? L.F($"点击继续查看其中最大的 {Math.Min(50, node.Children.Count):N0} 项")
+            ? L.F($"点击继续查看其中最大的 {Math.Min(VisualExplorerBuilder.MaximumVisibleItemsPerFolder, node.Children.Count):N0} 项")
             : L.T(item.SubtitleText);
         return item with
         {

@@ -28,8 +28,7 @@ public sealed class AppSettingsStore
 
     public AppSettingsStore()
     {
-        var root = AppDataDirectory.GetPath();
-        _settingsPath = Path.Combine(root, "settings.json");
+        _settingsPath = Path.Combine(AppDataDirectory.GetPath(), "settings.json");
     }
 
     public async Task<AppSettings> LoadAsync()
@@ -90,8 +89,7 @@ public sealed class AppSecretStore
 
     public AppSecretStore()
     {
-        var dataDirectory = AppDataDirectory.GetPath();
-        _apiKeyPath = Path.Combine(dataDirectory, "api-key.bin");
+        _apiKeyPath = Path.Combine(AppDataDirectory.GetPath(), "api-key.bin");
     }
 
     public async Task<string> LoadApiKeyAsync()

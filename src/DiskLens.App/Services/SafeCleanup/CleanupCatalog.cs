@@ -89,23 +89,23 @@ internal static class CleanupCatalog
 
         // A null root skips every path. Each category used must have a rule in Rules, or the
         // lookup throws KeyNotFoundException.
-        void R(string? root, CleanupCategory category, CleanupFileKind kind, params string[] relativePaths)
+        void AddLocations(string? root, CleanupCategory category, CleanupFileKind kind, params string[] relativePaths)
         {
             if (root is null) return;
             foreach (string relative in relativePaths)
                 locations.Add(new(ByCategory[category], Path.Combine(root, relative), kind));
         }
-        // Adds a single Cache location with true in the position where Edge passes its nested
+        // Adds a single Cache location with true in the position where Edge passes its review-only
         // flag.
-        void T(string? root, CleanupCategory category, string relative)
+        void AddReviewOnlyCache(string? root, CleanupCategory category, string relative)
         {
             if (root is not null) locations.Add(new(ByCategory[category], Path.Combine(root, relative), CleanupFileKind.Cache, true));
         }
         void Edge(string? root, string relative, string[] applications)
         {
             if (root is null) return;
-            // Only Service Worker\CacheStorage is added with the nested flag set.
-            foreach ((string path, CleanupFileKind kind, bool nested) in new[]
+            // Only Service Worker\CacheStorage is added with the review-only flag set.
+            foreach ((string path, CleanupFileKind kind, bool reviewOnly) in new[]
             {
                 ("Cache", CleanupFileKind.Chromium, false),
                 ("Code Cache", CleanupFileKind.Chromium, false),
@@ -113,7 +113,7 @@ internal static class CleanupCatalog
                 (@"Service Worker\CacheStorage", CleanupFileKind.Chromium, true),
                 (@"Service Worker\ScriptCache", CleanupFileKind.Chromium, false)
             })
-                locations.Add(new(ByCategory[CleanupCategory.EdgeCache], Path.Combine(root, relative, path), kind, nested, applications));
+                locations.Add(new(ByCategory[CleanupCategory.EdgeCache], Path.Combine(root, relative, path), kind, reviewOnly, applications));
         }
         void ForChildren(string? root, string parent, Predicate<string> match, CleanupCategory category,
             CleanupFileKind kind, params string[] subs)
@@ -121,7 +121,7 @@ internal static class CleanupCatalog
             // With an empty parent, Path.Combine returns the root itself, so the root's direct
             // children are matched.
             foreach (string path in Children(Combine(root, parent), token))
-                if (match(Name(path))) R(path, category, kind, subs);
+                if (match(Name(path))) AddLocations(path, category, kind, subs);
         }
         // Checks first-level folders and their direct children. An excluded first-level folder
         // also hides all of its children.
@@ -143,37 +143,37 @@ internal static class CleanupCatalog
             if (!names.Contains("Cache") || !(names.Contains("Code Cache") || names.Contains("GPUCache"))) return;
             foreach ((string part, CleanupFileKind kind) in new[] { ("Cache", CleanupFileKind.Chromium),
                 ("Code Cache", CleanupFileKind.Chromium), ("GPUCache", CleanupFileKind.Gpu), ("DawnCache", CleanupFileKind.Gpu), ("ShaderCache", CleanupFileKind.Gpu) })
-                if (names.Contains(part)) R(path, CleanupCategory.ElectronCache, kind, part);
+                if (names.Contains(part)) AddLocations(path, CleanupCategory.ElectronCache, kind, part);
         }
 
         // Temp, CrashDumps, DirectXCache and EdgeCache have no entry in ImportedRules, so their
         // rules must come from CleanupRule.All.
-        R(local, CleanupCategory.Temp, CleanupFileKind.Original, "Temp");
-        R(local, CleanupCategory.CrashDumps, CleanupFileKind.Original, "CrashDumps");
-        R(local, CleanupCategory.CrashDumps, CleanupFileKind.ErrorReport,
+        AddLocations(local, CleanupCategory.Temp, CleanupFileKind.Original, "Temp");
+        AddLocations(local, CleanupCategory.CrashDumps, CleanupFileKind.Original, "CrashDumps");
+        AddLocations(local, CleanupCategory.CrashDumps, CleanupFileKind.ErrorReport,
             @"Microsoft\Windows\WER\ReportArchive", @"Microsoft\Windows\WER\ReportQueue", @"Microsoft\Windows\WER\Temp");
-        T(local, CleanupCategory.CrashDumps, @"Microsoft\Windows\WER");
-        R(local, CleanupCategory.NpmCache, CleanupFileKind.Cache, "npm-cache");
-        R(local, CleanupCategory.PipCache, CleanupFileKind.Cache, @"pip\cache");
-        R(local, CleanupCategory.UvCache, CleanupFileKind.Cache, @"uv\cache");
-        R(local, CleanupCategory.JsPackageCache, CleanupFileKind.Cache, @"Yarn\Cache", @"pnpm\store", "pnpm-cache");
-        R(profile, CleanupCategory.GradleCache, CleanupFileKind.Cache, @".gradle\caches");
-        R(profile, CleanupCategory.NuGetCache, CleanupFileKind.Cache, @".nuget\packages");
-        R(profile, CleanupCategory.MavenCache, CleanupFileKind.Cache, @".m2\repository");
-        R(profile, CleanupCategory.HuggingFaceCache, CleanupFileKind.Cache, @".cache\huggingface");
-        R(profile, CleanupCategory.CargoCache, CleanupFileKind.Cache, @".cargo\registry");
+        AddReviewOnlyCache(local, CleanupCategory.CrashDumps, @"Microsoft\Windows\WER");
+        AddLocations(local, CleanupCategory.NpmCache, CleanupFileKind.Cache, "npm-cache");
+        AddLocations(local, CleanupCategory.PipCache, CleanupFileKind.Cache, @"pip\cache");
+        AddLocations(local, CleanupCategory.UvCache, CleanupFileKind.Cache, @"uv\cache");
+        AddLocations(local, CleanupCategory.JsPackageCache, CleanupFileKind.Cache, @"Yarn\Cache", @"pnpm\store", "pnpm-cache");
+        AddLocations(profile, CleanupCategory.GradleCache, CleanupFileKind.Cache, @".gradle\caches");
+        AddLocations(profile, CleanupCategory.NuGetCache, CleanupFileKind.Cache, @".nuget\packages");
+        AddLocations(profile, CleanupCategory.MavenCache, CleanupFileKind.Cache, @".m2\repository");
+        AddLocations(profile, CleanupCategory.HuggingFaceCache, CleanupFileKind.Cache, @".cache\huggingface");
+        AddLocations(profile, CleanupCategory.CargoCache, CleanupFileKind.Cache, @".cargo\registry");
         // An empty relative path makes Path.Combine return the updater folder itself.
         foreach (string path in Children(local, token).Where(path => Name(path).EndsWith("-updater", StringComparison.OrdinalIgnoreCase)))
-            R(path, CleanupCategory.Updaters, CleanupFileKind.UpdatePackage, string.Empty);
-        R(local, CleanupCategory.PlaywrightBrowsers, CleanupFileKind.Cache, "ms-playwright", "ms-playwright-go", "ms-playwright-mcp");
+            AddLocations(path, CleanupCategory.Updaters, CleanupFileKind.UpdatePackage, string.Empty);
+        AddLocations(local, CleanupCategory.PlaywrightBrowsers, CleanupFileKind.Cache, "ms-playwright", "ms-playwright-go", "ms-playwright-mcp");
         ForChildren(local, "JetBrains", IsJetBrainsProduct, CleanupCategory.JetBrainsCache, CleanupFileKind.Cache, "index", "caches");
-        T(local, CleanupCategory.JetBrainsCache, "JetBrains");
-        R(local, CleanupCategory.JianyingCache, CleanupFileKind.Cache, @"JianyingPro\User Data\Cache");
-        R(local, CleanupCategory.DirectXCache, CleanupFileKind.Original, "D3DSCache");
-        R(local, CleanupCategory.DirectXCache, CleanupFileKind.Gpu, @"NVIDIA\DXCache", @"NVIDIA\GLCache", @"AMD\DxCache",
+        AddReviewOnlyCache(local, CleanupCategory.JetBrainsCache, "JetBrains");
+        AddLocations(local, CleanupCategory.JianyingCache, CleanupFileKind.Cache, @"JianyingPro\User Data\Cache");
+        AddLocations(local, CleanupCategory.DirectXCache, CleanupFileKind.Original, "D3DSCache");
+        AddLocations(local, CleanupCategory.DirectXCache, CleanupFileKind.Gpu, @"NVIDIA\DXCache", @"NVIDIA\GLCache", @"AMD\DxCache",
             @"AMD\DxcCache", @"AMD\GLCache", @"AMD\Radeonsoftware\cache", @"AMD\AMDRSSrcExt\cache", @"AMD\PPC\temp", @"Steam\htmlcache\ShaderCache");
-        R(local, CleanupCategory.ForzaCache, CleanupFileKind.Chromium, @"ForzaHorizon4\cef\cache");
-        R(local, CleanupCategory.DoubaoShaders, CleanupFileKind.Gpu, @"Doubao\User Data\ShaderCache");
+        AddLocations(local, CleanupCategory.ForzaCache, CleanupFileKind.Chromium, @"ForzaHorizon4\cef\cache");
+        AddLocations(local, CleanupCategory.DoubaoShaders, CleanupFileKind.Gpu, @"Doubao\User Data\ShaderCache");
         // Chrome-family browsers below also go under EdgeCache. The names after the profile path
         // are passed with each location.
         Edge(local, @"Microsoft\Edge\User Data\Default", ["msedge"]);
@@ -186,50 +186,50 @@ internal static class CleanupCatalog
         Edge(roaming, @"360se6\User Data\Default", ["360se"]);
         ForChildren(local, string.Empty, name => name.StartsWith("DingTalk", StringComparison.OrdinalIgnoreCase),
             CleanupCategory.DingtalkCache, CleanupFileKind.Chromium, @"Default\Cache", @"Default\Code Cache", @"Default\GPUCache");
-        R(roaming, CleanupCategory.VsCodeCache, CleanupFileKind.Chromium, @"Code\Cache", @"Code\Code Cache");
-        R(roaming, CleanupCategory.VsCodeCache, CleanupFileKind.Gpu, @"Code\GPUCache");
-        R(roaming, CleanupCategory.VsCodeCache, CleanupFileKind.Cache, @"Code\CachedData");
+        AddLocations(roaming, CleanupCategory.VsCodeCache, CleanupFileKind.Chromium, @"Code\Cache", @"Code\Code Cache");
+        AddLocations(roaming, CleanupCategory.VsCodeCache, CleanupFileKind.Gpu, @"Code\GPUCache");
+        AddLocations(roaming, CleanupCategory.VsCodeCache, CleanupFileKind.Cache, @"Code\CachedData");
         ForChildren(local, "Google", name => name.StartsWith("AndroidStudio", StringComparison.OrdinalIgnoreCase),
             CleanupCategory.AndroidStudioLogs, CleanupFileKind.Logs, "log");
         ForChildren(local, "Google", name => name.StartsWith("AndroidStudio", StringComparison.OrdinalIgnoreCase),
             CleanupCategory.AndroidStudioLogs, CleanupFileKind.Temp, "tmp");
-        R(local, CleanupCategory.SynologyLogs, CleanupFileKind.Logs, @"SynologyDrive\log");
-        R(local, CleanupCategory.SynologyLogs, CleanupFileKind.Temp, @"SynologyDrive\temp", @"SynologyDrive\data\tmp");
-        R(local, CleanupCategory.OneDriveLogs, CleanupFileKind.Logs, @"Microsoft\OneDrive\logs");
-        R(local, CleanupCategory.SogouPdfLogs, CleanupFileKind.Logs, @"sogoupdf\log");
-        R(local, CleanupCategory.MeituCache, CleanupFileKind.Cache, @"Meitu\MTXXAgent\Cache", @"Meitu\MTXXPCL\Cache", @"Meitu\XiuXiu\Cache");
-        R(local, CleanupCategory.MeituCache, CleanupFileKind.Temp, @"Meitu\XiuXiu\Temp");
+        AddLocations(local, CleanupCategory.SynologyLogs, CleanupFileKind.Logs, @"SynologyDrive\log");
+        AddLocations(local, CleanupCategory.SynologyLogs, CleanupFileKind.Temp, @"SynologyDrive\temp", @"SynologyDrive\data\tmp");
+        AddLocations(local, CleanupCategory.OneDriveLogs, CleanupFileKind.Logs, @"Microsoft\OneDrive\logs");
+        AddLocations(local, CleanupCategory.SogouPdfLogs, CleanupFileKind.Logs, @"sogoupdf\log");
+        AddLocations(local, CleanupCategory.MeituCache, CleanupFileKind.Cache, @"Meitu\MTXXAgent\Cache", @"Meitu\MTXXPCL\Cache", @"Meitu\XiuXiu\Cache");
+        AddLocations(local, CleanupCategory.MeituCache, CleanupFileKind.Temp, @"Meitu\XiuXiu\Temp");
         ForChildren(roaming, "Wondershare", IsWondershareProduct, CleanupCategory.WondershareLogs, CleanupFileKind.Logs, "Log");
         ForChildren(roaming, "Wondershare", IsWondershareProduct, CleanupCategory.WondershareLogs, CleanupFileKind.Temp, "Temp");
-        R(local, CleanupCategory.MiktexCache, CleanupFileKind.Cache, @"MiKTeX\fontconfig\cache", @"MiKTeX\miktex\cache");
-        R(local, CleanupCategory.MiktexCache, CleanupFileKind.Logs, @"MiKTeX\miktex\log");
+        AddLocations(local, CleanupCategory.MiktexCache, CleanupFileKind.Cache, @"MiKTeX\fontconfig\cache", @"MiKTeX\miktex\cache");
+        AddLocations(local, CleanupCategory.MiktexCache, CleanupFileKind.Logs, @"MiKTeX\miktex\log");
         ForChildren(local, "OriginLab", _ => true, CleanupCategory.OriginLabTemp, CleanupFileKind.Temp, "TMP");
-        R(local, CleanupCategory.TeamViewerLogs, CleanupFileKind.Logs, @"TeamViewer\Logs");
-        R(local, CleanupCategory.OfficePlusTemp, CleanupFileKind.Temp, @"OfficePLUS\Temp");
-        R(roaming, CleanupCategory.ISlideLogs, CleanupFileKind.Logs, @"iSlide\iSlide Tools\Logs");
-        R(roaming, CleanupCategory.IdmDownloads, CleanupFileKind.Cache, @"IDM\DwnlData");
-        R(roaming, CleanupCategory.NeatDownloads, CleanupFileKind.Cache, "NeatDM");
-        R(roaming, CleanupCategory.AdobeMediaCache, CleanupFileKind.Cache, @"Adobe\Common\Media Cache Files", @"Adobe\Common\Media Cache");
-        R(local, CleanupCategory.AdobeCameraRawCache, CleanupFileKind.Cache, @"Adobe\CameraRaw\Cache2", @"Adobe\CameraRaw\Cache");
-        R(local, CleanupCategory.AdobeAppCache, CleanupFileKind.Cache, @"Adobe\Lightroom\Caches");
+        AddLocations(local, CleanupCategory.TeamViewerLogs, CleanupFileKind.Logs, @"TeamViewer\Logs");
+        AddLocations(local, CleanupCategory.OfficePlusTemp, CleanupFileKind.Temp, @"OfficePLUS\Temp");
+        AddLocations(roaming, CleanupCategory.ISlideLogs, CleanupFileKind.Logs, @"iSlide\iSlide Tools\Logs");
+        AddLocations(roaming, CleanupCategory.IdmDownloads, CleanupFileKind.Cache, @"IDM\DwnlData");
+        AddLocations(roaming, CleanupCategory.NeatDownloads, CleanupFileKind.Cache, "NeatDM");
+        AddLocations(roaming, CleanupCategory.AdobeMediaCache, CleanupFileKind.Cache, @"Adobe\Common\Media Cache Files", @"Adobe\Common\Media Cache");
+        AddLocations(local, CleanupCategory.AdobeCameraRawCache, CleanupFileKind.Cache, @"Adobe\CameraRaw\Cache2", @"Adobe\CameraRaw\Cache");
+        AddLocations(local, CleanupCategory.AdobeAppCache, CleanupFileKind.Cache, @"Adobe\Lightroom\Caches");
         ForChildren(roaming, "Adobe", IsPhotoshop, CleanupCategory.AdobeAppCache, CleanupFileKind.Cache, "CT Font Cache");
         ForChildren(roaming, "Adobe", IsPhotoshop, CleanupCategory.AdobeAppCache, CleanupFileKind.Logs, "Logs");
         // Photoshop keeps web-cache-temp inside each "* Settings" subfolder, so this goes two
         // levels down.
         foreach (string directory in Children(Combine(roaming, "Adobe"), token).Where(path => IsPhotoshop(Name(path))))
             foreach (string settings in Children(directory, token).Where(path => Name(path).EndsWith(" Settings", StringComparison.OrdinalIgnoreCase)))
-                R(settings, CleanupCategory.AdobeAppCache, CleanupFileKind.Chromium, "web-cache-temp");
-        R(roaming, CleanupCategory.WpsCache, CleanupFileKind.Cache, @"kingsoft\office6\cache", @"kingsoft\PDF\Cache", @"kingsoft\wpsphoto+\cache");
-        R(roaming, CleanupCategory.WpsCache, CleanupFileKind.Logs, @"kingsoft\office6\log");
-        R(local, CleanupCategory.WpsCache, CleanupFileKind.Cache, @"Kingsoft\kupdateUI\cache", @"Kingsoft\wpsoffice\cache");
+                AddLocations(settings, CleanupCategory.AdobeAppCache, CleanupFileKind.Chromium, "web-cache-temp");
+        AddLocations(roaming, CleanupCategory.WpsCache, CleanupFileKind.Cache, @"kingsoft\office6\cache", @"kingsoft\PDF\Cache", @"kingsoft\wpsphoto+\cache");
+        AddLocations(roaming, CleanupCategory.WpsCache, CleanupFileKind.Logs, @"kingsoft\office6\log");
+        AddLocations(local, CleanupCategory.WpsCache, CleanupFileKind.Cache, @"Kingsoft\kupdateUI\cache", @"Kingsoft\wpsoffice\cache");
         // This runs before deduplication, so its entries pass through the same DistinctBy.
         AddWpsOldVersions(local, locations, token);
-        R(local, CleanupCategory.GameLogs, CleanupFileKind.Logs, @"Firaxis Games\Sid Meier's Civilization VI\Logs", @"Firaxis Games\Sid Meier's Civilization VI\dumps", @"Paradox Interactive\launcher-v2\logs");
-        R(local, CleanupCategory.GameLogs, CleanupFileKind.Cache, @"Firaxis Games\Sid Meier's Civilization VI\Cache", @"Daedalic Entertainment GmbH\ShadowTacticsBladesoftheShogun\Cache");
+        AddLocations(local, CleanupCategory.GameLogs, CleanupFileKind.Logs, @"Firaxis Games\Sid Meier's Civilization VI\Logs", @"Firaxis Games\Sid Meier's Civilization VI\dumps", @"Paradox Interactive\launcher-v2\logs");
+        AddLocations(local, CleanupCategory.GameLogs, CleanupFileKind.Cache, @"Firaxis Games\Sid Meier's Civilization VI\Cache", @"Daedalic Entertainment GmbH\ShadowTacticsBladesoftheShogun\Cache");
         foreach (string game in new[] { "SpiritCity", "Pal", "ManorLords", "TslGame", "NRC", "EpicGamesLauncher" })
-            R(local, CleanupCategory.GameLogs, CleanupFileKind.Logs, Path.Combine(game, "Saved", "Logs"));
-        R(roaming, CleanupCategory.GameLogs, CleanupFileKind.Logs, @"SlayTheSpire2\logs");
-        R(roaming, CleanupCategory.GameLogs, CleanupFileKind.Cache, @"Paradox Interactive\launcher-v2\cache");
+            AddLocations(local, CleanupCategory.GameLogs, CleanupFileKind.Logs, Path.Combine(game, "Saved", "Logs"));
+        AddLocations(roaming, CleanupCategory.GameLogs, CleanupFileKind.Logs, @"SlayTheSpire2\logs");
+        AddLocations(roaming, CleanupCategory.GameLogs, CleanupFileKind.Cache, @"Paradox Interactive\launcher-v2\cache");
         // The Electron scans run last, after every explicit rule.
         ScanElectron(local);
         ScanElectron(roaming);

@@ -127,10 +127,10 @@ internal static partial class CustomCleanupTarget
             CleanupOutcome outcome = recycler.Recycle(current.Path,
                 () =>
                 {
-                    using var journaled = current.Entry.IsDirectory
+                    using var reopened = current.Entry.IsDirectory
                         ? CleanupFileAccess.OpenDirectory(current.Path, true)
                         : CleanupFileAccess.OpenFile(current.Path);
-                    return CleanupFileAccess.TryReadStamp(journaled, out CleanupFileStamp now, current.Entry.IsDirectory)
+                    return CleanupFileAccess.TryReadStamp(reopened, out CleanupFileStamp now, current.Entry.IsDirectory)
                         && now == captured;
                 });
             // Recycling is all or nothing here. Any outcome other than Deleted reports zero bytes
@@ -146,9 +146,9 @@ internal static partial class CustomCleanupTarget
             {
                 if (token.IsCancellationRequested)
                     return new CustomCleanupRemoval(CleanupOutcome.Cancelled, removedBytes, affected);
-                CleanupOutcome file = Delete(current.Volume, path, stamp);
-                if (file != CleanupOutcome.Deleted)
-                    return new CustomCleanupRemoval(file, removedBytes, affected);
+                CleanupOutcome childOutcome = Delete(current.Volume, path, stamp);
+                if (childOutcome != CleanupOutcome.Deleted)
+                    return new CustomCleanupRemoval(childOutcome, removedBytes, affected);
                 removedBytes += stamp.Bytes;
                 affected = true;
             }

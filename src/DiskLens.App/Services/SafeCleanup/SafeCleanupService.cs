@@ -488,7 +488,7 @@ namespace DiskLens.App.Services.SafeCleanup
                 return recycler.Recycle(file.Path, () =>
                 {
                     using var current = CleanupFileAccess.OpenFile(file.Path);
-                    return CleanupFileAccess.TryReadStamp(current, out var changed, requireEmpty: false) && changed == fresh;
+                    return CleanupFileAccess.TryReadStamp(current, out var latest, requireEmpty: false) && latest == fresh;
                 });
             }
 

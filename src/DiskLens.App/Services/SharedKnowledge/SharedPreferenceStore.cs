@@ -60,7 +60,7 @@ public sealed class SharedPreferenceStore : ISharedConsentSource
                 }
                 finally { CryptographicOperations.ZeroMemory(plain); }
                 // 旧版本协议的同意记录不能沿用为开启状态。
-                if (_current.AgreementVersion != "2026-11-beta3")
+                if (_current.AgreementVersion != SharedConsentSnapshot.CurrentAgreementVersion)
                     _current = _current with { Enabled = false };
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException

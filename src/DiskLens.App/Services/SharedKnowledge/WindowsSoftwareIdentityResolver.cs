@@ -97,28 +97,28 @@ public sealed partial class WindowsSoftwareIdentityResolver : ISoftwareIdentityR
             var selectedRoot = lookupRoot ?? SelectUncontestedRoot(candidate.Path, registered.Select(x => x.Root).ToArray());
             if (selectedRoot == null)
                 return null;
-            var resolvers = registered.Where(x => string.Equals(x.Root, selectedRoot, StringComparison.OrdinalIgnoreCase)).ToArray();
+            var rootRegistrations = registered.Where(x => string.Equals(x.Root, selectedRoot, StringComparison.OrdinalIgnoreCase)).ToArray();
             // Several different registrations sharing one root are treated as contested, and the
             // root resolves to nothing.
-            if (resolvers.Select(x => x.Identity).Distinct(StringComparer.OrdinalIgnoreCase).Count() != 1)
+            if (rootRegistrations.Select(x => x.Identity).Distinct(StringComparer.OrdinalIgnoreCase).Count() != 1)
                 return null;
             // At most one pass runs. A "continue" inside this loop therefore means rejection and
             // falls through to the null return.
-            foreach (var uniqueResolver in resolvers.Take(1))
+            foreach (var registration in rootRegistrations.Take(1))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (!CoreFingerprintExtractor.IsSameOrDescendant(candidate.Path, uniqueResolver.Root))
+                if (!CoreFingerprintExtractor.IsSameOrDescendant(candidate.Path, registration.Root))
                     continue;
                 try
                 {
-                    if (!SafePath(uniqueResolver.Root))
+                    if (!SafePath(registration.Root))
                         continue;
-                    if (uniqueResolver.Software == "android-sdk")
+                    if (registration.Software == "android-sdk")
                     {
-                        var emulatorPath = Path.Combine(uniqueResolver.Root, "emulator", "emulator.exe");
-                        var adbPath = Path.Combine(uniqueResolver.Root, "platform-tools", "adb.exe");
-                        var emulatorProperties = ReadProperties(Path.Combine(uniqueResolver.Root, "emulator", "source.properties"));
-                        var adbProperties = ReadProperties(Path.Combine(uniqueResolver.Root, "platform-tools", "source.properties"));
+                        var emulatorPath = Path.Combine(registration.Root, "emulator", "emulator.exe");
+                        var adbPath = Path.Combine(registration.Root, "platform-tools", "adb.exe");
+                        var emulatorProperties = ReadProperties(Path.Combine(registration.Root, "emulator", "source.properties"));
+                        var adbProperties = ReadProperties(Path.Combine(registration.Root, "platform-tools", "source.properties"));
                         // The emulator metadata must name the emulator package, and both revisions
                         // must parse. The qemu and lib64 folders must exist, and both executables
                         // must carry the expected signer. The reported major comes from the
@@ -127,19 +127,19 @@ public sealed partial class WindowsSoftwareIdentityResolver : ISoftwareIdentityR
                             emulatorProperties.GetValueOrDefault("Pkg.Desc") != "Android Emulator" ||
                             !TryMajor(emulatorProperties.GetValueOrDefault("Pkg.Revision"), out var major) ||
                             !TryMajor(adbProperties.GetValueOrDefault("Pkg.Revision"), out var adbMajor) ||
-                            !Directory.Exists(Path.Combine(uniqueResolver.Root, "emulator", "qemu")) ||
-                            !SafePath(Path.Combine(uniqueResolver.Root, "emulator", "qemu")) ||
-                            !Directory.Exists(Path.Combine(uniqueResolver.Root, "emulator", "lib64")) ||
-                            !SafePath(Path.Combine(uniqueResolver.Root, "emulator", "lib64")) ||
+                            !Directory.Exists(Path.Combine(registration.Root, "emulator", "qemu")) ||
+                            !SafePath(Path.Combine(registration.Root, "emulator", "qemu")) ||
+                            !Directory.Exists(Path.Combine(registration.Root, "emulator", "lib64")) ||
+                            !SafePath(Path.Combine(registration.Root, "emulator", "lib64")) ||
                             !TrustedFile(emulatorPath, "Google LLC") ||
                             !TrustedFile(adbPath, "Google LLC"))
                             continue;
-                        return new VerifiedSoftwareInstallation("android-sdk", major, uniqueResolver.Root, true, true, true);
+                        return new VerifiedSoftwareInstallation("android-sdk", major, registration.Root, true, true, true);
                     }
 
-                    if (uniqueResolver.Software == "wegame")
+                    if (registration.Software == "wegame")
                     {
-                        var executable = Path.Combine(uniqueResolver.Root, "wegame.exe");
+                        var executable = Path.Combine(registration.Root, "wegame.exe");
                         // WeGame's stable signed file model is intentionally launcher-only. Other
                         // scoped files may legitimately use their own product metadata, and game engine
                         // files remain content rather than distribution-controlled executables.
@@ -150,14 +150,14 @@ public sealed partial class WindowsSoftwareIdentityResolver : ISoftwareIdentityR
                         if (evidence == null || !IsKnownTencent(evidence.SignerName) ||
                             !TryNormalizePublicMetadata(evidence.ProductName, out var product) || product != "wegame" ||
                             !IsKnownTencent(evidence.CompanyName) || !TryMajor(evidence.ProductVersion, out var productMajor) ||
-                            !TryMajor(uniqueResolver.Version, out var registrationMajor) || productMajor != registrationMajor)
+                            !TryMajor(registration.Version, out var registrationMajor) || productMajor != registrationMajor)
                             continue;
-                        return new VerifiedSoftwareInstallation("wegame", productMajor, uniqueResolver.Root, true, true, true);
+                        return new VerifiedSoftwareInstallation("wegame", productMajor, registration.Root, true, true, true);
                     }
 
                     // Reading one file past the limit detects a root with too many executables
                     // without enumerating the whole folder.
-                    var topLevelExecutables = Directory.EnumerateFiles(uniqueResolver.Root, "*.exe", SearchOption.TopDirectoryOnly)
+                    var topLevelExecutables = Directory.EnumerateFiles(registration.Root, "*.exe", SearchOption.TopDirectoryOnly)
                         .Take(MaximumExecutables + 1).ToArray();
                     // A scoped installation root does not imply that it contains only one
                     // product. Inspect the ordinary top-level executable identities, but require every
@@ -172,7 +172,7 @@ public sealed partial class WindowsSoftwareIdentityResolver : ISoftwareIdentityR
                         cancellationToken.ThrowIfCancellationRequested();
                         var evidence = ReadProductEvidence(executable);
                         if (evidence == null || !TryCreatePublicIdentity(
-                            uniqueResolver.Name, uniqueResolver.Publisher, uniqueResolver.Version,
+                            registration.Name, registration.Publisher, registration.Version,
                             evidence.ProductName, evidence.CompanyName, evidence.ProductVersion, evidence.SignerName,
                             out var key, out var major))
                             continue;
@@ -184,7 +184,7 @@ public sealed partial class WindowsSoftwareIdentityResolver : ISoftwareIdentityR
                     {
                         var identity = identities.Single();
                         return new VerifiedSoftwareInstallation(identity.SoftwareKey, identity.VersionMajor,
-                            uniqueResolver.Root, true, true, true);
+                            registration.Root, true, true, true);
                     }
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException
@@ -232,10 +232,10 @@ public sealed partial class WindowsSoftwareIdentityResolver : ISoftwareIdentityR
                 {
                     try
                     {
-                        using var evidence = uninstall.OpenSubKey(subKeyName);
-                        var displayName = BoundedRegistrationValue(evidence, "DisplayName");
-                        var publisher = BoundedRegistrationValue(evidence, "Publisher");
-                        if (!TryRoot(evidence?.GetValue("InstallLocation") as string, out var installLocation))
+                        using var entryKey = uninstall.OpenSubKey(subKeyName);
+                        var displayName = BoundedRegistrationValue(entryKey, "DisplayName");
+                        var publisher = BoundedRegistrationValue(entryKey, "Publisher");
+                        if (!TryRoot(entryKey?.GetValue("InstallLocation") as string, out var installLocation))
                             continue;
                         // Only a display name that normalizes to "wegame" with a known Tencent
                         // publisher takes the launcher check. Every other entry goes through the
@@ -243,7 +243,7 @@ public sealed partial class WindowsSoftwareIdentityResolver : ISoftwareIdentityR
                         var software = TryNormalizePublicMetadata(displayName, out var normalizedName)
                             && normalizedName == "wegame" && IsKnownTencent(publisher) ? "wegame" : "app";
                         values.Add(new Registration(Software: software, Root: installLocation,
-                            Name: displayName, Publisher: publisher, Version: BoundedRegistrationValue(evidence, "DisplayVersion")));
+                            Name: displayName, Publisher: publisher, Version: BoundedRegistrationValue(entryKey, "DisplayVersion")));
                     }
                     catch (Exception exception) when (exception is UnauthorizedAccessException or System.Security.SecurityException or IOException)
                     {
@@ -548,10 +548,10 @@ public sealed partial class WindowsSoftwareIdentityResolver : ISoftwareIdentityR
             cancellationToken.ThrowIfCancellationRequested();
             // The registrations come from the tree built at construction, so later refreshes of
             // the owner's list do not change what this snapshot selects.
-            var roots = SelectRoot(candidate.Path)?.Registrations;
-            if (roots == null || roots.Length != 1)
+            var registrations = SelectRoot(candidate.Path)?.Registrations;
+            if (registrations == null || registrations.Length != 1)
                 return Task.FromResult<VerifiedSoftwareInstallation?>(null);
-            var selectedRoot = roots[0].Root;
+            var selectedRoot = registrations[0].Root;
             lock (_verified)
             {
                 // The lookup snapshot never reads the resolver's mutable registration cache. Memoize
@@ -561,7 +561,7 @@ public sealed partial class WindowsSoftwareIdentityResolver : ISoftwareIdentityR
                 // candidate's own path. The result therefore depends only on the root, which is
                 // what lets every candidate under that root share one memoized task.
                 var task = _owner.ResolveCoreAsync(candidate with { Path = selectedRoot },
-                    cancellationToken, roots, selectedRoot);
+                    cancellationToken, registrations, selectedRoot);
                 _verified[selectedRoot] = task;
                 return task;
             }
