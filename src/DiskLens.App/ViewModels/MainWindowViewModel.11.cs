@@ -233,7 +233,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// </summary>
     private static long _snapshotCounter = DateTimeOffset.UtcNow.UtcTicks;
 
-    private FileSystemNode? _aggregateTarget(FileSystemNode child) => IsAggregateNode(child) ? ResolveAggregateDisplayNode(child) : _scanNodeIndex.FindNode(child.Path);
+    private FileSystemNode? ResolveLiveChild(FileSystemNode child) => IsAggregateNode(child) ? ResolveAggregateDisplayNode(child) : _scanNodeIndex.FindNode(child.Path);
 
     private sealed record LocalRemovalResult(FileSystemNode UpdatedRoot, FileSystemNodeIndex NodeIndex);
 

@@ -12,7 +12,7 @@ namespace DiskLens.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 {
-    private sealed partial class eb
+    private sealed partial class LocalHistoryRestore
     {
         /// <summary>
         /// Stored results are applied only if nothing has changed since the restore was requested.
@@ -22,19 +22,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         /// 1,048,576 bytes and 50 compares as 52,428,800.
         /// </summary>
         internal bool IsStillCurrent() =>
-            !aya._isDisposed
-            && revision == Interlocked.Read(ref aya._localHistoryRestoreRevision)
-            && ReferenceEquals(aya.ScanRoot, snapshot)
-            && !aya.IsScanning
-            && !aya.IsAnalyzing
-            && !aya.IsRefreshing
-            && !aya.IsReanalysisSelectionMode
-            && provider == aya.CreateProviderOptions()
-            && options.UseTokenSavingMode == aya.IsAiTokenSavingModeEnabled
-            && options.AnalysisThresholdBytes == Math.Max(1L, aya.AnalysisThresholdMb) * 1024L * 1024L;
+            !MainWindow._isDisposed
+            && revision == Interlocked.Read(ref MainWindow._localHistoryRestoreRevision)
+            && ReferenceEquals(MainWindow.ScanRoot, snapshot)
+            && !MainWindow.IsScanning
+            && !MainWindow.IsAnalyzing
+            && !MainWindow.IsRefreshing
+            && !MainWindow.IsReanalysisSelectionMode
+            && provider == MainWindow.CreateProviderOptions()
+            && options.UseTokenSavingMode == MainWindow.IsAiTokenSavingModeEnabled
+            && options.AnalysisThresholdBytes == Math.Max(1L, MainWindow.AnalysisThresholdMb) * 1024L * 1024L;
 
         internal Task<IReadOnlyList<AiAnalysisResult>> LoadReusableResultsAsync() =>
-            aya._aiAnalysisService.LoadReusableLocalResultsAsync(snapshot, options, provider, default);
+            MainWindow._aiAnalysisService.LoadReusableLocalResultsAsync(snapshot, options, provider, default);
 
         /// <summary>
         /// Paths that are no longer in the scan index are skipped. Because &amp;&amp; binds tighter
@@ -42,7 +42,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         /// </summary>
         internal bool NeedsLocalResult(AiAnalysisResult result)
         {
-            var node = aya._scanNodeIndex.FindNode(result.Path);
+            var node = MainWindow._scanNodeIndex.FindNode(result.Path);
             return node is not null
                 && (node.Analysis is null
                     || node.Analysis.LooksLikeFallback()
@@ -58,7 +58,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private sealed class LocalHistoryApplyContext
     {
         public AiAnalysisResult[] Applicable = null!;
-        public eb Restore = null!;
+        public LocalHistoryRestore Restore = null!;
 
         internal FileSystemNode ApplyResults() =>
             ApplyAnalysisResults(Restore.snapshot, Applicable, default);
@@ -83,9 +83,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             {
                 // A change only counts when sharing was possible before or after. Swapping one
                 // non-sharing consent for another leaves lookups alone.
-                var previouslyConfigured = MainWindow._sharedConsent?.CanShare == true
+                var couldShareBeforeOrAfter = MainWindow._sharedConsent?.CanShare == true
                     || Consent?.CanShare == true;
-                var changed = previouslyConfigured
+                var changed = couldShareBeforeOrAfter
                     && !SameSharedConsent(MainWindow._sharedConsent, Consent);
                 MainWindow._sharedConsent = Consent;
                 MainWindow.NotifySharedRematchState();

@@ -678,9 +678,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         set => SetProperty(ref _isDontShowExplorerGuideChecked, value);
     }
 
-    private sealed partial class eb
+    private sealed partial class LocalHistoryRestore
     {
-        internal MainWindowViewModel aya = null!;
+        internal MainWindowViewModel MainWindow = null!;
         internal long revision;
         internal FileSystemNode snapshot = null!;
         internal AiProviderOptions provider = null!;

@@ -44,19 +44,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// What a lookup tells the shared service about this client: the app version, the prompt
     /// rules and AI configuration its own results come from, and the display language.
     /// </summary>
-    private sealed record SharedLookupLifetime(
+    private sealed record SharedLookupClient(
         string AppVersion,
         IReadOnlyList<string> RuleHashes,
         string AiConfigurationFingerprint,
         string Language);
 
-    private SharedLookupLifetime _sharedLookupLifetime
+    private SharedLookupClient CurrentSharedLookupClient
     {
         get
         {
             var provider = CreateProviderOptions();
             var configuration = $"{provider.Kind}|{provider.Endpoint}|{provider.Model}|{provider.ReasoningEffort}|{IsAiTokenSavingModeEnabled}";
-            return new SharedLookupLifetime(
+            return new SharedLookupClient(
                 typeof(MainWindowViewModel).Assembly.GetName().Version?.ToString(3) ?? "0.0.0",
                 [AiPromptFactory.CreateSystemPromptFingerprint(IsAiTokenSavingModeEnabled)],
                 Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(configuration))),

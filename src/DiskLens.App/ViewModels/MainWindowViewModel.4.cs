@@ -3,6 +3,7 @@ using DiskLens.App.Infrastructure;
 using DiskLens.App.Localization;
 using DiskLens.Core.Models;
 using DiskLens.Core.Scanning;
+using DiskLens.Core.Visualization;
 
 namespace DiskLens.App.ViewModels;
 
@@ -258,7 +259,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         => SelectedNode is null
             ? L.T("点击左侧树图中的区块即可查看详情。")
             : DisplayNodeMetadata.IsOverflow(SelectedNode)
-                ? L.F($"其余 {SelectedNode.Children.Count:N0} 项；单击继续展示其中最大的 {Math.Min(50, SelectedNode.Children.Count):N0} 项，剩余项目可继续展开。")
+                ? L.F($"其余 {SelectedNode.Children.Count:N0} 项；单击继续展示其中最大的 {Math.Min(VisualExplorerBuilder.MaximumVisibleItemsPerFolder, SelectedNode.Children.Count):N0} 项，剩余项目可继续展开。")
                 : IsAggregateNode(SelectedNode)
                     ? L.T("聚合显示块。单击该块可继续展开查看其中项目。")
                     : SelectedNode.RiskTags.Contains("scan-error")

@@ -186,9 +186,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             return _expandedAggregateRoot;
         }
 
-        var node = _scanNodeIndex.FindNode(_expandedVisualPath)
-            ?? FindVisualDisplayNode(_visualExplorerItems, _expandedVisualPath);
-        return node ?? ScanRoot;
+        return _scanNodeIndex.FindNode(_expandedVisualPath)
+            ?? FindVisualDisplayNode(_visualExplorerItems, _expandedVisualPath)
+            ?? ScanRoot;
     }
 
     /// <summary>

@@ -28,9 +28,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         // Bumping the revision makes any earlier restore still awaiting its load fail
         // IsStillCurrent, so only the newest restore for this scan can commit.
-        var restore = new eb
+        var restore = new LocalHistoryRestore
         {
-            aya = this,
+            MainWindow = this,
             revision = Interlocked.Increment(ref _localHistoryRestoreRevision),
             snapshot = snapshot,
             provider = CreateProviderOptions(),
@@ -408,7 +408,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 .Where(node => !IsAggregateNode(node)).Select(node => node.Path)
         ];
         // At most 50 paths are probed. With none, no verification starts.
-        if (paths.Take(50).ToArray() is not { Length: > 0 } probablePaths) return;
+        if (paths.Take(50).ToArray() is not { Length: > 0 } probePaths) return;
 
         CancellationTokenSource cancellation = new();
         _refreshCancellation = cancellation;
@@ -417,7 +417,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         try
         {
             DirectoryRefreshResult result = await new DirectoryRefreshService(_scanner)
-                .VerifyMissingAsync(originalRoot, probablePaths, cancellation.Token)
+                .VerifyMissingAsync(originalRoot, probePaths, cancellation.Token)
                 .ConfigureAwait(true);
             if (!CanCommitRefresh(originalRoot, cancellation) || IsAnalyzing || !CanNavigateVisualTree) return;
             if (!result.HasChangesFrom(originalRoot)) return;

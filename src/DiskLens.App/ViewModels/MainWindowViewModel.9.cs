@@ -410,14 +410,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     private void RefreshSharedSummaryLanguage()
     {
-        var outcome = _sharedSummaryText;
-        var renderer = _sharedSummaryRenderer;
+        var previousSummary = _sharedSummaryText;
         // A rendered summary is rebuilt in the new language; a plain one is translated from its
         // base text. The status line is replaced only while it still shows the old summary, and
         // never when that summary is empty.
-        var summary = RemoveSharedOutboxNotice(renderer?.Invoke() ?? L.T(_sharedSummaryBaseText));
+        var summary = RemoveSharedOutboxNotice(_sharedSummaryRenderer?.Invoke() ?? L.T(_sharedSummaryBaseText));
         _sharedSummaryText = summary;
-        if (StatusText == outcome && outcome.Length > 0) StatusText = summary;
+        if (StatusText == previousSummary && previousSummary.Length > 0) StatusText = summary;
         NotifySharedLookupSummary();
     }
 
