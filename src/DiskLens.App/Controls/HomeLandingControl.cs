@@ -263,7 +263,7 @@ public sealed class HomeLandingControl : UserControl
         if (_variant == 2) artwork = RecolorPaperArtwork(artwork);
         _artworkRenderer = new HomeArtworkRenderer();
         _artwork = _artworkRenderer.Convert(artwork);
-        // These caps are the same values OnSizeChanged uses as its upper bound.
+        // These caps are the same values ApplyLayout uses as its upper bound.
         _artwork.MaxHeight = _variant == 3 ? 430 : 520;
         PrepareArtworkMotion();
         artworkHost.Children.Add(_artwork);
@@ -609,7 +609,7 @@ public sealed class HomeLandingControl : UserControl
 
     private void ApplyLayout(Size size)
     {
-        // Size changes before the first Build are ignored.
+        // Calls before the first Build, or before the control has a size, are ignored.
         if (_frame is null || _headline is null || _description is null || _artwork is null || size.Width <= 0)
             return;
         // Widths under 1000 px use the compact sizes. The wide sizes repeat the ones Build sets
