@@ -149,6 +149,15 @@ public sealed class ScanningTests : IDisposable
         Assert.Equal(new Dictionary<string, long> { ["changed.bin"] = 900, ["new.bin"] = 50, ["sub"] = 300 }, sizes);
         Assert.Equal((1250L, 3), (refreshed.Root.SizeBytes, refreshed.Root.DescendantFileCount));
         Assert.Same(root.Children.Single(child => child.Name == "sub"), refreshed.Root.Children.Single(child => child.Name == "sub"));
+
+        // A new folder and the file inside it, as one change batch lists them: the folder's read covers the file.
+        var inner = Write(Path.Combine("added", "inner.bin"), 70);
+        var probed = new List<string>();
+        var batch = await new DirectoryRefreshService(scanner, path => { probed.Add(path); return DirectoryRefreshService.ProbeEntry(path); })
+            .RefreshEntriesAsync(refreshed.Root, FileSystemNodeIndex.Build(refreshed.Root),
+                [new DirectoryEntryChange(inner, false), new DirectoryEntryChange(Path.GetDirectoryName(inner)!, false)], options);
+        Assert.DoesNotContain(inner, probed);
+        Assert.Equal((1320L, 4), (batch.Root.SizeBytes, batch.Root.DescendantFileCount));
     }
 
     [Fact]

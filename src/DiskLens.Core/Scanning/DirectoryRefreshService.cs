@@ -53,9 +53,9 @@ public sealed class DirectoryRefreshService(
                 change.ReadSubtree;
         }
 
-        // Paths are visited longest first. A path inside a directory already rescanned in this
-        // pass is skipped.
-        var ordered = merged.OrderByDescending(static pair => pair.Key.Length);
+        // Paths are visited shortest first, so a directory comes before what it holds. A path
+        // inside a directory already rescanned in this pass is skipped.
+        var ordered = merged.OrderBy(static pair => pair.Key.Length);
         var scannedDirectories = new List<string>();
 
         foreach (var pair in ordered)
