@@ -629,12 +629,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            _acceptIntermediateSnapshots = false;
-            // Only the run that still owns the shared token source clears IsScanning and the
-            // field, so a newer scan keeps its state. Each run always disposes the source it
-            // created itself.
+            // Only the run that still owns the shared token source clears the snapshot flag,
+            // IsScanning and the field, so a newer scan keeps its state. Each run always disposes
+            // the source it created itself.
             if (ReferenceEquals(_scanCancellationTokenSource, scanCancellationTokenSource))
             {
+                _acceptIntermediateSnapshots = false;
                 IsScanning = false;
                 _scanCancellationTokenSource = null;
             }
